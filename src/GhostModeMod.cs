@@ -364,7 +364,7 @@ namespace ZendeRen
         /// 1 once a marked item or a recipient is set, so a two-step contract shows 1 of 2 until it
         /// is completed.
         /// </summary>
-        public int Progress { get { return Status == ContractStatus.Completed || Status == ContractStatus.Rewarded ? Target : Status == ContractStatus.Accepted ? (MarkedItem.HasValue || Recipient.HasValue ? 1 : 0) : 0; } }
+        public int Progress { get { return Status == ContractStatus.Completed || Status == ContractStatus.Rewarded ? Target : Status == ContractStatus.Active ? (MarkedItem.HasValue || Recipient.HasValue ? 1 : 0) : 0; } }
         public int Target { get { return Kind == ContractKind.LostAndFound || Kind == ContractKind.Correspondence ? 2 : 1; } }
     }
 

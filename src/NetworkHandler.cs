@@ -505,9 +505,9 @@ namespace ZendeRen
                 {
                     if (reader.ReadByte() != Protocol) return false;
                     byte type = reader.ReadByte();
-                    // Treats WorldEffect as the highest Message value, so any byte above it is
+                    // GhostPositionCorrection is the highest Message value, so any byte above it is
                     // refused as unknown.
-                    if (type > (byte)Message.WorldEffect) return false;
+                    if (type > (byte)Message.GhostPositionCorrection) return false;
                     Packet value = new Packet { Type = (Message)type, Round = reader.ReadUInt32() };
                     ReadPayload(reader, value);
                     // Requiring the stream to be fully consumed rejects payloads longer than their
@@ -518,10 +518,10 @@ namespace ZendeRen
                         !value.GripRotation.Valid ||
                         !Balance.Finite(value.Pitch) || !Balance.Finite(value.Value) ||
                         double.IsNaN(value.Until) || double.IsInfinity(value.Until) ||
-                        (byte)value.Ability > (byte)Ability.LightHaze ||
-                        (byte)value.Failure > (byte)Failure.InvalidTarget ||
-                        (byte)value.Kind > (byte)ContractKind.InteractionCount ||
-                        (byte)value.Status > (byte)ContractStatus.OutOfBody)
+                        (byte)value.Ability > (byte)Ability.Turret ||
+                        (byte)value.Failure > (byte)Failure.Locked ||
+                        (byte)value.Kind > (byte)ContractKind.Correspondence ||
+                        (byte)value.Status > (byte)ContractStatus.Rewarded)
                         return false;
                     packet = value;
                     return true;
