@@ -162,12 +162,16 @@ namespace UnityEngine
         public Vector3 velocity { get; set; }
         public CollisionFlags collisionFlags { get; set; }
         internal override Bounds WorldBounds() => Box(center, new Vector3(radius * 2f, Mathf.Max(height, radius * 2f), radius * 2f));
-        // Moves the transform by motion, without collision; grounded when the move went down.
+        // Moves the transform by motion; a move down stops on the first solid surface under the capsule, and is then grounded.
         public CollisionFlags Move(Vector3 motion)
         {
+            Vector3 feet = transform.position + center + Vector3.down * (Mathf.Max(height, radius * 2f) * 0.5f);
+            RaycastHit ground = default;
+            isGrounded = motion.y < 0f && Physics.Raycast(feet + Vector3.up * 0.05f, Vector3.down, out ground, 0.05f - motion.y,
+                ~excludeLayers.value, QueryTriggerInteraction.Ignore);
+            if (isGrounded) motion.y = ground.point.y - feet.y;
             transform.position += motion;
             velocity = Time.deltaTime > 0f ? motion / Time.deltaTime : Vector3.zero;
-            isGrounded = motion.y < 0f;
             collisionFlags = isGrounded ? CollisionFlags.Below : CollisionFlags.None;
             return collisionFlags;
         }
