@@ -7,22 +7,23 @@ public static class Carrying
 {
     public static void Run(Level level)
     {
-        Console.WriteLine("== The ghost looks down at a crate 1.5 m ahead and presses Interact");
+        Console.WriteLine("== The ghost looks down and presses Interact; the crate lies 4 m ahead, out of reach");
         Look(level, 55f);
-        PhysicsProp crate = NewItem<PhysicsProp>("Crate", level.Player.transform.position + new Vector3(0f, -1f, 1.5f));
+        PhysicsProp crate = NewItem<PhysicsProp>("Crate", level.Player.transform.position + new Vector3(0f, -1f, 4.1f));
+        Interact(level);
+        level.Frames(5);
+        Console.WriteLine($"crate still at {crate.transform.position}, grabbable {crate.grabbable}");
+        Console.WriteLine("== The ghost walks up to it and presses Interact again");
+        Walk(level, 25);
         Interact(level);
         level.Frames(10);
-        Console.WriteLine($"crate at {crate.transform.position}, grabbable {crate.grabbable}");
+        Console.WriteLine($"crate taken, held at {crate.transform.position}, grabbable {crate.grabbable}");
         Walk(level, 25);
-        Console.WriteLine($"after half a second of walking the ghost is at {level.Player.transform.position}, the crate at {crate.transform.position}");
+        Console.WriteLine($"walking on, the ghost is at {level.Player.transform.position}, the crate at {crate.transform.position}");
         Console.WriteLine("== The ghost drops the crate (G)");
         level.Tap(Key.G);
         level.Frames(5);
-        Console.WriteLine($"crate at {crate.transform.position}, grabbable {crate.grabbable}");
-        Console.WriteLine("== Interact on the dropped crate: released items stay on the floor for the round");
-        Interact(level);
-        level.Frames(5);
-        Console.WriteLine($"crate at {crate.transform.position}, grabbable {crate.grabbable}");
+        Console.WriteLine($"crate dropped at {crate.transform.position}, grabbable {crate.grabbable}");
         Console.WriteLine("== The ghost takes a box, looks up and throws it (right mouse)");
         PhysicsProp box = NewItem<PhysicsProp>("Box", level.Player.transform.position + new Vector3(0f, -1f, 1.5f));
         Interact(level);
@@ -35,6 +36,36 @@ public static class Carrying
         Console.WriteLine($"box in flight at {box.transform.position}");
         level.Frames(30);
         Console.WriteLine($"box landed at {box.transform.position}, grabbable {box.grabbable}");
+        Look(level, 45f);
+
+        Console.WriteLine("== The ghost takes a shovel and swings it (left mouse) at the teammate in front");
+        Shovel shovel = Take<Shovel>(level, "Shovel");
+        shovel.shovelAudio = shovel.gameObject.AddComponent<AudioSource>();
+        shovel.swing = new AudioClip { name = "swing" };
+        shovel.hitSFX = new[] { new AudioClip { name = "hit 0" }, new AudioClip { name = "hit 1" } };
+        level.Teammate.transform.position = level.Player.transform.position + new Vector3(0f, 0f, 1.2f);
+        Use(level);
+        Console.WriteLine($"shovel played '{shovel.shovelAudio.lastPlayed?.name}', teammate health {level.Teammate.health}");
+        level.Teammate.transform.position = new Vector3(6f, 0f, 6f);
+        level.Tap(Key.G);
+
+        Console.WriteLine("== The ghost takes a noisemaker and squeezes it");
+        NoisemakerProp horn = Take<NoisemakerProp>(level, "Noisemaker");
+        horn.noiseAudio = horn.gameObject.AddComponent<AudioSource>();
+        horn.noiseSFX = new[] { new AudioClip { name = "honk" } };
+        Use(level);
+        Console.WriteLine($"noisemaker played '{horn.noiseAudio.lastPlayed?.name}'");
+        level.Tap(Key.G);
+
+        Console.WriteLine("== The ghost takes a flashlight and clicks it on, then off");
+        FlashlightItem torch = Take<FlashlightItem>(level, "Flashlight");
+        torch.flashlightBulb = torch.gameObject.AddComponent<Light>();
+        torch.flashlightBulb.enabled = false;
+        Use(level);
+        Console.WriteLine($"flashlight on {torch.isBeingUsed}, bulb lit {torch.flashlightBulb.enabled}");
+        Use(level);
+        Console.WriteLine($"flashlight on {torch.isBeingUsed}, bulb lit {torch.flashlightBulb.enabled}");
+        level.Tap(Key.G);
     }
 
     // Turns the ghost's view down by the given degrees (the view turns .13 degrees a unit).
@@ -49,6 +80,23 @@ public static class Carrying
         level.Player.playerActions.Movement.Move.SetValue(new Vector2(0f, 1f));
         level.Frames(frames);
         level.Player.playerActions.Movement.Move.ClearValue();
+    }
+
+    // Puts a new item on the floor 1.5 m ahead of the ghost (looking 55 degrees down) and takes it.
+    public static T Take<T>(Level level, string name) where T : GrabbableObject
+    {
+        T item = NewItem<T>(name, level.Player.transform.position + new Vector3(0f, -1f, 1.5f));
+        Interact(level);
+        level.Frames(5);
+        return item;
+    }
+
+    // Clicks the left mouse button and waits out the 0.9 s use cooldown.
+    public static void Use(Level level)
+    {
+        level.Frames(1, () => Mouse.current.leftButton.Press());
+        Mouse.current.leftButton.Release();
+        level.Frames(50);
     }
 
     public static void Interact(Level level)
