@@ -1,10 +1,13 @@
 // The ghost's carrying scenes, run from Program while the local player is a ghost.
 using System;
+using System.Collections.Generic;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
 public static class Carrying
 {
+    static readonly List<GameObject> made = new List<GameObject>();
+
     public static void Run(Level level)
     {
         Console.WriteLine("== The ghost looks down and presses Interact; the crate lies 4 m ahead, out of reach");
@@ -66,6 +69,59 @@ public static class Carrying
         Use(level);
         Console.WriteLine($"flashlight on {torch.isBeingUsed}, bulb lit {torch.flashlightBulb.enabled}");
         level.Tap(Key.G);
+
+        Console.WriteLine("== The ghost takes a landmine; the teammate's shovel hits the carried mine");
+        Walk(level, 10);
+        GameObject mineThing = new GameObject("Landmine");
+        made.Add(mineThing);
+        mineThing.transform.position = level.Player.transform.position + new Vector3(0f, -1f, 1.5f);
+        BoxCollider plate = mineThing.AddComponent<BoxCollider>();
+        plate.isTrigger = true;
+        plate.size = new Vector3(.6f, .4f, .6f);
+        plate.center = Vector3.up * .2f;
+        Landmine mine = mineThing.AddComponent<Landmine>();
+        mineThing.AddComponent<NetworkObject>().Spawn();
+        Interact(level);
+        level.Frames(5);
+        bool struck = ((IHittable)mine).Hit(1, Vector3.forward, level.Teammate);
+        Console.WriteLine($"mine held at {mineThing.transform.position}, hit took effect {struck}, exploded {mine.hasExploded}");
+        Console.WriteLine("== The ghost puts the mine down (G); the ghost's own hit does nothing either");
+        level.Tap(Key.G);
+        level.Frames(5);
+        struck = ((IHittable)mine).Hit(1, Vector3.forward, level.Player);
+        Console.WriteLine($"mine placed at {mineThing.transform.position}, hit took effect {struck}, exploded {mine.hasExploded}");
+
+        Console.WriteLine("== The ghost looks up at a ladder 1 m ahead, takes it (Interact), climbs for half a second, then lets go");
+        Look(level, -55f);
+        Vector3 foot = level.Player.transform.position + new Vector3(0f, -1f, 1f);
+        InteractTrigger ladder = new GameObject("Ladder").AddComponent<InteractTrigger>();
+        made.Add(ladder.gameObject);
+        ladder.isLadder = true;
+        ladder.transform.position = foot;
+        BoxCollider rungs = ladder.gameObject.AddComponent<BoxCollider>();
+        rungs.isTrigger = true;
+        rungs.size = new Vector3(1f, 6f, .2f);
+        rungs.center = Vector3.up * 3f;
+        ladder.bottomOfLadderPosition = Mark(ladder, "Bottom", new Vector3(0f, 0f, -.5f));
+        ladder.topOfLadderPosition = Mark(ladder, "Top", new Vector3(0f, 6f, .5f));
+        ladder.ladderHorizontalPosition = Mark(ladder, "Line", new Vector3(0f, 0f, -.45f));
+        Interact(level);
+        Walk(level, 25);
+        Console.WriteLine($"on the ladder at {level.Player.transform.position}");
+        Interact(level);
+        level.Frames(50);
+        Console.WriteLine($"let go, back on the floor at {level.Player.transform.position}");
+        foreach (GameObject thing in made) UnityEngine.Object.Destroy(thing);
+        made.Clear();
+        level.Frames(1);
+    }
+
+    static Transform Mark(Component parent, string name, Vector3 local)
+    {
+        Transform mark = new GameObject(name).transform;
+        mark.SetParent(parent.transform, false);
+        mark.localPosition = local;
+        return mark;
     }
 
     // Turns the ghost's view down by the given degrees (the view turns .13 degrees a unit).
@@ -82,9 +138,10 @@ public static class Carrying
         level.Player.playerActions.Movement.Move.ClearValue();
     }
 
-    // Puts a new item on the floor 1.5 m ahead of the ghost (looking 55 degrees down) and takes it.
+    // Walks on a little, puts a new item on the floor 1.5 m ahead of the ghost (looking 55 degrees down) and takes it.
     public static T Take<T>(Level level, string name) where T : GrabbableObject
     {
+        Walk(level, 10);
         T item = NewItem<T>(name, level.Player.transform.position + new Vector3(0f, -1f, 1.5f));
         Interact(level);
         level.Frames(5);
@@ -109,6 +166,7 @@ public static class Carrying
     public static T NewItem<T>(string name, Vector3 at) where T : GrabbableObject
     {
         GameObject thing = new GameObject(name);
+        made.Add(thing);
         thing.transform.position = at;
         BoxCollider box = thing.AddComponent<BoxCollider>();
         box.size = Vector3.one * .4f;
