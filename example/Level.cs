@@ -37,7 +37,9 @@ public sealed class Level : IDisposable
         Loader = new GameObject("BepInEx_Manager");
         Loader.AddComponent<Plugin>();
 
-        UnityEngine.SceneManagement.SceneManager.LoadScene("SampleSceneRelay");
+        // The first level of a process raises the first scene load; later ones (tests) play in it.
+        if (!UnityEngine.SceneManagement.SceneManager.GetActiveScene().isLoaded)
+            UnityEngine.SceneManagement.SceneManager.LoadScene("SampleSceneRelay");
         hands = new GameObject("Host hands").AddComponent<Hands>();
         Network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
         Network.SetSingleton();

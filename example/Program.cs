@@ -5,6 +5,20 @@ using UnityEngine.InputSystem;
 
 static class Program
 {
+    static void Walk(Level level, Vector2 look, bool sprint, int frames, Vector2 move)
+    {
+        var movement = level.Player.playerActions.Movement;
+        Vector3 from = level.Player.transform.position;
+        movement.Look.SetValue(look);
+        movement.Sprint.SetValue(sprint ? 1f : 0f);
+        movement.Move.SetValue(move);
+        level.Frames(frames);
+        movement.Look.ClearValue();
+        movement.Sprint.ClearValue();
+        movement.Move.ClearValue();
+        Console.WriteLine($"heading {level.Player.gameplayCamera.transform.eulerAngles.y:F0} degrees, moved {Vector3.Distance(from, level.Player.transform.position):F2} m to {level.Player.transform.position}");
+    }
+
     static void Main()
     {
         Console.WriteLine("== BepInEx loads the plug-in; the game loads its scene, starts a host and lands");
@@ -24,6 +38,29 @@ static class Program
         level.Frames(50);
         level.Player.playerActions.Movement.Move.ClearValue();
         Console.WriteLine($"ghost moved from {start} to {level.Player.transform.position}");
+        Console.WriteLine($"the view is the ghost's own camera: {level.Round.activeCamera == level.Player.gameplayCamera}");
+
+        Console.WriteLine("== Mouse look turns the ghost right; sprinting forward covers more ground");
+        Walk(level, new Vector2(300f, 0f), sprint: false, frames: 1, move: Vector2.zero);
+        Walk(level, Vector2.zero, sprint: true, frames: 50, move: new Vector2(0f, 1f));
+
+        Console.WriteLine("== It crouches, then jumps");
+        level.Player.playerActions.Movement.Crouch.SetValue(1f);
+        level.Frames(10);
+        Console.WriteLine($"crouched camera height: {level.Player.gameplayCamera.transform.localPosition.y:F2}");
+        level.Player.playerActions.Movement.Crouch.ClearValue();
+        level.Frames(1, () => level.Player.playerActions.Movement.Jump.SetValue(1f));
+        level.Player.playerActions.Movement.Jump.ClearValue();
+        level.Frames(10);
+        Console.WriteLine($"height during the jump: {level.Player.transform.position.y:F2}");
+        level.Frames(60);
+        Console.WriteLine($"height after landing: {level.Player.transform.position.y:F2}");
+
+        Console.WriteLine("== H leaves ghost mode, H again comes back");
+        level.Tap(Key.H);
+        Console.WriteLine($"the view is the ghost's own camera: {level.Round.activeCamera == level.Player.gameplayCamera}");
+        level.Tap(Key.H);
+        level.Frames(3);
 
         Abilities.Run(level);
         Carrying.Run(level);
@@ -32,6 +69,16 @@ static class Program
         Console.WriteLine("== The round revives the dead");
         level.Round.ReviveDeadPlayers();
         level.Frames(3);
+
+        Console.WriteLine("== Dying again and haunting; the game disconnects");
+        level.DieAndHaunt();
+        GameNetworkManager.Instance.Disconnect();
+
+        Console.WriteLine("== Haunting once more; the ship leaves and the round ends");
+        level.Network.StartHost();
+        level.DieAndHaunt();
+        level.Round.inShipPhase = true;
+        level.Frames(2);
 
         Console.WriteLine("== The game closes");
     }

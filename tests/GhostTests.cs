@@ -19,8 +19,50 @@ namespace ZendeRen.Tests
             level.Player.playerActions.Movement.Move.SetValue(new Vector2(0f, 1f));
             level.Frames(50);
             Assert.True(level.Player.transform.position.z > 4f);
+            level.Tap(UnityEngine.InputSystem.Key.H);
+            Assert.False(Plugin.Runtime.ControlsGhost(level.Player));
+            Assert.NotEqual(level.Player.gameplayCamera, level.Round.activeCamera);
+            level.Tap(UnityEngine.InputSystem.Key.H);
+            Assert.True(Plugin.Runtime.ControlsGhost(level.Player));
             level.Round.ReviveDeadPlayers();
             Assert.False(Plugin.Runtime.ControlsGhost(level.Player));
+        }
+
+        [Fact]
+        public void DisconnectRoundEndAndShutdownEndTheGhost()
+        {
+            using Level level = NewLevel();
+            level.DieAndHaunt();
+            GameNetworkManager.Instance.Disconnect();
+            Assert.False(Plugin.Runtime.ControlsGhost(level.Player));
+
+            level.Network.StartHost();
+            level.Tap(UnityEngine.InputSystem.Key.H);
+            Assert.True(Plugin.Runtime.ControlsGhost(level.Player));
+            level.Round.inShipPhase = true;
+            level.Frames(1);
+            Assert.False(Plugin.Runtime.ControlsGhost(level.Player));
+
+            level.Round.inShipPhase = false;
+            level.Tap(UnityEngine.InputSystem.Key.H);
+            RoundLifecycle runtime = Plugin.Runtime;
+            Assert.True(runtime.ControlsGhost(level.Player));
+            UnityEngine.Object.DestroyImmediate(level.Loader);
+            Assert.False(runtime.ControlsGhost(level.Player));
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void NightVisionLightsTheFacilityOnlyWhenConfigured(bool nightVision)
+        {
+            using Level level = NewLevel("[GhostView]\nNightVision = " + nightVision + "\n");
+            level.DieAndHaunt();
+            Transform light = level.Player.gameplayCamera.transform.Find("DeadButEmployed interior light");
+            Assert.Equal(nightVision, light != null);
+            level.Player.isInsideFactory = true;
+            level.Frames(1);
+            if (nightVision) Assert.True(light.gameObject.activeSelf);
         }
     }
 }
