@@ -23,6 +23,14 @@ static class Program
     {
         Console.WriteLine("== BepInEx loads the plug-in; the game loads its scene, starts a host and lands");
         using Level level = new Level(AppContext.BaseDirectory);
+        // The moon has rain: an outdoor sun and a weather effect with its own sound.
+        TimeOfDay time = new GameObject("TimeOfDay").AddComponent<TimeOfDay>();
+        time.sunDirect = new GameObject("Sun").AddComponent<Light>();
+        GameObject rain = new GameObject("Rain");
+        AudioSource rainSound = rain.AddComponent<AudioSource>();
+        time.effects = new[] { new WeatherEffect(), new WeatherEffect { effectObject = rain, effectEnabled = true } };
+        time.currentLevelWeather = 1;
+        HUDManager.Instance.spectatingPlayerText = new GameObject("Spectating").AddComponent<TMPro.TextMeshProUGUI>();
 
         Console.WriteLine("== A hazard kills the local player");
         level.Player.KillPlayer(Vector3.zero, true, CauseOfDeath.Unknown);
@@ -39,6 +47,8 @@ static class Program
         level.Player.playerActions.Movement.Move.ClearValue();
         Console.WriteLine($"ghost moved from {start} to {level.Player.transform.position}");
         Console.WriteLine($"the view is the ghost's own camera: {level.Round.activeCamera == level.Player.gameplayCamera}");
+        Console.WriteLine($"outside: night vision {level.Player.gameplayCamera.transform.Find("DeadButEmployed interior light")?.gameObject.activeSelf}, " +
+            $"sun {time.sunDirect.enabled}, rain {time.effects[1].effectEnabled}, rain sound muted {rainSound.mute}");
 
         Console.WriteLine("== Mouse look turns the ghost right; sprinting forward covers more ground");
         Walk(level, new Vector2(300f, 0f), sprint: false, frames: 1, move: Vector2.zero);
@@ -56,9 +66,13 @@ static class Program
         level.Frames(60);
         Console.WriteLine($"height after landing: {level.Player.transform.position.y:F2}");
 
+        Console.WriteLine("== The ghost tries to vote for leaving early");
+        time.VoteShipToLeaveEarly();
+        Console.WriteLine($"votes: {time.votesForShipToLeaveEarly}, spectator HUD shown: {HUDManager.Instance.spectatingPlayerText.enabled}");
+
         Console.WriteLine("== H leaves ghost mode, H again comes back");
         level.Tap(Key.H);
-        Console.WriteLine($"the view is the ghost's own camera: {level.Round.activeCamera == level.Player.gameplayCamera}");
+        Console.WriteLine($"the view is the ghost's own camera: {level.Round.activeCamera == level.Player.gameplayCamera}, spectator HUD shown: {HUDManager.Instance.spectatingPlayerText.enabled}");
         level.Tap(Key.H);
         level.Frames(3);
 
@@ -70,9 +84,14 @@ static class Program
         level.Round.ReviveDeadPlayers();
         level.Frames(3);
 
-        Console.WriteLine("== Dying again and haunting; the game disconnects");
+        Console.WriteLine("== Dying again, inside the facility, and haunting there; then the game disconnects");
+        level.Player.isInsideFactory = true;
         level.DieAndHaunt();
+        Console.WriteLine($"inside: night vision {level.Player.gameplayCamera.transform.Find("DeadButEmployed interior light")?.gameObject.activeSelf}, " +
+            $"sun {time.sunDirect.enabled}, rain {time.effects[1].effectEnabled}, rain sound muted {rainSound.mute}");
         GameNetworkManager.Instance.Disconnect();
+        Console.WriteLine($"after: sun {time.sunDirect.enabled}, rain {time.effects[1].effectEnabled}, rain sound muted {rainSound.mute}");
+        level.Player.isInsideFactory = false;
 
         Console.WriteLine("== Haunting once more; the ship leaves and the round ends");
         level.Network.StartHost();

@@ -65,7 +65,8 @@ public class TimeOfDay : NetworkBehaviour
     public WeatherEffect[] effects;
     public int currentLevelWeather = -1;
     void Awake() { Instance = this; }
-    public void VoteShipToLeaveEarly() { }
+    public int votesForShipToLeaveEarly;
+    public void VoteShipToLeaveEarly() => votesForShipToLeaveEarly++;
 }
 public class WeatherEffect { public GameObject effectObject, effectPermanentObject; public bool effectEnabled; }
 public class SoundManager : NetworkBehaviour
