@@ -66,6 +66,14 @@ static class Program
         level.Frames(60);
         Console.WriteLine($"height after landing: {level.Player.transform.position.y:F2}");
 
+        Console.WriteLine("== An enemy looks for players and tries to chase the ghost");
+        EnemyAI enemy = new GameObject("Enemy").AddComponent<EnemyAI>();
+        enemy.transform.position = new Vector3(-20f, 1f, 20f);
+        enemy.transform.rotation = Quaternion.LookRotation(Vector3.right);
+        Console.WriteLine($"sees: {enemy.CheckLineOfSightForPlayer(180f)?.name ?? "nobody"}, closest seen: {enemy.CheckLineOfSightForClosestPlayer(180f)?.name ?? "nobody"}");
+        enemy.SetMovingTowardsTargetPlayer(level.Player);
+        Console.WriteLine($"chasing: {enemy.targetPlayer?.name ?? "nobody"}");
+
         Console.WriteLine("== The ghost tries to vote for leaving early");
         time.VoteShipToLeaveEarly();
         Console.WriteLine($"votes: {time.votesForShipToLeaveEarly}, spectator HUD shown: {HUDManager.Instance.spectatingPlayerText.enabled}");

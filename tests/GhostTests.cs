@@ -51,6 +51,21 @@ namespace ZendeRen.Tests
             Assert.False(runtime.ControlsGhost(level.Player));
         }
 
+        [Fact]
+        public void EnemiesNeitherSeeNorChaseTheDead()
+        {
+            using Level level = NewLevel();
+            level.DieAndHaunt();
+            EnemyAI enemy = new GameObject("Enemy").AddComponent<EnemyAI>();
+            enemy.transform.position = new Vector3(-10f, 1f, 0f);
+            enemy.transform.rotation = Quaternion.LookRotation(Vector3.right);
+            Assert.Same(level.Teammate, enemy.CheckLineOfSightForClosestPlayer(180f));
+            level.Teammate.isPlayerDead = true;
+            Assert.Null(enemy.CheckLineOfSightForPlayer(180f));
+            enemy.SetMovingTowardsTargetPlayer(level.Teammate);
+            Assert.Null(enemy.targetPlayer);
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
