@@ -12,7 +12,7 @@ public static class Carrying
     {
         Console.WriteLine("== The ghost looks down and presses Interact; the crate lies 4 m ahead, out of reach");
         Look(level, 55f);
-        PhysicsProp crate = NewItem<PhysicsProp>("Crate", level.Player.transform.position + new Vector3(0f, -1f, 4.1f));
+        PhysicsProp crate = NewItem<PhysicsProp>("Crate", Ahead(level, 4.1f, -1f));
         Interact(level);
         level.Frames(5);
         Console.WriteLine($"crate still at {crate.transform.position}, grabbable {crate.grabbable}");
@@ -28,7 +28,7 @@ public static class Carrying
         level.Frames(5);
         Console.WriteLine($"crate dropped at {crate.transform.position}, grabbable {crate.grabbable}");
         Console.WriteLine("== The ghost takes a box, looks up and throws it (right mouse)");
-        PhysicsProp box = NewItem<PhysicsProp>("Box", level.Player.transform.position + new Vector3(0f, -1f, 1.5f));
+        PhysicsProp box = NewItem<PhysicsProp>("Box", Ahead(level, 1.5f, -1f));
         Interact(level);
         level.Frames(5);
         Console.WriteLine($"box held at {box.transform.position}");
@@ -46,10 +46,11 @@ public static class Carrying
         shovel.shovelAudio = shovel.gameObject.AddComponent<AudioSource>();
         shovel.swing = new AudioClip { name = "swing" };
         shovel.hitSFX = new[] { new AudioClip { name = "hit 0" }, new AudioClip { name = "hit 1" } };
-        level.Teammate.transform.position = level.Player.transform.position + new Vector3(0f, 0f, 1.2f);
+        Vector3 stand = level.Teammate.transform.position;
+        level.Teammate.transform.position = Ahead(level, 1.2f, 0f);
         Use(level);
         Console.WriteLine($"shovel played '{shovel.shovelAudio.lastPlayed?.name}', teammate health {level.Teammate.health}");
-        level.Teammate.transform.position = new Vector3(6f, 0f, 6f);
+        level.Teammate.transform.position = stand;
         level.Tap(Key.G);
 
         Console.WriteLine("== The ghost takes a noisemaker and squeezes it");
@@ -74,7 +75,7 @@ public static class Carrying
         Walk(level, 10);
         GameObject mineThing = new GameObject("Landmine");
         made.Add(mineThing);
-        mineThing.transform.position = level.Player.transform.position + new Vector3(0f, -1f, 1.5f);
+        mineThing.transform.position = Ahead(level, 1.5f, -1f);
         BoxCollider plate = mineThing.AddComponent<BoxCollider>();
         plate.isTrigger = true;
         plate.size = new Vector3(.6f, .4f, .6f);
@@ -93,11 +94,11 @@ public static class Carrying
 
         Console.WriteLine("== The ghost looks up at a ladder 1 m ahead, takes it (Interact), climbs for half a second, then lets go");
         Look(level, -55f);
-        Vector3 foot = level.Player.transform.position + new Vector3(0f, -1f, 1f);
+        Vector3 foot = Ahead(level, 1f, -1f);
         InteractTrigger ladder = new GameObject("Ladder").AddComponent<InteractTrigger>();
         made.Add(ladder.gameObject);
         ladder.isLadder = true;
-        ladder.transform.position = foot;
+        ladder.transform.SetPositionAndRotation(foot, Quaternion.Euler(0f, level.Player.gameplayCamera.transform.eulerAngles.y, 0f));
         BoxCollider rungs = ladder.gameObject.AddComponent<BoxCollider>();
         rungs.isTrigger = true;
         rungs.size = new Vector3(1f, 6f, .2f);
@@ -114,6 +115,13 @@ public static class Carrying
         foreach (GameObject thing in made) UnityEngine.Object.Destroy(thing);
         made.Clear();
         level.Frames(1);
+    }
+
+    // The floor (drop -1) or body-height (drop 0) point the given metres ahead of the ghost's facing.
+    public static Vector3 Ahead(Level level, float metres, float drop)
+    {
+        Vector3 forward = Vector3.ProjectOnPlane(level.Player.gameplayCamera.transform.forward, Vector3.up).normalized;
+        return level.Player.transform.position + forward * metres + Vector3.up * drop;
     }
 
     static Transform Mark(Component parent, string name, Vector3 local)
@@ -142,7 +150,7 @@ public static class Carrying
     public static T Take<T>(Level level, string name) where T : GrabbableObject
     {
         Walk(level, 10);
-        T item = NewItem<T>(name, level.Player.transform.position + new Vector3(0f, -1f, 1.5f));
+        T item = NewItem<T>(name, Ahead(level, 1.5f, -1f));
         Interact(level);
         level.Frames(5);
         return item;
