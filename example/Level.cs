@@ -29,6 +29,7 @@ public sealed class Level : IDisposable
     public Level(string root, string config = null)
     {
         Paths.GameRootPath = root;
+        Paths.SetRoot(System.IO.Path.Combine(root, "BepInEx")); // a test may have pointed BepInEx elsewhere
         if (config != null)
         {
             System.IO.Directory.CreateDirectory(Paths.ConfigPath);
