@@ -71,41 +71,22 @@ public static class Carrying
         Console.WriteLine($"flashlight on {torch.isBeingUsed}, bulb lit {torch.flashlightBulb.enabled}");
         level.Tap(Key.G);
 
-        Console.WriteLine("== The ghost takes a landmine; the teammate's shovel hits the carried mine");
+        Console.WriteLine("== The ghost takes a landmine; a living teammate hits the carried mine");
         Walk(level, 10);
-        GameObject mineThing = new GameObject("Landmine");
-        made.Add(mineThing);
-        mineThing.transform.position = Ahead(level, 1.5f, -1f);
-        BoxCollider plate = mineThing.AddComponent<BoxCollider>();
-        plate.isTrigger = true;
-        plate.size = new Vector3(.6f, .4f, .6f);
-        plate.center = Vector3.up * .2f;
-        Landmine mine = mineThing.AddComponent<Landmine>();
-        mineThing.AddComponent<NetworkObject>().Spawn();
+        Landmine mine = NewMine(Ahead(level, 1.5f, -1f));
         Interact(level);
         level.Frames(5);
         bool struck = ((IHittable)mine).Hit(1, Vector3.forward, level.Teammate);
-        Console.WriteLine($"mine held at {mineThing.transform.position}, hit took effect {struck}, exploded {mine.hasExploded}");
+        Console.WriteLine($"mine held at {mine.transform.position}, hit took effect {struck}, exploded {mine.hasExploded}");
         Console.WriteLine("== The ghost puts the mine down (G); the ghost's own hit does nothing either");
         level.Tap(Key.G);
         level.Frames(5);
         struck = ((IHittable)mine).Hit(1, Vector3.forward, level.Player);
-        Console.WriteLine($"mine placed at {mineThing.transform.position}, hit took effect {struck}, exploded {mine.hasExploded}");
+        Console.WriteLine($"mine placed at {mine.transform.position}, hit took effect {struck}, exploded {mine.hasExploded}");
 
         Console.WriteLine("== The ghost looks up at a ladder 1 m ahead, takes it (Interact), climbs for half a second, then lets go");
         Look(level, -55f);
-        Vector3 foot = Ahead(level, 1f, -1f);
-        InteractTrigger ladder = new GameObject("Ladder").AddComponent<InteractTrigger>();
-        made.Add(ladder.gameObject);
-        ladder.isLadder = true;
-        ladder.transform.SetPositionAndRotation(foot, Quaternion.Euler(0f, level.Player.gameplayCamera.transform.eulerAngles.y, 0f));
-        BoxCollider rungs = ladder.gameObject.AddComponent<BoxCollider>();
-        rungs.isTrigger = true;
-        rungs.size = new Vector3(1f, 6f, .2f);
-        rungs.center = Vector3.up * 3f;
-        ladder.bottomOfLadderPosition = Mark(ladder, "Bottom", new Vector3(0f, 0f, -.5f));
-        ladder.topOfLadderPosition = Mark(ladder, "Top", new Vector3(0f, 6f, .5f));
-        ladder.ladderHorizontalPosition = Mark(ladder, "Line", new Vector3(0f, 0f, -.45f));
+        NewLadder(Ahead(level, 1f, -1f), level.Player.gameplayCamera.transform.eulerAngles.y, 6f);
         Interact(level);
         Walk(level, 25);
         Console.WriteLine($"on the ladder at {level.Player.transform.position}");
@@ -124,9 +105,41 @@ public static class Carrying
         return level.Player.transform.position + forward * metres + Vector3.up * drop;
     }
 
-    static Transform Mark(Component parent, string name, Vector3 local)
+    // A spawned landmine on the floor at the point, with a pressure plate the aim can hit.
+    public static Landmine NewMine(Vector3 at)
     {
-        Transform mark = new GameObject(name).transform;
+        GameObject thing = new GameObject("Landmine");
+        made.Add(thing);
+        thing.transform.position = at;
+        BoxCollider plate = thing.AddComponent<BoxCollider>();
+        plate.isTrigger = true;
+        plate.size = new Vector3(.6f, .4f, .6f);
+        plate.center = Vector3.up * .2f;
+        Landmine mine = thing.AddComponent<Landmine>();
+        thing.AddComponent<NetworkObject>().Spawn();
+        return mine;
+    }
+
+    // A ladder standing at foot, facing the heading, from the floor up to the given height.
+    public static InteractTrigger NewLadder(Vector3 foot, float heading, float top)
+    {
+        InteractTrigger ladder = new GameObject("Ladder").AddComponent<InteractTrigger>();
+        made.Add(ladder.gameObject);
+        ladder.isLadder = true;
+        ladder.transform.SetPositionAndRotation(foot, Quaternion.Euler(0f, heading, 0f));
+        BoxCollider rungs = ladder.gameObject.AddComponent<BoxCollider>();
+        rungs.isTrigger = true;
+        rungs.size = new Vector3(1f, 3f, .2f);
+        rungs.center = Vector3.up * 1.5f;
+        ladder.bottomOfLadderPosition = Mark(ladder, new Vector3(0f, 0f, -.5f));
+        ladder.topOfLadderPosition = Mark(ladder, new Vector3(0f, top, .8f));
+        ladder.ladderHorizontalPosition = Mark(ladder, new Vector3(0f, 0f, -.45f));
+        return ladder;
+    }
+
+    static Transform Mark(Component parent, Vector3 local)
+    {
+        Transform mark = new GameObject("Mark").transform;
         mark.SetParent(parent.transform, false);
         mark.localPosition = local;
         return mark;

@@ -8,12 +8,18 @@ namespace ZendeRen.Tests
 {
     public class CarryTests
     {
-        // A ghost at (0,1,0) facing +z, looking 55 degrees down at a new item of type T 1.5 m ahead.
-        static T Ahead<T>(Level level) where T : GrabbableObject
+        // A ghost at (0,1,0) facing +z, looking down by the given degrees.
+        static void Haunt(Level level, float down)
         {
             level.DieAndHaunt();
             level.Frames(20);
-            Carrying.Look(level, 55f);
+            Carrying.Look(level, down);
+        }
+
+        // The ghost looking 55 degrees down at a new item of type T 1.5 m ahead.
+        static T Ahead<T>(Level level) where T : GrabbableObject
+        {
+            Haunt(level, 55f);
             return Carrying.NewItem<T>(typeof(T).Name, new Vector3(0f, 0f, 1.5f));
         }
 
@@ -30,19 +36,6 @@ namespace ZendeRen.Tests
             level.Frames(1, () => button.Press());
             button.Release();
             level.Frames(frames);
-        }
-
-        static Landmine NewMine(Vector3 at)
-        {
-            GameObject thing = new GameObject("Landmine");
-            thing.transform.position = at;
-            BoxCollider plate = thing.AddComponent<BoxCollider>();
-            plate.isTrigger = true;
-            plate.size = new Vector3(.6f, .4f, .6f);
-            plate.center = Vector3.up * .2f;
-            Landmine mine = thing.AddComponent<Landmine>();
-            thing.AddComponent<NetworkObject>().Spawn();
-            return mine;
         }
 
         [Fact]
@@ -164,30 +157,12 @@ namespace ZendeRen.Tests
         // A ladder 1 m ahead of the ghost at (0,1,0), from the floor up to a ledge at the given height.
         static void Ladder(Level level, float top)
         {
-            level.DieAndHaunt();
-            level.Frames(20);
-            InteractTrigger ladder = new GameObject("Ladder").AddComponent<InteractTrigger>();
-            ladder.isLadder = true;
-            ladder.transform.position = new Vector3(0f, 0f, 1f);
-            BoxCollider rungs = ladder.gameObject.AddComponent<BoxCollider>();
-            rungs.isTrigger = true;
-            rungs.size = new Vector3(1f, 3f, .2f);
-            rungs.center = Vector3.up * 1.5f;
-            ladder.bottomOfLadderPosition = Mark(ladder, new Vector3(0f, 0f, -.5f));
-            ladder.topOfLadderPosition = Mark(ladder, new Vector3(0f, top, .8f));
-            ladder.ladderHorizontalPosition = Mark(ladder, new Vector3(0f, 0f, -.45f));
+            Haunt(level, 0f);
+            Carrying.NewLadder(new Vector3(0f, 0f, 1f), 0f, top);
             GameObject ledge = new GameObject("Ledge");
             ledge.AddComponent<BoxCollider>().size = new Vector3(4f, 1f, 4f);
             ledge.transform.position = new Vector3(0f, top - .5f, 3.1f);
             Carrying.Interact(level);
-        }
-
-        static Transform Mark(Component parent, Vector3 local)
-        {
-            Transform mark = new GameObject("Mark").transform;
-            mark.SetParent(parent.transform, false);
-            mark.localPosition = local;
-            return mark;
         }
 
         [Fact]
@@ -218,10 +193,8 @@ namespace ZendeRen.Tests
         public void CarriedMineIgnoresHitsAndDetonatesOnlyOncePlaced()
         {
             using Level level = GhostTests.NewLevel();
-            level.DieAndHaunt();
-            level.Frames(20);
-            Carrying.Look(level, 55f);
-            Landmine mine = NewMine(new Vector3(0f, 0f, 1.5f));
+            Haunt(level, 55f);
+            Landmine mine = Carrying.NewMine(new Vector3(0f, 0f, 1.5f));
             Carrying.Interact(level);
             level.Frames(5);
             Assert.False(((IHittable)mine).Hit(1, Vector3.forward, level.Teammate));
@@ -239,10 +212,8 @@ namespace ZendeRen.Tests
         public void MineStillSettlingFromAPressIsNotTaken()
         {
             using Level level = GhostTests.NewLevel();
-            level.DieAndHaunt();
-            level.Frames(20);
-            Carrying.Look(level, 55f);
-            Landmine mine = NewMine(new Vector3(0f, 0f, 1.5f));
+            Haunt(level, 55f);
+            Landmine mine = Carrying.NewMine(new Vector3(0f, 0f, 1.5f));
             AccessTools.FieldRefAccess<Landmine, float>("pressMineDebounceTimer")(mine) = 1f;
             Carrying.Interact(level);
             level.Frames(5);
