@@ -63,6 +63,8 @@ public class StunGrenadeItem : GrabbableObject
 {
     public bool explodeOnCollision, dontRequirePullingPin, inPullingPinAnimation, pinPulled, hasExploded;
     public float chanceToExplode = 100f;
+    bool explodeOnThrow;
+    void ExplodeStunGrenade(bool destroy = false) => hasExploded = true;
 }
 public class LungProp : GrabbableObject { public bool isLungDocked, isLungDockedInElevator; }
 public class RagdollGrabbableObject : GrabbableObject {}

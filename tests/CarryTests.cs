@@ -69,6 +69,20 @@ namespace ZendeRen.Tests
         }
 
         [Fact]
+        public void ThrownEggBurstsWhereItLands()
+        {
+            using Level level = GhostTests.NewLevel();
+            StunGrenadeItem egg = Held<StunGrenadeItem>(level);
+            egg.itemProperties.isScrap = egg.explodeOnCollision = egg.dontRequirePullingPin = true;
+            Carrying.Look(level, -45f);
+            Click(level, Mouse.current.rightButton, 5);
+            Assert.False(egg.hasExploded);
+            level.Frames(30);
+            Assert.True(egg.hasExploded);
+            Assert.Equal(0f, egg.transform.position.y);
+        }
+
+        [Fact]
         public void NothingBeyondTheInventoryRangeIsTaken()
         {
             using Level level = GhostTests.NewLevel("[GhostInventory]\nRange = 2\n");
