@@ -212,6 +212,9 @@ namespace ZendeRen.Tests
             Carrying.Interact(level);
             level.Frames(5);
             Assert.False(((IHittable)mine).Hit(1, Vector3.forward, level.Teammate));
+            AccessTools.FieldRefAccess<Landmine, bool>("localPlayerOnMine")(mine) = true;
+            AccessTools.Method(typeof(Landmine), "OnTriggerExit").Invoke(mine, new object[] { level.Teammate.thisController });
+            Assert.False(mine.hasExploded);
             Assert.True(mine.transform.position.y > 1f);
             level.Tap(Key.G);
             level.Frames(2);
