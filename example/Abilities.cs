@@ -1,5 +1,53 @@
-// The ghost's abilities scenes, run from Program while the local player is a ghost.
+// The ghost's abilities scenes, run from Program while the local player is a ghost: a stand-in
+// object is placed in front of the ghost's eye and the ghost presses Interact (or its wall key).
+using System;
+using GameNetcodeStuff;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.InputSystem;
+
 static class Abilities
 {
-    public static void Run(Level level) { }
+    // A spawned stand-in with a box collider, centred ahead of the ghost's eye.
+    static GameObject Place(Level level, string name, float ahead, Vector3 size)
+    {
+        Transform eye = level.Player.gameplayCamera.transform;
+        GameObject thing = new GameObject(name);
+        thing.transform.position = eye.position + eye.forward * ahead;
+        thing.AddComponent<BoxCollider>().size = size;
+        thing.AddComponent<NetworkObject>().Spawn();
+        return thing;
+    }
+
+    // Presses Interact for one frame, then lets the request reach the host and the answer return.
+    static void Interact(Level level)
+    {
+        InputAction interact = level.Player.playerActions.Movement.Interact;
+        level.Frames(1, () => interact.SetValue(1f));
+        interact.ClearValue();
+        level.Frames(3);
+    }
+
+    public static void Run(Level level)
+    {
+        Transform eye = level.Player.gameplayCamera.transform;
+        // Debug logging shows the host's refusals (InteractionResult failures) in the log.
+        level.Loader.GetComponent<BepInEx.BaseUnityPlugin>().Config.Bind("Debug", "EnableDebugLogging", false).Value = true;
+        Console.WriteLine($"== Abilities: the ghost's eye is at {eye.position}, looking {eye.forward}");
+
+        Console.WriteLine("== Door: the ghost presses Interact at a closed door 1.5 m ahead, twice");
+        GameObject doorway = Place(level, "Door", 1.5f, new Vector3(2f, 3f, 0.2f));
+        DoorLock door = doorway.AddComponent<DoorLock>();
+        AnimatedObjectTrigger hinge = doorway.AddComponent<AnimatedObjectTrigger>();
+        hinge.triggerAnimator = doorway.AddComponent<Animator>();
+        Interact(level);
+        Console.WriteLine($"door open: {hinge.boolValue}, animator open: {hinge.triggerAnimator.GetBool("open")}");
+        Interact(level);
+        Console.WriteLine($"door open: {hinge.boolValue}");
+        door.isLocked = true;
+        Interact(level);
+        Console.WriteLine($"locked door open: {hinge.boolValue}");
+        UnityEngine.Object.DestroyImmediate(doorway);
+        level.Frames(1);
+    }
 }
