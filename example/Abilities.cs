@@ -48,6 +48,36 @@ static class Abilities
         Interact(level);
         Console.WriteLine($"locked door open: {hinge.boolValue}");
         UnityEngine.Object.DestroyImmediate(doorway);
+
+        Console.WriteLine("== Light: the ghost presses Interact at a powered lamp in a dungeon tile 3 m ahead");
+        GameObject tile = new GameObject("Tile", typeof(DunGen.Tile));
+        Animator fixture = new GameObject("Lamp").AddComponent<Animator>();
+        fixture.transform.SetParent(tile.transform, false);
+        fixture.transform.position = eye.position + eye.forward * 3f;
+        fixture.runtimeAnimatorController = new RuntimeAnimatorController();
+        fixture.SetBool("on", true);
+        Light bulb = new GameObject("Bulb").AddComponent<Light>();
+        bulb.transform.SetParent(fixture.transform, false);
+        bulb.intensity = 2f;
+        RoundManager.Instance.allPoweredLightsAnimators.Add(fixture);
+        Interact(level);
+        string seen = "";
+        for (int i = 0; i < 6; i++) { seen += $" {bulb.intensity:0.00}"; level.Frames(5); }
+        Console.WriteLine($"bulb intensity every 0.1 s:{seen}");
+        level.Frames(250);
+        Console.WriteLine($"bulb intensity after 5 s: {bulb.intensity:0.00}");
+        RoundManager.Instance.allPoweredLightsAnimators.Remove(fixture);
+        UnityEngine.Object.DestroyImmediate(tile);
+
+        Console.WriteLine("== Wall: the ghost faces a wall 2 m ahead, presses T, types a message and Enter");
+        GameObject wall = Place(level, "Wall", 2f, new Vector3(6f, 6f, 0.3f));
+        level.Tap(Key.T);
+        Keyboard.current.Type("get out");
+        level.Tap(Key.Enter);
+        level.Frames(3);
+        TMPro.TextMeshPro lettering = GameObject.Find("DeadButEmployed wall message")?.GetComponent<TMPro.TextMeshPro>();
+        Console.WriteLine(lettering ? $"wall message \"{lettering.text}\" at {lettering.transform.position} in font {lettering.font?.name}, outline {lettering.outlineWidth}, {lettering.transform.childCount} drips" : "no wall message");
+        UnityEngine.Object.DestroyImmediate(wall);
         level.Frames(1);
     }
 }
