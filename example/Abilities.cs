@@ -78,6 +78,39 @@ static class Abilities
         TMPro.TextMeshPro lettering = GameObject.Find("DeadButEmployed wall message")?.GetComponent<TMPro.TextMeshPro>();
         Console.WriteLine(lettering ? $"wall message \"{lettering.text}\" at {lettering.transform.position} in font {lettering.font?.name}, outline {lettering.outlineWidth}, {lettering.transform.childCount} drips" : "no wall message");
         UnityEngine.Object.DestroyImmediate(wall);
+
+        Console.WriteLine("== Valve: the ghost presses Interact at a steam valve 2 m ahead, twice");
+        GameObject pipe = new GameObject("Steam valve");
+        SteamValveHazard valve = pipe.AddComponent<SteamValveHazard>();
+        valve.triggerScript = Place(level, "Valve wheel", 2f, new Vector3(0.5f, 0.5f, 0.2f)).AddComponent<InteractTrigger>();
+        valve.triggerScript.transform.SetParent(pipe.transform, true);
+        valve.triggerScript.GetComponent<Collider>().isTrigger = true;
+        valve.fixInteract = valve.triggerScript.gameObject.AddComponent<SteamValveFixInteraction>();
+        valve.fixInteract.steamValveMain = valve;
+        valve.valveAnimator = pipe.AddComponent<Animator>();
+        valve.valveAudio = pipe.AddComponent<AudioSource>();
+        valve.valveSteamParticle = pipe.AddComponent<ParticleSystem>();
+        valve.steamBlowSFX = valve.valveTwistSFX = AudioClip.Create("Steam", 100, 1, 44100, false);
+        valve.pipeFlowingSFX = new[] { valve.steamBlowSFX };
+        Interact(level);
+        Console.WriteLine($"valve steam on: {valve.valveSteamParticle.isPlaying}, wheel usable: {valve.triggerScript.interactable}");
+        Interact(level);
+        Console.WriteLine($"valve steam on: {valve.valveSteamParticle.isPlaying}, wheel usable: {valve.triggerScript.interactable}");
+        UnityEngine.Object.DestroyImmediate(pipe);
+
+        Console.WriteLine("== Turret: the ghost presses Interact at a turret 2 m ahead");
+        Turret turret = Place(level, "Turret", 2f, new Vector3(0.6f, 0.6f, 0.6f)).AddComponent<Turret>();
+        turret.turretAnimator = turret.gameObject.AddComponent<Animator>();
+        turret.turretAnimator.SetBool("turretActive", true);
+        Interact(level);
+        Console.WriteLine($"turret mode: {turret.turretMode}");
+        Console.WriteLine("   the turret's berserk spell ends on the host");
+        turret.turretMode = TurretMode.Detection;
+        level.Frames(3);
+        Console.WriteLine($"turret offline: active hazard {((IIndoorMapHazard)turret).IsActivated()}, animator active {turret.turretAnimator.GetBool("turretActive")}, takes hits {((IHittable)turret).Hit(1, Vector3.zero)}");
+        level.Frames(500);
+        Console.WriteLine($"after 10 s: active hazard {((IIndoorMapHazard)turret).IsActivated()}, animator active {turret.turretAnimator.GetBool("turretActive")}");
+        UnityEngine.Object.DestroyImmediate(turret.gameObject);
         level.Frames(1);
     }
 }
