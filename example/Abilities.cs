@@ -28,6 +28,21 @@ static class Abilities
         level.Frames(3);
     }
 
+    // A press trigger (an InteractTrigger on a trigger collider) ahead of the ghost, with an optional
+    // animation that the game's button plays.
+    static InteractTrigger Button(Level level, string name, float ahead, string animation = null)
+    {
+        GameObject thing = Place(level, name, ahead, new Vector3(0.4f, 0.4f, 0.2f));
+        thing.GetComponent<Collider>().isTrigger = true;
+        if (animation != null)
+        {
+            AnimatedObjectTrigger animated = thing.AddComponent<AnimatedObjectTrigger>();
+            animated.animationString = animation;
+            animated.triggerAnimator = thing.AddComponent<Animator>();
+        }
+        return thing.AddComponent<InteractTrigger>();
+    }
+
     public static void Run(Level level)
     {
         Transform eye = level.Player.gameplayCamera.transform;
@@ -111,6 +126,56 @@ static class Abilities
         level.Frames(500);
         Console.WriteLine($"after 10 s: active hazard {((IIndoorMapHazard)turret).IsActivated()}, animator active {turret.turretAnimator.GetBool("turretActive")}");
         UnityEngine.Object.DestroyImmediate(turret.gameObject);
+
+        Console.WriteLine("== Elevator: the ghost presses Interact at the mineshaft elevator's call button at the bottom");
+        MineshaftElevatorController lift = new GameObject("Mineshaft elevator").AddComponent<MineshaftElevatorController>();
+        lift.gameObject.AddComponent<NetworkObject>().Spawn();
+        lift.elevatorInsidePoint = new GameObject("Inside").transform;
+        lift.elevatorInsidePoint.position = new Vector3(30f, 1f, 30f);
+        BoxCollider cabin = new GameObject("Cabin bounds").AddComponent<BoxCollider>();
+        cabin.isTrigger = true;
+        cabin.transform.position = lift.elevatorInsidePoint.position;
+        lift.elevatorBounds = cabin;
+        (lift.elevatorTopPoint = new GameObject("Top").transform).position = new Vector3(30f, 40f, 30f);
+        (lift.elevatorBottomPoint = new GameObject("Bottom").transform).position = new Vector3(30f, 1f, 30f);
+        RoundManager.Instance.currentMineshaftElevator = lift;
+        InteractTrigger call = Button(level, "Call button", 1.5f);
+        call.onInteract.AddPersistentListener(lift, "CallElevator");
+        Interact(level);
+        Console.WriteLine($"elevator called: {lift.elevatorCalled}, moving down: {lift.elevatorMovingDown}");
+        RoundManager.Instance.currentMineshaftElevator = null;
+        foreach (Component part in new Component[] { lift, cabin, call, lift.elevatorTopPoint, lift.elevatorBottomPoint, lift.elevatorInsidePoint })
+            UnityEngine.Object.DestroyImmediate(part.gameObject);
+
+        Console.WriteLine("== Ship: the ghost presses Interact at the ship's door-open button, then at its light switch");
+        HangarShipDoor hangar = new GameObject("Hangar door").AddComponent<HangarShipDoor>();
+        hangar.shipDoorsAnimator = level.Round.shipDoorsAnimator = hangar.gameObject.AddComponent<Animator>();
+        hangar.triggerScript = new GameObject("Close button").AddComponent<InteractTrigger>();
+        InteractTrigger opener = Button(level, "Open button", 1.5f, "OpenDoor");
+        opener.GetComponent<AnimatedObjectTrigger>().onTriggerBool.AddPersistentListener(hangar, "PlayDoorAnimation");
+        Console.WriteLine($"ship doors closed: {level.Round.hangarDoorsClosed}");
+        Interact(level);
+        Console.WriteLine($"ship doors closed: {level.Round.hangarDoorsClosed}, door animator closed: {hangar.shipDoorsAnimator.GetBool("Closed")}");
+        UnityEngine.Object.DestroyImmediate(opener.gameObject);
+        ShipLights lights = new GameObject("Ship lights").AddComponent<ShipLights>();
+        lights.gameObject.AddComponent<NetworkObject>().Spawn();
+        lights.shipLightsAnimator = lights.gameObject.AddComponent<Animator>();
+        InteractTrigger lightSwitch = Button(level, "Light switch", 1.5f, "on");
+        lightSwitch.onInteract.AddPersistentListener(lights, "ToggleShipLights");
+        Interact(level);
+        Console.WriteLine($"ship lights on: {lights.areLightsOn}");
+        foreach (Component part in new Component[] { hangar, hangar.triggerScript, lightSwitch, lights })
+            UnityEngine.Object.DestroyImmediate(part.gameObject);
+        level.Round.shipDoorsAnimator = null;
+
+        Console.WriteLine("== Storage: the ghost presses Interact at the storage closet's door");
+        GameObject closet = new GameObject("StorageCloset");
+        InteractTrigger closetDoor = Button(level, "Closet door", 1.5f, "Open");
+        closetDoor.transform.SetParent(closet.transform, true);
+        closetDoor.onInteract.AddPersistentListener(closetDoor.GetComponent<AnimatedObjectTrigger>(), "TriggerAnimation");
+        Interact(level);
+        Console.WriteLine($"closet open: {closetDoor.GetComponent<AnimatedObjectTrigger>().boolValue}");
+        UnityEngine.Object.DestroyImmediate(closet);
         level.Frames(1);
     }
 }
