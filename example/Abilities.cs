@@ -176,6 +176,36 @@ static class Abilities
         Interact(level);
         Console.WriteLine($"closet open: {closetDoor.GetComponent<AnimatedObjectTrigger>().boolValue}");
         UnityEngine.Object.DestroyImmediate(closet);
+
+        Console.WriteLine("== Entrance: the ghost passes through the facility's front door and back out through the inside door");
+        Vector3 start = level.Player.transform.position;
+        EntranceTeleport front = Entrance(Place(level, "Front door", 1.5f, new Vector3(2f, 3f, 0.2f)), true, start, 0f);
+        GameObject back = new GameObject("Inside door");
+        back.transform.position = new Vector3(41.5f, 2.6f, 40f);
+        back.AddComponent<BoxCollider>().size = new Vector3(0.2f, 3f, 2f);
+        back.AddComponent<NetworkObject>().Spawn();
+        EntranceTeleport inside = Entrance(back, false, new Vector3(40f, 0f, 40f), 90f);
+        Interact(level);
+        level.Frames(40);
+        Console.WriteLine($"ghost inside at {level.Player.transform.position}, inside the facility: {level.Player.isInsideFactory}");
+        Interact(level);
+        level.Frames(40);
+        Console.WriteLine($"ghost back outside at {level.Player.transform.position}, inside the facility: {level.Player.isInsideFactory}");
+        UnityEngine.Object.DestroyImmediate(front.gameObject);
+        UnityEngine.Object.DestroyImmediate(inside.gameObject);
         level.Frames(1);
+    }
+
+    // An entrance of id 1 whose ghost landing point stands at point, turned to yaw.
+    static EntranceTeleport Entrance(GameObject door, bool toBuilding, Vector3 point, float yaw)
+    {
+        EntranceTeleport entrance = door.AddComponent<EntranceTeleport>();
+        entrance.entranceId = 1;
+        entrance.isEntranceToBuilding = toBuilding;
+        entrance.entrancePoint = new GameObject(door.name + " point").transform;
+        entrance.entrancePoint.SetParent(door.transform, false);
+        entrance.entrancePoint.position = point;
+        entrance.entrancePoint.rotation = Quaternion.Euler(0f, yaw, 0f);
+        return entrance;
     }
 }
