@@ -29,6 +29,7 @@ public sealed class Level : IDisposable
     public Level(string root, string config = null)
     {
         Paths.GameRootPath = root;
+        Paths.SetRoot(System.IO.Path.Combine(root, "BepInEx"));
         if (config != null)
         {
             System.IO.Directory.CreateDirectory(Paths.ConfigPath);
@@ -112,5 +113,6 @@ public sealed class Level : IDisposable
         foreach (GameObject thing in UnityEngine.Object.FindObjectsByType<GameObject>(FindObjectsInactive.Include, FindObjectsSortMode.None))
             if (thing) UnityEngine.Object.DestroyImmediate(thing);
         NetworkManager.Singleton = null;
+        UnityEngine.SceneManagement.SceneManager.Restart();
     }
 }

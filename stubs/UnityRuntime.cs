@@ -174,5 +174,8 @@ namespace UnityEngine.SceneManagement
             s_active = new Scene { m_name = sceneName, m_loaded = true };
             sceneLoaded?.Invoke(s_active, LoadSceneMode.Single);
         }
+
+        // Host side: the process starts again before its first scene, as a newly started game.
+        public static void Restart() => s_active = new Scene { m_name = "Init", m_loaded = false };
     }
 }
