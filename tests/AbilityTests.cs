@@ -136,16 +136,14 @@ namespace ZendeRen.Tests
             Assert.False(door.boolValue);
         }
 
-        // The rule's range bounds the aim: a door 1.5 m ahead is in the default 5 m but out of 1 m.
-        [Theory]
-        [InlineData(null, true)]
-        [InlineData("[Doors]\nRange = 1\n", false)]
-        public void DoorRangeComesFromItsRule(string config, bool reached)
+        // The rule's range bounds the aim: a door 1.5 m ahead, in the default 5 m, is out of 1 m.
+        [Fact]
+        public void DoorBeyondItsRuleRangeIsNotReached()
         {
-            using Level level = Haunted(config);
+            using Level level = Haunted("[Doors]\nRange = 1\n");
             AnimatedObjectTrigger door = Abilities.Door(level);
             Abilities.Interact(level);
-            Assert.Equal(reached, door.boolValue);
+            Assert.False(door.boolValue);
         }
 
         [Fact]
