@@ -31,6 +31,7 @@ static class Program
         time.effects = new[] { new WeatherEffect(), new WeatherEffect { effectObject = rain, effectEnabled = true } };
         time.currentLevelWeather = 1;
         HUDManager.Instance.spectatingPlayerText = new GameObject("Spectating").AddComponent<TMPro.TextMeshProUGUI>();
+        level.Player.cursorTip = new GameObject("Cursor tip").AddComponent<TMPro.TextMeshProUGUI>();
 
         Console.WriteLine("== A hazard kills the local player");
         level.Player.KillPlayer(Vector3.zero, true, CauseOfDeath.Unknown);
@@ -77,6 +78,12 @@ static class Program
         Console.WriteLine("== The ghost tries to vote for leaving early");
         time.VoteShipToLeaveEarly();
         Console.WriteLine($"votes: {time.votesForShipToLeaveEarly}, spectator HUD shown: {HUDManager.Instance.spectatingPlayerText.enabled}");
+
+        Console.WriteLine("== The ghost faces a door: the HUD prompts it (Localization/Language = en)");
+        GameObject door = Abilities.Door(level).gameObject;
+        level.Frames(10);
+        Console.WriteLine($"prompt: {GameObject.Find("Ghost interaction")?.GetComponent<TMPro.TextMeshProUGUI>().text}");
+        UnityEngine.Object.DestroyImmediate(door);
 
         Console.WriteLine("== H leaves ghost mode, H again comes back");
         level.Tap(Key.H);

@@ -67,6 +67,19 @@ namespace ZendeRen.Tests
         }
 
         [Theory]
+        [InlineData("en", "Open : [E]")]
+        [InlineData("ru", "Открыть : [E]")]
+        public void PromptsFollowTheLanguageSetting(string language, string prompt)
+        {
+            using Level level = NewLevel("[Localization]\nLanguage = " + language + "\n");
+            level.Player.cursorTip = new GameObject("Tip").AddComponent<TMPro.TextMeshProUGUI>();
+            level.DieAndHaunt();
+            Abilities.Door(level);
+            level.Frames(10);
+            Assert.Equal(prompt, GameObject.Find("Ghost interaction").GetComponent<TMPro.TextMeshProUGUI>().text);
+        }
+
+        [Theory]
         [InlineData(true)]
         [InlineData(false)]
         public void NightVisionLightsTheFacilityOnlyWhenConfigured(bool nightVision)
