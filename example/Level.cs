@@ -37,7 +37,9 @@ public sealed class Level : IDisposable
         Loader = new GameObject("BepInEx_Manager");
         Loader.AddComponent<Plugin>();
 
-        UnityEngine.SceneManagement.SceneManager.LoadScene("SampleSceneRelay");
+        // The first scene loads once per process; loading it again would drop a plug-in loaded after it.
+        if (!UnityEngine.SceneManagement.SceneManager.GetActiveScene().isLoaded)
+            UnityEngine.SceneManagement.SceneManager.LoadScene("SampleSceneRelay");
         hands = new GameObject("Host hands").AddComponent<Hands>();
         Network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
         Network.SetSingleton();
