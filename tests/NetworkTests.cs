@@ -114,6 +114,47 @@ namespace ZendeRen.Tests
         }
 
         [Fact]
+        public void AsAClientThePluginRetriesItsHelloAndTakesHostPacketsOnlyAfterTheAnswer()
+        {
+            using Level level = GhostTests.NewLevel();
+            level.DieAndHaunt();
+            NetworkManager host = new GameObject("Other host").AddComponent<NetworkManager>();
+            host.StartHost();
+            List<Packet> heard = new List<Packet>();
+            host.CustomMessagingManager.RegisterNamedMessageHandler("ZendeRen.v14", (sender, reader) =>
+            {
+                byte[] bytes = new byte[reader.Length];
+                reader.ReadBytesSafe(ref bytes, bytes.Length);
+                if (Wire.TryDecode(bytes, out Packet packet)) heard.Add(packet);
+            });
+            NetworkManager client = new GameObject("Plug-in client").AddComponent<NetworkManager>();
+            client.StartClient(host);
+            NetworkManager.Singleton = client;
+            void Tell(params Packet[] packets)
+            {
+                foreach (Packet packet in packets)
+                {
+                    byte[] bytes = Wire.Encode(packet);
+                    using FastBufferWriter writer = new FastBufferWriter(bytes.Length, Allocator.Temp);
+                    writer.WriteBytesSafe(bytes);
+                    host.CustomMessagingManager.SendNamedMessage("ZendeRen.v14", client.LocalClientId, writer, NetworkDelivery.ReliableSequenced);
+                }
+                level.Frames(5);
+            }
+            level.Frames(150);
+            Assert.Equal(2, heard.Count(p => p.Type == Message.Handshake));
+            Packet config = new Packet { Type = Message.ConfigSync, Balance = new ModConfig(new BepInEx.Configuration.ConfigFile(System.IO.Path.GetTempFileName(), false)).Snapshot() };
+            Packet state = new Packet { Type = Message.RoundStateSync, Round = 5, Flag = true, Ready = true };
+            Tell(config, state);
+            Assert.DoesNotContain(heard, p => p.Type == Message.Toggle);
+            Tell(new Packet { Type = Message.HandshakeResponse, Text = "1.7.3" }, config, state);
+            Packet entry = heard.Last(p => p.Type == Message.Toggle);
+            Assert.Equal((5u, 1u, true), (entry.Round, entry.Number, entry.Flag));
+            level.Frames(150);
+            Assert.Equal(2, heard.Count(p => p.Type == Message.Handshake));
+        }
+
+        [Fact]
         public void PosesWithinReachAreKeptAndAJumpIsSentBack()
         {
             using Level level = GhostTests.NewLevel();
