@@ -19,6 +19,9 @@ static class Between
         "GhostPositionUpdate", "InteractionRequest", "InteractionResult", "EnergySync", "CooldownSync", "ContractSync", "ContractProgress",
         "RewardNotification", "WorldEffect", "TerminalReceipt", "GhostEntrance", "GhostVoiceWindow", "GhostModeResult", "CarryPose",
         "GhostVoiceCue", "GhostPositionCorrection" };
+    static readonly string[] Abilities = { "Door", "Knock", "Light", "Wall", "Terminal", "Teleport", "Carry", "Valve", "Turret" };
+    static readonly string[] Failures = { "None", "Unavailable", "Target", "Energy", "Cooldown", "Position", "Limit", "Locked" };
+    static readonly string[] Effects = { "none", "Muffled", "Crackle", "Metallic" };
     static uint round, passage, pose, action, generation = 1;
     static bool quiet;
     static int hostPresence, hostPositions;
@@ -33,7 +36,7 @@ static class Between
         Console.WriteLine("== A second player joins as a client and sends the hello");
         NetworkManager client = Join(level, "Client");
         client.CustomMessagingManager.RegisterNamedMessageHandler(Channel, Received);
-        PlayerControllerB mate = level.Teammate, watcher = Watcher(level);
+        PlayerControllerB mate = level.Teammate, watcher = Cast(level);
         mate.actualClientId = client.LocalClientId;
         Send(client, 0, w => Text(w, "1.7.3"));
         level.Frames(3);
@@ -55,7 +58,7 @@ static class Between
         level.Frames(3);
         Act(level, client, spot);
 
-        Console.WriteLine($"== The client's ghost walks at LocalPositionRate (10/s), then jumps 30 m");
+        Console.WriteLine("== The client's ghost walks at LocalPositionRate (10/s), then jumps 30 m");
         for (int i = 1; i <= 10; i++) { Pose(client, spot + new Vector3(0f, 0f, 0.3f * i), false); level.Frames(5); }
         Pose(client, spot + new Vector3(30f, 0f, 0f), false);
         level.Frames(3);
@@ -72,7 +75,7 @@ static class Between
             Pose(client, spot, false);
             level.Frames(50);
             if (before > 0 && !counted && (counted = true))
-                Console.WriteLine($"client <- GhostStateSync x{hostPresence - before} in 1 s of client 0's ghost: {hostPositions - moved} new positions, last {lastHostPosition}");
+                Console.WriteLine($"client <- GhostStateSync x{hostPresence - before} in 1 s of client 0's ghost (its poses, at most LocalPositionRate 10/s, and a resync each 0.5 s): {hostPositions - moved} new positions, last {lastHostPosition}");
             GameObject shown = GameObject.Find("DeadButEmployed ghost silhouette");
             if (figure == null && shown != null && shown.activeSelf)
                 Console.WriteLine($"host shows client 1's ghost as a silhouette at {(figure = shown).transform.position}");
@@ -100,7 +103,7 @@ static class Between
         level.Frames(2);
         AudioSource voice = mate.currentVoiceChatAudioSource;
         AudioLowPassFilter low = voice.GetComponent<AudioLowPassFilter>();
-        Console.WriteLine($"host hears the ghost at {voice.transform.position}: spatialBlend {voice.spatialBlend}, volume {voice.volume}, " +
+        Console.WriteLine($"host hears client 1's ghost at {voice.transform.position}: spatialBlend {voice.spatialBlend}, volume {voice.volume}, " +
             $"low-pass {(low && low.enabled ? low.cutoffFrequency : 0f)} Hz, distortion {voice.GetComponent<AudioDistortionFilter>()?.enabled == true}, " +
             $"echo {voice.GetComponent<AudioEchoFilter>()?.enabled == true}");
         client.Shutdown();
@@ -114,8 +117,9 @@ static class Between
         return manager;
     }
 
-    // A living player whose voice the dead host hears; its client never loads the plug-in.
-    static PlayerControllerB Watcher(Level level)
+    // Adds a living watcher (the bare client's player) and gives it and the teammate a voice; the
+    // teammate also gets the suit and body its silhouette is copied from.
+    static PlayerControllerB Cast(Level level)
     {
         PlayerControllerB player = new GameObject("Watcher").AddComponent<PlayerControllerB>();
         player.gameObject.AddComponent<NetworkObject>().Spawn();
@@ -192,9 +196,9 @@ static class Between
                 bool active = r.ReadBoolean(); r.ReadUInt32(); r.ReadUInt32(); ulong target = r.ReadUInt64(); Vector3 at = Point(r);
                 if (target == 0) { hostPresence++; if (at != lastHostPosition) hostPositions++; lastHostPosition = at; }
                 text = $"client {target}'s ghost active {active} at {at}"; break;
-            case 8: text = $"ability {r.ReadByte()} failure {r.ReadByte()} (1 = Unavailable, 2 = Target)"; break;
+            case 8: text = $"ability {Abilities[r.ReadByte()]}, failure {Failures[r.ReadByte()]}"; break;
             case 17:
-                text = $"client {r.ReadUInt64()}'s ghost, revision {r.ReadUInt32()} eye {Point(r)} until {r.ReadDouble():0.00} inside {r.ReadBoolean()} effect {r.ReadByte()} (1 Muffled, 2 Crackle, 3 Metallic)"; break;
+                text = $"client {r.ReadUInt64()}'s ghost, revision {r.ReadUInt32()} eye {Point(r)} until {r.ReadDouble():0.00} inside {r.ReadBoolean()}, effect {Effects[r.ReadByte() % 4]}"; break;
             case 18:
                 uint number = r.ReadUInt32(); r.ReadUInt32();
                 text = $"generation {number} accepted {r.ReadBoolean()} pit {r.ReadBoolean()} at {Point(r)}"; break;
