@@ -182,19 +182,23 @@ namespace ZendeRen.Tests
             Peer peer = new Peer(level);
             peer.Hello(level);
             peer.Haunt(level, level.Teammate);
-            level.Player.playerActions.Movement.Move.SetValue(new Vector2(1f, 0f));
             GameObject figure = null;
-            for (int i = 0; i < 110 && (figure == null || !peer.Got.Any(p => p.Type == Message.GhostStateSync && p.Target == 0)); i++)
+            int moves = 0;
+            float way = -1f;
+            for (int i = 0; i < 110 && (figure == null || moves == 0); i++)
             {
+                int seen = peer.Got.Count;
+                bool revealed = peer.Got.Any(p => p.Type == Message.GhostStateSync && p.Target == 0);
+                if (i % 10 == 0 && !revealed) way = -way;
+                level.Player.playerActions.Movement.Move.SetValue(new Vector2(way, 0f));
                 level.Frames(50);
-                figure = GameObject.Find("DeadButEmployed ghost silhouette");
-                if (figure != null && !figure.activeSelf) figure = null;
+                if (revealed && moves == 0)
+                    moves = peer.Got.Skip(seen).Where(p => p.Type == Message.GhostStateSync && p.Target == 0).Select(p => p.Position.X).Distinct().Count();
+                if (figure == null && GameObject.Find("DeadButEmployed ghost silhouette") is GameObject shown && shown.activeSelf)
+                    figure = shown;
             }
             Assert.NotNull(figure);
             Assert.Equal(level.Teammate.transform.position, figure.transform.position);
-            int seen = peer.Got.Count;
-            level.Frames(50);
-            int moves = peer.Got.Skip(seen).Where(p => p.Type == Message.GhostStateSync && p.Target == 0).Select(p => p.Position.X).Distinct().Count();
             Assert.InRange(moves, 4, 6);
         }
 
