@@ -1,6 +1,7 @@
-// The ghost's between scenes, run from Program while the local player is a ghost. A second player
-// joins the host over the netcode stand-in as a client: it writes its frames in the layout the
-// plug-in's Wire reads (protocol, type, round, payload) and prints the host's frames as they arrive.
+// The ghost's between scenes, run from Program while the local player is a ghost. Second players
+// join the host over the netcode stand-in as clients: they write their frames in the layout the
+// plug-in's Wire reads (protocol, type, round, payload) and print the host's frames as they arrive.
+// Last, the plug-in itself joins another host as a client, which answers with the frames kept above.
 using System;
 using System.IO;
 using System.Linq;
@@ -24,6 +25,7 @@ static class Between
     static readonly string[] Effects = { "none", "Muffled", "Crackle", "Metallic" };
     static uint round, passage, pose, action, generation = 1;
     static bool quiet;
+    static readonly System.Collections.Generic.Dictionary<byte, byte[]> kept = new System.Collections.Generic.Dictionary<byte, byte[]>();
     static int hostPresence, hostPositions;
     static Vector3 lastHostPosition;
 
@@ -35,7 +37,7 @@ static class Between
 
         Console.WriteLine("== A second player joins as a client and sends the hello");
         NetworkManager client = Join(level, "Client");
-        client.CustomMessagingManager.RegisterNamedMessageHandler(Channel, Received);
+        client.CustomMessagingManager.RegisterNamedMessageHandler(Channel, (sender, reader) => Received("client", reader));
         PlayerControllerB mate = level.Teammate, watcher = Cast(level);
         mate.actualClientId = client.LocalClientId;
         Send(client, 0, w => Text(w, "1.7.3"));
@@ -108,12 +110,32 @@ static class Between
             $"echo {voice.GetComponent<AudioEchoFilter>()?.enabled == true}");
         client.Shutdown();
         level.Frames(3);
+
+        Console.WriteLine("== The plug-in joins another host as a client: hellos every 2 s until the host answers with the frames above");
+        NetworkManager other = new GameObject("Other host").AddComponent<NetworkManager>();
+        other.StartHost();
+        other.CustomMessagingManager.RegisterNamedMessageHandler(Channel, (sender, reader) => Received("other host", reader));
+        NetworkManager us = Join(level, "Plug-in client", other);
+        NetworkManager.Singleton = us;
+        level.Frames(150);
+        level.Player.KillPlayer(Vector3.zero, true, CauseOfDeath.Unknown);
+        level.Frames(3);
+        level.Tap(Key.H);
+        level.Frames(3);
+        Console.WriteLine("(no ghost entry before the answer)");
+        foreach (byte type in new byte[] { 1, 2, 3 })
+        {
+            using FastBufferWriter frame = new FastBufferWriter(kept[type].Length, Allocator.Temp);
+            frame.WriteBytesSafe(kept[type]);
+            other.CustomMessagingManager.SendNamedMessage(Channel, us.LocalClientId, frame, NetworkDelivery.ReliableSequenced);
+        }
+        level.Frames(5);
     }
 
-    static NetworkManager Join(Level level, string name)
+    static NetworkManager Join(Level level, string name, NetworkManager host = null)
     {
         NetworkManager manager = new GameObject(name).AddComponent<NetworkManager>();
-        manager.StartClient(level.Network);
+        manager.StartClient(host ?? level.Network);
         return manager;
     }
 
@@ -175,7 +197,7 @@ static class Between
     static Vector3 Point(BinaryReader r) => new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
 
     // Prints one frame from the host with the fields its type carries.
-    static void Received(ulong sender, FastBufferReader reader)
+    static void Received(string who, FastBufferReader reader)
     {
         byte[] bytes = new byte[reader.Length - reader.Position];
         reader.ReadBytesSafe(ref bytes, bytes.Length);
@@ -183,9 +205,12 @@ static class Between
         r.ReadByte();
         byte type = r.ReadByte();
         uint frameRound = r.ReadUInt32();
+        kept[type] = bytes;
         string text;
         switch (type)
         {
+            case 4: text = $"generation {r.ReadUInt32()} enter {r.ReadBoolean()} voice {r.ReadBoolean()} at {Point(r)}"; break;
+            case 0:
             case 1: text = "\"" + System.Text.Encoding.UTF8.GetString(r.ReadBytes(r.ReadByte())) + "\""; break;
             case 2:
                 bool[] flags = Enumerable.Range(0, 6).Select(_ => r.ReadBoolean()).ToArray();
@@ -208,6 +233,6 @@ static class Between
                 text = $"back to {Point(r)}, passage {passage}"; break;
             default: text = ""; break;
         }
-        if (!quiet || type != 5) Console.WriteLine($"client <- {Kinds[type]} ({bytes.Length} bytes) {text}");
+        if (!quiet || type != 5) Console.WriteLine($"{who} <- {Kinds[type]} ({bytes.Length} bytes) {text}");
     }
 }
