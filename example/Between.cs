@@ -3,6 +3,7 @@
 // plug-in's Wire reads (protocol, type, round, payload) and print the host's frames as they arrive.
 // Last, the plug-in itself joins another host as a client, which answers with the frames kept above.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Dissonance;
@@ -25,7 +26,7 @@ static class Between
     static readonly string[] Effects = { "none", "Muffled", "Crackle", "Metallic" };
     static uint round, passage, pose, action, generation = 1;
     static bool quiet;
-    static readonly System.Collections.Generic.Dictionary<byte, byte[]> kept = new System.Collections.Generic.Dictionary<byte, byte[]>();
+    static readonly Dictionary<byte, byte[]> kept = new Dictionary<byte, byte[]>();
     static int hostPresence, hostPositions;
     static Vector3 lastHostPosition;
 
