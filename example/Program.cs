@@ -109,6 +109,8 @@ static class Program
         level.Player.isInsideFactory = false;
 
         Console.WriteLine("== Haunting once more; the ship leaves and the round ends");
+        level.Network.Shutdown();
+        level.Network.SetSingleton();
         level.Network.StartHost();
         level.DieAndHaunt();
         level.Round.inShipPhase = true;
