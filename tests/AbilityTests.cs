@@ -154,15 +154,5 @@ namespace ZendeRen.Tests
             Abilities.Interact(level);
             Assert.False(door.boolValue);
         }
-
-        [Fact]
-        public void EnergyBelowTheCostIsRefused()
-        {
-            string path = System.IO.Path.GetTempFileName();
-            System.IO.File.WriteAllText(path, "[GhostEnergy]\nMaximumAndStartingEnergy = 4\n");
-            GhostEnergy energy = new GhostEnergy(new ModConfig(new BepInEx.Configuration.ConfigFile(path, false)).Snapshot(), 0);
-            Assert.Equal(Failure.Energy, energy.Check(Ability.Knock, 1));
-            Assert.Equal(Failure.None, energy.Check(Ability.Door, 1));
-        }
     }
 }

@@ -266,19 +266,5 @@ namespace ZendeRen.Tests
             Assert.True(Wire.TryDecode(Wire.Encode(new Packet { Type = Message.ConfigSync, Balance = sent }), out Packet got));
             Assert.Equal((true, true, 10000, 7f), (got.Balance.Contracts, got.Balance.Deferred, got.Balance.Cap, got.Balance.Speed));
         }
-
-        [Fact]
-        public void OnlyCompletedContractsPayAndResetStartsTheRoundAgain()
-        {
-            RewardLedger ledger = new RewardLedger();
-            foreach (ContractStatus status in new[] { ContractStatus.Active, ContractStatus.Failed, ContractStatus.Expired, ContractStatus.Rewarded })
-                Assert.Equal(0, ledger.Reserve(new Contract((uint)status, 1, ContractKind.Containment) { Status = status }, 100));
-            Contract done = new Contract(9, 1, ContractKind.Signal) { Status = ContractStatus.Completed };
-            Assert.Equal(10, ledger.Reserve(done, 100));
-            ledger.Reset();
-            Assert.Equal(0, ledger.Total);
-            Assert.Equal(10, ledger.Reserve(done, 100));
-            Assert.Equal(0, ledger.Reserve(new Contract(10, 1, ContractKind.Warning) { Status = ContractStatus.Completed }, 0));
-        }
     }
 }

@@ -40,6 +40,7 @@ namespace ZendeRen.Tests
             energy.Advance(100);
             Assert.Equal(100f, energy.Value);
             Assert.Equal(Failure.Unavailable, new GhostEnergy(Config("[DoorKnocking]\nEnabled = false\n").Snapshot(), 0).Check(Ability.Knock, 1));
+            Assert.Equal(Failure.Energy, new GhostEnergy(Config("[GhostEnergy]\nMaximumAndStartingEnergy = 4\n").Snapshot(), 0).Check(Ability.Knock, 1));
         }
 
         [Fact]
@@ -71,6 +72,8 @@ namespace ZendeRen.Tests
             Assert.Equal(20, ledger.Reserve(open, 30));
             Assert.Equal(0, ledger.Reserve(open, 30));
             Assert.Equal(10, ledger.Reserve(new Contract(2, 1, ContractKind.Warning) { Status = ContractStatus.Completed }, 30));
+            ledger.Reset();
+            Assert.Equal(20, ledger.Reserve(open, 100));
         }
     }
 }
