@@ -1028,7 +1028,7 @@ namespace ZendeRen
             return null;
         }
 
-        private static bool LocalAlive()
+        internal static bool LocalAlive()
         {
             GameNetworkManager manager = GameNetworkManager.Instance;
             PlayerControllerB local = manager != null ? manager.localPlayerController : null;

@@ -114,7 +114,7 @@ namespace ZendeRen
             if (speakers.Count == 0)
                 return;
 
-            if (!LocalAlive())
+            if (!GhostAbilities.LocalAlive())
             {
                 Clear();
                 return;
@@ -243,13 +243,6 @@ namespace ZendeRen
                     return candidate;
             }
             return null;
-        }
-
-        private static bool LocalAlive()
-        {
-            GameNetworkManager manager = GameNetworkManager.Instance;
-            PlayerControllerB local = manager != null ? manager.localPlayerController : null;
-            return local != null && local.isPlayerControlled && !local.isPlayerDead;
         }
     }
 
