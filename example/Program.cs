@@ -75,6 +75,11 @@ static class Program
         enemy.SetMovingTowardsTargetPlayer(level.Player);
         Console.WriteLine($"chasing: {enemy.targetPlayer?.name ?? "nobody"}");
 
+        Console.WriteLine("== The game teleports the dead player to the ship; the ghost stays where it is");
+        Vector3 before = level.Player.transform.position;
+        level.Player.TeleportPlayer(new Vector3(0f, 0f, -30f));
+        Console.WriteLine($"ghost at {level.Player.transform.position}, unmoved: {level.Player.transform.position == before}");
+
         Console.WriteLine("== The ghost tries to vote for leaving early");
         time.VoteShipToLeaveEarly();
         Console.WriteLine($"votes: {time.votesForShipToLeaveEarly}, spectator HUD shown: {HUDManager.Instance.spectatingPlayerText.enabled}");

@@ -50,7 +50,7 @@ namespace GameNetcodeStuff
         }
         void MarkDead(CauseOfDeath cause)
         {
-            isPlayerDead = true; isPlayerControlled = false; health = 0; causeOfDeath = cause;
+            isPlayerDead = true; isPlayerControlled = false; health = 0; causeOfDeath = cause; setPositionOfDeadPlayer = true;
             positionOfDeath = placeOfDeath = transform.position;
             StartOfRound round = StartOfRound.Instance;
             if (!round || round.allPlayerScripts == null) return;
@@ -75,7 +75,8 @@ namespace GameNetcodeStuff
         void PlayFootstepLocal() { }
         void PlayFootstepServer() { }
         void PlayFootstepSound() { }
-        void Update() { }
+        // A dead player is parked where they died.
+        void Update() { if (isPlayerDead && setPositionOfDeadPlayer) transform.position = positionOfDeath; }
         void LateUpdate() { }
     }
 }

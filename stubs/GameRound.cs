@@ -25,7 +25,7 @@ public class StartOfRound : NetworkBehaviour
         allPlayersDead = false;
         if (allPlayerScripts == null) return;
         foreach (PlayerControllerB p in allPlayerScripts)
-            if (p && p.isPlayerDead) { p.isPlayerDead = false; p.isPlayerControlled = true; p.health = 100; }
+            if (p && p.isPlayerDead) { p.isPlayerDead = false; p.isPlayerControlled = true; p.health = 100; p.setPositionOfDeadPlayer = false; }
     }
     public void SwitchCamera(Camera newCamera)
     {

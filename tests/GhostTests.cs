@@ -19,6 +19,8 @@ namespace ZendeRen.Tests
             level.Player.playerActions.Movement.Move.SetValue(new Vector2(0f, 1f));
             level.Frames(50);
             Assert.True(level.Player.transform.position.z > 4f);
+            level.Player.TeleportPlayer(Vector3.zero);
+            Assert.True(level.Player.transform.position.z > 4f);
             level.Tap(UnityEngine.InputSystem.Key.H);
             Assert.False(Plugin.Runtime.ControlsGhost(level.Player));
             Assert.NotEqual(level.Player.gameplayCamera, level.Round.activeCamera);
