@@ -144,10 +144,7 @@ static class Between
     // teammate also gets the suit and body its silhouette is copied from.
     static PlayerControllerB Cast(Level level)
     {
-        PlayerControllerB player = new GameObject("Watcher").AddComponent<PlayerControllerB>();
-        player.gameObject.AddComponent<NetworkObject>().Spawn();
-        player.isPlayerControlled = true;
-        player.transform.position = new Vector3(-6f, 0f, 6f);
+        PlayerControllerB player = level.AddPlayer("Watcher", new Vector3(-6f, 0f, 6f));
         foreach (PlayerControllerB someone in new[] { player, level.Teammate })
         {
             someone.currentVoiceChatAudioSource = new GameObject(someone.name + " voice").AddComponent<AudioSource>();
@@ -160,7 +157,6 @@ static class Between
         mate.thisPlayerModel.transform.SetParent(mate.transform, false);
         mate.playerBodyAnimator = new GameObject("Teammate body").AddComponent<Animator>();
         mate.playerBodyAnimator.transform.SetParent(mate.transform, false);
-        level.Round.allPlayerScripts = level.Round.allPlayerScripts.Append(player).ToArray();
         return player;
     }
 

@@ -3,6 +3,7 @@
 // drives frames and keys. The tests build the same level.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using BepInEx;
 using GameNetcodeStuff;
 using Unity.Netcode;
@@ -68,6 +69,14 @@ public sealed class Level : IDisposable
         Round.shipHasLanded = true;
         Round.inShipPhase = false;
         Frames(5);
+    }
+
+    // A further living player joins the round.
+    public PlayerControllerB AddPlayer(string name, Vector3 position)
+    {
+        PlayerControllerB player = NewPlayer(name, position);
+        Round.allPlayerScripts = Round.allPlayerScripts.Append(player).ToArray();
+        return player;
     }
 
     static PlayerControllerB NewPlayer(string name, Vector3 position)

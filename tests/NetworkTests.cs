@@ -174,10 +174,7 @@ namespace ZendeRen.Tests
         public void RevealedGhostsAreShownToEachOtherAtThePositionRate()
         {
             using Level level = GhostTests.NewLevel("[Networking]\nLocalPositionRate = 5\n");
-            PlayerControllerB living = new GameObject("Living").AddComponent<PlayerControllerB>();
-            living.gameObject.AddComponent<NetworkObject>().Spawn();
-            living.isPlayerControlled = true;
-            level.Round.allPlayerScripts = level.Round.allPlayerScripts.Append(living).ToArray();
+            level.AddPlayer("Living", new Vector3(-6f, 0f, -6f));
             level.DieAndHaunt();
             Peer peer = new Peer(level);
             peer.Hello(level);
