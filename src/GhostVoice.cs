@@ -168,8 +168,7 @@ namespace ZendeRen
             }
             speaker.Player = player;
             speaker.Until = message.Until;
-            Point eye = message.Position;
-            speaker.Filter.Open(player, new Vector3(eye.X, eye.Y, eye.Z), message.Flag, EffectOf(message.Preset));
+            speaker.Filter.Open(player, GhostWorld.VectorOf(message.Position), message.Flag, EffectOf(message.Preset));
         }
 
         /// <summary>
