@@ -38,9 +38,7 @@ public static class Abilities
     // Presses Interact for one frame, then lets the request reach the host and the answer return.
     public static void Interact(Level level)
     {
-        InputAction interact = level.Player.playerActions.Movement.Interact;
-        level.Frames(1, () => interact.SetValue(1f));
-        interact.ClearValue();
+        level.Tap(level.Player.playerActions.Movement.Interact);
         level.Frames(3);
     }
 

@@ -177,11 +177,7 @@ public static class Carrying
         level.Frames(50);
     }
 
-    public static void Interact(Level level)
-    {
-        level.Frames(1, () => level.Player.playerActions.Movement.Interact.SetValue(1f));
-        level.Player.playerActions.Movement.Interact.ClearValue();
-    }
+    public static void Interact(Level level) => level.Tap(level.Player.playerActions.Movement.Interact);
 
     // A spawned item of type T resting on the floor at the point, with a .4 m box the aim can hit.
     public static T NewItem<T>(string name, Vector3 at) where T : GrabbableObject

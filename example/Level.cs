@@ -107,6 +107,13 @@ public sealed class Level : IDisposable
         Keyboard.current.Release(key);
     }
 
+    // Actuates an action (a button such as Interact) for one frame.
+    public void Tap(InputAction action)
+    {
+        Frames(1, () => action.SetValue(1f));
+        action.ClearValue();
+    }
+
     // The local player dies and takes ghost mode with the toggle key (H).
     public void DieAndHaunt()
     {
