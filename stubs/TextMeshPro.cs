@@ -83,12 +83,8 @@ namespace TMPro
         public Material material;
         public float normalStyle, boldStyle = 0.75f;
         public List<TMP_FontAsset> fallbackFontAssetTable;
-        internal readonly Dictionary<uint, TMP_Character> characterLookup = new Dictionary<uint, TMP_Character>();
-        public void ReadFontAssetDefinition()
-        {
-            characterLookup.Clear();
-            foreach (TMP_Character character in characterTable) characterLookup[character.unicode] = character;
-        }
+        // Nothing in the stand-in looks characters up, so there are no lookup tables to rebuild.
+        public void ReadFontAssetDefinition() { }
         public static TMP_FontAsset CreateFontAsset(Font font)
         {
             TMP_FontAsset asset = ScriptableObject.CreateInstance<TMP_FontAsset>();

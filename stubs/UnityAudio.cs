@@ -1,21 +1,15 @@
 // Stand-in for the Unity engine (not the real one): just enough for the plug-in to build and run outside the game.
 // Audio: sources, clips, the listener and the filters, holding their settings. Nothing is heard.
-using System;
 
 namespace UnityEngine
 {
     public class AudioClip : Object
     {
-        float[] data = Array.Empty<float>();
         public int samples, channels, frequency;
-        public float length => frequency > 0 ? (float)samples / frequency : 0f;
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels] };
-        public bool SetData(float[] data, int offsetSamples)
-        {
-            Array.Copy(data, 0, this.data, offsetSamples * channels, Math.Min(data.Length, this.data.Length - offsetSamples * channels));
-            return true;
-        }
+            new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
+        // Nothing is heard, so the samples are not kept.
+        public bool SetData(float[] data, int offsetSamples) => true;
     }
     public class AudioSource : Behaviour
     {

@@ -125,9 +125,8 @@ namespace UnityEngine
     }
     public class Texture2D : Texture
     {
-        byte[] data = Array.Empty<byte>();
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) { this.width = width; this.height = height; }
-        public void LoadRawTextureData(byte[] data) => this.data = (byte[])data.Clone();
+        public void LoadRawTextureData(byte[] data) { }
         public void Apply(bool updateMipmaps) { }
     }
     public enum TextureFormat { Alpha8 = 1, RGBA32 = 4 }
