@@ -90,9 +90,15 @@ public class SteamValveHazard : NetworkBehaviour
     }
 }
 public class SteamValveFixInteraction : NetworkBehaviour { public SteamValveHazard steamValveMain; }
-// Traps: each hurts a living player that stays in or enters its trigger.
-public class SandSpiderWebTrap : MonoBehaviour { void OnTriggerStay(Collider other) => Catch(other, 0); internal static void Catch(Collider other, int damage) { PlayerControllerB player = other.GetComponentInParent<PlayerControllerB>(); if (player) { player.movementSpeed = 1f; if (damage > 0) player.DamagePlayer(damage); } } }
-public class SpikeRoofTrap : MonoBehaviour { void OnTriggerStay(Collider other) => SandSpiderWebTrap.Catch(other, 100); }
+// Traps: a web slows, spikes hurt, quicksand sinks and a fall trigger kills the player in them.
+public class SandSpiderWebTrap : MonoBehaviour
+{
+    void OnTriggerStay(Collider other) { PlayerControllerB player = other.GetComponentInParent<PlayerControllerB>(); if (player) player.movementSpeed = 1f; }
+}
+public class SpikeRoofTrap : MonoBehaviour
+{
+    void OnTriggerStay(Collider other) { PlayerControllerB player = other.GetComponentInParent<PlayerControllerB>(); if (player) player.DamagePlayer(100); }
+}
 public class QuicksandTrigger : MonoBehaviour
 {
     void OnTriggerStay(Collider other) { PlayerControllerB player = other.GetComponentInParent<PlayerControllerB>(); if (player) player.isSinking = true; }
