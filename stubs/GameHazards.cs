@@ -32,7 +32,7 @@ public class Turret : NetworkBehaviour, IHittable, IIndoorMapHazard
         if (!turretActive) return;
         PlayerControllerB seen = CheckForPlayersInLineOfSight();
         wasTargetingPlayerLastFrame = seen;
-        if (turretMode == TurretMode.Berserk || seen) turretMode = turretMode == TurretMode.Berserk ? TurretMode.Berserk : TurretMode.Firing;
+        if (seen && turretMode != TurretMode.Berserk) turretMode = TurretMode.Firing;
         if (seen) seen.DamagePlayer(50);
     }
     bool IHittable.Hit(int force, Vector3 hitDirection, PlayerControllerB playerWhoHit, bool playHitSFX, int hitID)
