@@ -218,7 +218,7 @@ static class Between
                 bool active = r.ReadBoolean(); r.ReadUInt32(); r.ReadUInt32(); ulong target = r.ReadUInt64(); Vector3 at = Point(r);
                 if (target == 0) { hostPresence++; if (at != lastHostPosition) hostPositions++; lastHostPosition = at; }
                 text = $"client {target}'s ghost active {active} at {at}"; break;
-            case 8: text = $"ability {Abilities[r.ReadByte()]}, failure {Failures[r.ReadByte()]}"; break;
+            case 8: text = $"ability {Abilities[r.ReadByte()]}, failure {Failures[r.ReadByte()]}, energy {r.ReadSingle()}"; break;
             case 17:
                 text = $"client {r.ReadUInt64()}'s ghost, revision {r.ReadUInt32()} eye {Point(r)} until {r.ReadDouble():0.00} inside {r.ReadBoolean()}, effect {Effects[r.ReadByte() % 4]}"; break;
             case 18:
