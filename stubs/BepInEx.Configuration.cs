@@ -270,9 +270,6 @@ namespace BepInEx.Configuration
             (GetConverter(valueType) ?? throw new InvalidOperationException("Cannot convert to type " + valueType.Name))
             .ConvertToObject(value, valueType);
 
-        public static T ConvertToValue<T>(string value) => (T)ConvertToValue(value, typeof(T));
-        public static string ConvertToString<T>(T value) => ConvertToString(value, typeof(T));
-
         static string Escape(string text)
         {
             if (string.IsNullOrEmpty(text)) return "";
@@ -370,19 +367,6 @@ namespace BepInEx.Configuration
             }
         }
 
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry) =>
-            TryGetEntry(new ConfigDefinition(section, key), out entry);
-
-        public bool TryGetEntry<T>(ConfigDefinition configDefinition, out ConfigEntry<T> entry)
-        {
-            lock (ioLock)
-            {
-                entries.TryGetValue(configDefinition, out ConfigEntryBase found);
-                entry = found as ConfigEntry<T>;
-                return entry != null;
-            }
-        }
-
         /// <summary>Re-reads the file: bound entries take the stored values, the rest become orphans.</summary>
         public void Reload()
         {
@@ -458,7 +442,6 @@ namespace BepInEx.Configuration
             get { lock (ioLock) return entries[key]; }
             set => throw new InvalidOperationException("Directly setting a config entry is not supported; use Bind");
         }
-        public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
         public ICollection<ConfigDefinition> Keys { get { lock (ioLock) return order.ToList(); } }
         public ICollection<ConfigEntryBase> Values { get { lock (ioLock) return order.Select(d => entries[d]).ToList(); } }
         public int Count { get { lock (ioLock) return entries.Count; } }

@@ -2,9 +2,8 @@
 // plug-in registry. A plug-in made with GameObject.AddComponent<T>() (or plain `new T()`) gets, in its
 // constructor as the loader does it, Logger (named after BepInPlugin.Name), Config (a ConfigFile at
 // Paths.ConfigPath/<GUID>.cfg) and Info (its entry in Chainloader.PluginInfos, added if missing).
-// Host driving: set Paths.ConfigPath (or Paths.SetRoot) before creating the plug-in; fill
-// Chainloader.PluginInfos with Chainloader.AddPlugin(guid, name, version) to fake other plug-ins;
-// route log output with Logger.ConsoleWriter / Logger.ConsoleLevels / Logger.Listeners.
+// Host driving: set Paths.ConfigPath (or Paths.SetRoot) before creating the plug-in; add entries to
+// Chainloader.PluginInfos to fake other plug-ins; route log output with Logger.ConsoleWriter / Logger.ConsoleLevels / Logger.Listeners.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -35,20 +34,9 @@ namespace BepInEx
         [Flags] public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
         public string DependencyGUID { get; protected set; }
         public DependencyFlags Flags { get; protected set; }
-        public string MinimumVersion { get; protected set; }
 
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
         { this.DependencyGUID = DependencyGUID; this.Flags = Flags; }
-
-        public BepInDependency(string DependencyGUID, string MinimumDependencyVersion) : this(DependencyGUID)
-        { MinimumVersion = MinimumDependencyVersion; }
-    }
-
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public class BepInProcess : Attribute
-    {
-        public string ProcessName { get; protected set; }
-        public BepInProcess(string ProcessName) { this.ProcessName = ProcessName; }
     }
 
     /// <summary>Reads the attributes of a plug-in type.</summary>
@@ -56,7 +44,6 @@ namespace BepInEx
     {
         public static BepInPlugin GetMetadata(Type pluginType) =>
             (BepInPlugin)Attribute.GetCustomAttribute(pluginType, typeof(BepInPlugin), true);
-        public static BepInPlugin GetMetadata(object plugin) => GetMetadata(plugin.GetType());
         public static IEnumerable<BepInDependency> GetDependencies(Type pluginType) =>
             pluginType.GetCustomAttributes(typeof(BepInDependency), true).Cast<BepInDependency>();
     }
@@ -73,8 +60,6 @@ namespace BepInEx
         public static string BepInExRootPath { get => root ?? Path.Combine(GameRootPath, "BepInEx"); set => root = value; }
         /// <summary>Where plug-in .cfg files go; defaults to BepInExRootPath/config (./BepInEx/config).</summary>
         public static string ConfigPath { get => config ?? Path.Combine(BepInExRootPath, "config"); set => config = value; }
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
-        public static string BepInExConfigPath => Path.Combine(ConfigPath, "BepInEx.cfg");
 
         /// <summary>Points BepInExRootPath at the given folder and ConfigPath at its config subfolder.</summary>
         public static void SetRoot(string bepInExRoot) { root = bepInExRoot; config = null; }
@@ -84,7 +69,6 @@ namespace BepInEx
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; set; }
-        public IEnumerable<BepInProcess> Processes { get; set; } = Array.Empty<BepInProcess>();
         public IEnumerable<BepInDependency> Dependencies { get; set; } = Array.Empty<BepInDependency>();
         public string Location { get; set; } = "";
         public BaseUnityPlugin Instance { get; set; }
@@ -132,14 +116,6 @@ namespace BepInEx.Bootstrap
     {
         /// <summary>GUID → plug-in. A plug-in adds itself when constructed; the host adds others.</summary>
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
-
-        /// <summary>Host helper: registers a (fake) plug-in under the given GUID and returns its entry.</summary>
-        public static PluginInfo AddPlugin(string guid, string name = null, string version = "1.0.0", BaseUnityPlugin instance = null)
-        {
-            var info = new PluginInfo { Metadata = new BepInPlugin(guid, name ?? guid, version), Instance = instance };
-            PluginInfos[guid] = info;
-            return info;
-        }
     }
 }
 
@@ -151,7 +127,6 @@ namespace BepInEx.Logging
     public interface ILogSource : IDisposable
     {
         string SourceName { get; }
-        event EventHandler<LogEventArgs> LogEvent;
     }
 
     public interface ILogListener : IDisposable
@@ -184,10 +159,8 @@ namespace BepInEx.Logging
             Logger.Dispatch(args);
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
         public void Dispose() => Logger.Sources.Remove(this);

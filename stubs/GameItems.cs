@@ -16,7 +16,7 @@ public class GrabbableObject : NetworkBehaviour
     public virtual void ItemActivate(bool used, bool buttonDown = true) => isBeingUsed = used;
     public void PlayDropSFX() { if (TryGetComponent(out AudioSource audio)) audio.PlayOneShot(itemProperties.dropSFX); }
 }
-public class Battery { public bool empty; public float charge = 1f; }
+public class Battery { public bool empty; }
 public class Item : ScriptableObject
 {
     public string itemName, grabAnim;

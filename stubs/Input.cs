@@ -3,15 +3,13 @@
 //
 // Host driving:
 //   Keyboard.current.Press(Key.H); ... Keyboard.current.Release(Key.H);   (or Keyboard.current[Key.H].Press())
-//   Mouse.current.leftButton.Press(); Mouse.current.Move(new Vector2(5, 0)); Mouse.current.Scroll(v); Mouse.current.Warp(pos)
+//   Mouse.current.leftButton.Press(); Mouse.current.Move(new Vector2(5, 0)); Mouse.current.Scroll(v)
 //   action.SetValue(new Vector2(0, 1)); action.ClearValue();   // override what an InputAction reads
 // Timing: a press/release/move is stamped with UnityEngine.Time.frameCount at the moment it happens;
-// wasPressedThisFrame / wasReleasedThisFrame / a non-zero mouse delta hold while Time.frameCount still
+// wasPressedThisFrame / a non-zero mouse delta hold while Time.frameCount still
 // equals that stamp. So press between frames *after* the frame counter has moved to the frame that
 // should see it (or from inside that frame). Keyboard.current / Mouse.current exist by default and
 // may be set to null (no device) or to new instances.
-// Enabled InputActions whose bindings point at a control get started/performed/canceled callbacks
-// when the host presses/releases that control (Button and Value actions) or moves it (mouse delta).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -41,8 +39,6 @@ namespace UnityEngine.InputSystem.Utilities
             }
         }
 
-        public TValue[] ToArray() { var result = new TValue[length]; if (length > 0) Array.Copy(array, start, result, 0, length); return result; }
-        public int IndexOf(Predicate<TValue> predicate) { for (int i = 0; i < length; i++) if (predicate(array[start + i])) return i; return -1; }
         public Enumerator GetEnumerator() => new Enumerator(array, start, length);
         IEnumerator<TValue> IEnumerable<TValue>.GetEnumerator() => GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -80,15 +76,11 @@ namespace UnityEngine.InputSystem
     }
 
     public enum InputActionType { Value, Button, PassThrough }
-    public enum InputActionPhase { Disabled, Waiting, Started, Performed, Canceled }
 
     /// <summary>A device: a named set of controls.</summary>
     public abstract class InputDevice : InputControl
     {
         readonly List<InputControl> all = new List<InputControl>();
-        public bool added => true;
-        public bool enabled { get; set; } = true;
-        public ReadOnlyArray<InputControl> allControls => all.ToArray();
         public double lastUpdateTime { get; internal set; }
         protected InputDevice(string name) : base(name, null) { }
         public override object ReadValueAsObject() => null;
@@ -135,35 +127,9 @@ namespace UnityEngine.InputSystem
         public ReadOnlyArray<KeyControl> allKeys => new ReadOnlyArray<KeyControl>(keys, 1, keys.Length - 1);
         public AnyKeyControl anyKey { get; }
 
-        public KeyControl spaceKey => this[Key.Space];
         public KeyControl enterKey => this[Key.Enter];
-        public KeyControl tabKey => this[Key.Tab];
         public KeyControl escapeKey => this[Key.Escape];
         public KeyControl backspaceKey => this[Key.Backspace];
-        public KeyControl deleteKey => this[Key.Delete];
-        public KeyControl leftShiftKey => this[Key.LeftShift];
-        public KeyControl rightShiftKey => this[Key.RightShift];
-        public KeyControl leftCtrlKey => this[Key.LeftCtrl];
-        public KeyControl rightCtrlKey => this[Key.RightCtrl];
-        public KeyControl leftAltKey => this[Key.LeftAlt];
-        public KeyControl rightAltKey => this[Key.RightAlt];
-        public KeyControl upArrowKey => this[Key.UpArrow];
-        public KeyControl downArrowKey => this[Key.DownArrow];
-        public KeyControl leftArrowKey => this[Key.LeftArrow];
-        public KeyControl rightArrowKey => this[Key.RightArrow];
-        public KeyControl f1Key => this[Key.F1];
-        public KeyControl eKey => this[Key.E];
-        public KeyControl qKey => this[Key.Q];
-        public KeyControl wKey => this[Key.W];
-        public KeyControl aKey => this[Key.A];
-        public KeyControl sKey => this[Key.S];
-        public KeyControl dKey => this[Key.D];
-        public KeyControl tKey => this[Key.T];
-        public KeyControl vKey => this[Key.V];
-        public KeyControl hKey => this[Key.H];
-        public ButtonControl shiftKey => this[Key.LeftShift].isPressed ? this[Key.LeftShift] : this[Key.RightShift];
-        public ButtonControl ctrlKey => this[Key.LeftCtrl].isPressed ? this[Key.LeftCtrl] : this[Key.RightCtrl];
-        public ButtonControl altKey => this[Key.LeftAlt].isPressed ? this[Key.LeftAlt] : this[Key.RightAlt];
 
         /// <summary>Text typed this frame, in order (host: Type("...")).</summary>
         public event Action<char> onTextInput;
@@ -171,9 +137,6 @@ namespace UnityEngine.InputSystem
         // Host driving.
         public void Press(Key key) => this[key].Press();
         public void Release(Key key) => this[key].Release();
-        /// <summary>Press and release in the same frame (both "this frame" flags are true).</summary>
-        public void Tap(Key key) { Press(key); Release(key); }
-        public void ReleaseAll() { foreach (KeyControl key in keys) if (key != null && key.isPressed) key.Release(); }
         public void Type(string text) { foreach (char c in text ?? "") onTextInput?.Invoke(c); }
     }
 
@@ -211,9 +174,6 @@ namespace UnityEngine.InputSystem
         /// <summary>Moves by amount: adds to this frame's delta and to position.</summary>
         public void Move(Vector2 amount) { delta.Add(amount); position.Set(position.ReadValue() + amount); }
         public void Scroll(Vector2 amount) => scroll.Add(amount);
-        /// <summary>Sets the pointer position without producing delta.</summary>
-        public void Warp(Vector2 newPosition) => position.Set(newPosition);
-        public void WarpCursorPosition(Vector2 newPosition) => Warp(newPosition);
     }
 
     /// <summary>Human-readable names for control paths such as "&lt;Keyboard&gt;/e".</summary>
@@ -221,8 +181,6 @@ namespace UnityEngine.InputSystem
     {
         [Flags]
         public enum HumanReadableStringOptions { None = 0, OmitDevice = 1 << 1, UseShortNames = 1 << 2 }
-
-        public const string Separator = "/";
 
         /// <summary>"&lt;Keyboard&gt;/e" gives "E [Keyboard]" (with OmitDevice: "E"); UseShortNames gives e.g. "LMB" for the left mouse button.</summary>
         public static string ToHumanReadableString(string path, HumanReadableStringOptions options = HumanReadableStringOptions.None,
@@ -237,16 +195,6 @@ namespace UnityEngine.InputSystem
             if (string.IsNullOrEmpty(device) || (options & HumanReadableStringOptions.OmitDevice) != 0) return name;
             return name + " [" + device + "]";
         }
-
-        public static string ToHumanReadableString(string path, out string deviceLayoutName, out string controlPath,
-            HumanReadableStringOptions options = HumanReadableStringOptions.None)
-        {
-            Split(path ?? "", out deviceLayoutName, out controlPath);
-            return ToHumanReadableString(path, options);
-        }
-
-        /// <summary>The control a path points at on Keyboard.current / Mouse.current (null if none).</summary>
-        public static InputControl TryFindControl(InputControl root, string path) => Resolve(path);
 
         internal static InputControl Resolve(string path)
         {
@@ -306,7 +254,6 @@ namespace UnityEngine.InputSystem
         public bool isComposite { get; set; }
         public bool isPartOfComposite { get; set; }
         public string effectivePath => overridePath ?? path;
-        public bool hasOverrides => overridePath != null;
 
         public InputBinding(string path, string action = null, string groups = null, string processors = null,
             string interactions = null, string name = null)
@@ -315,7 +262,6 @@ namespace UnityEngine.InputSystem
             this.interactions = interactions; this.name = name; overridePath = null; isComposite = false; isPartOfComposite = false;
         }
 
-        public string ToDisplayString() => InputControlPath.ToHumanReadableString(effectivePath, InputControlPath.HumanReadableStringOptions.OmitDevice);
         public bool Equals(InputBinding other) => path == other.path && overridePath == other.overridePath && name == other.name && action == other.action && isComposite == other.isComposite && isPartOfComposite == other.isPartOfComposite;
         public override bool Equals(object obj) => obj is InputBinding other && Equals(other);
         public override int GetHashCode() => HashCode.Combine(path, overridePath, name, action);
@@ -325,81 +271,23 @@ namespace UnityEngine.InputSystem
     /// <summary>
     /// An action reading its bindings: plain control paths ("&lt;Keyboard&gt;/e", "&lt;Mouse&gt;/delta") and
     /// "2DVector"/"Dpad" composites (parts up/down/left/right). ReadValue returns the host override
-    /// (SetValue) if any, else the strongest bound control. Callbacks fire only while enabled.
+    /// (SetValue) if any, else the strongest bound control.
     /// </summary>
     public class InputAction
     {
-        static readonly List<InputAction> enabledActions = new List<InputAction>();
-
         readonly List<InputBinding> bindingList = new List<InputBinding>();
         object overrideValue;
-        int overridePressFrame = -1, overrideReleaseFrame = -1, performedFrame = -1;
+        int overridePressFrame = -1;
 
         public string name { get; }
         public InputActionType type { get; }
-        public Guid id { get; } = Guid.NewGuid();
-        public InputActionMap actionMap { get; internal set; }
-        public bool enabled { get; private set; }
-        public InputActionPhase phase { get; private set; } = InputActionPhase.Disabled;
-        public InputControl activeControl { get; private set; }
         public ReadOnlyArray<InputBinding> bindings => bindingList.ToArray();
-        public ReadOnlyArray<InputControl> controls =>
-            bindingList.Where(b => !b.isComposite).Select(b => InputControlPath.Resolve(b.effectivePath)).Where(c => c != null).Distinct().ToArray();
-        /// <summary>True in the frame in which the action was performed.</summary>
-        public bool triggered => WasPerformedThisFrame();
-
-        public event Action<CallbackContext> started;
-        public event Action<CallbackContext> performed;
-        public event Action<CallbackContext> canceled;
 
         public InputAction(string name = null, InputActionType type = InputActionType.Value, string binding = null,
             string interactions = null, string processors = null, string expectedControlType = null)
         {
             this.name = name; this.type = type;
-            if (binding != null) AddBinding(binding, interactions, processors);
-        }
-
-        public void Enable()
-        {
-            if (enabled) return;
-            enabled = true; phase = InputActionPhase.Waiting;
-            enabledActions.Add(this);
-        }
-
-        public void Disable()
-        {
-            if (!enabled) return;
-            enabled = false; phase = InputActionPhase.Disabled;
-            enabledActions.Remove(this);
-        }
-
-        public BindingSyntax AddBinding(string path, string interactions = null, string processors = null, string groups = null)
-        {
-            bindingList.Add(new InputBinding(path, name, groups, processors, interactions));
-            return new BindingSyntax(this, bindingList.Count - 1);
-        }
-
-        public CompositeSyntax AddCompositeBinding(string composite, string interactions = null, string processors = null)
-        {
-            bindingList.Add(new InputBinding(composite, name, null, processors, interactions) { isComposite = true, name = composite });
-            return new CompositeSyntax(this, bindingList.Count - 1);
-        }
-
-        public void ApplyBindingOverride(int bindingIndex, string path)
-        {
-            InputBinding binding = bindingList[bindingIndex];
-            binding.overridePath = path;
-            bindingList[bindingIndex] = binding;
-        }
-
-        public void ApplyBindingOverride(string newPath)
-        {
-            for (int i = 0; i < bindingList.Count; i++) if (!bindingList[i].isComposite && !bindingList[i].isPartOfComposite) ApplyBindingOverride(i, newPath);
-        }
-
-        public void RemoveAllBindingOverrides()
-        {
-            for (int i = 0; i < bindingList.Count; i++) ApplyBindingOverride(i, null);
+            if (binding != null) bindingList.Add(new InputBinding(binding, name, null, processors, interactions));
         }
 
         // ---- reading ----
@@ -422,13 +310,8 @@ namespace UnityEngine.InputSystem
             return best;
         }
 
-        public float GetControlMagnitude() => Magnitude(ReadValueAsObject());
-
         public bool IsPressed() => overrideValue != null ? Magnitude(overrideValue) > 0.5f : Buttons().Any(b => b.isPressed) || (type != InputActionType.Button && Magnitude(ReadValueAsObject()) > 0f);
-        public bool IsInProgress() => IsPressed();
         public bool WasPressedThisFrame() => overridePressFrame == Time.frameCount || Buttons().Any(b => b.wasPressedThisFrame);
-        public bool WasReleasedThisFrame() => overrideReleaseFrame == Time.frameCount || Buttons().Any(b => b.wasReleasedThisFrame);
-        public bool WasPerformedThisFrame() => performedFrame == Time.frameCount || WasPressedThisFrame();
 
         IEnumerable<ButtonControl> Buttons() =>
             bindingList.Where(b => !b.isComposite).Select(b => InputControlPath.Resolve(b.effectivePath)).OfType<ButtonControl>();
@@ -485,165 +368,24 @@ namespace UnityEngine.InputSystem
 
         // ---- host driving ----
 
-        /// <summary>Overrides what the action reads (e.g. a Vector2 for Move, 1f/true for a button) and fires callbacks if enabled.</summary>
+        /// <summary>Overrides what the action reads (e.g. a Vector2 for Move, 1f/true for a button).</summary>
         public void SetValue(object value)
         {
             bool was = overrideValue != null && Magnitude(overrideValue) > 0f;
             overrideValue = value;
             bool now = value != null && Magnitude(value) > 0f;
             if (!was && now) overridePressFrame = Time.frameCount;
-            if (was && !now) overrideReleaseFrame = Time.frameCount;
-            if (now) Fire(null, true, !was); else if (was) Fire(null, false, false);
         }
 
         public void ClearValue() => SetValue(null);
 
-        /// <summary>Raises started (when begin) and performed with the given control, as when a binding was actuated.</summary>
-        public void Perform(InputControl control = null, bool begin = true) => Fire(control, true, begin);
-
-        void Fire(InputControl control, bool actuated, bool begin)
-        {
-            if (!enabled) return;
-            activeControl = control;
-            if (actuated)
-            {
-                if (begin) { phase = InputActionPhase.Started; started?.Invoke(new CallbackContext(this, control, InputActionPhase.Started)); }
-                phase = InputActionPhase.Performed;
-                performedFrame = Time.frameCount;
-                performed?.Invoke(new CallbackContext(this, control, InputActionPhase.Performed));
-                if (type == InputActionType.Button || type == InputActionType.PassThrough) phase = InputActionPhase.Waiting;
-            }
-            else
-            {
-                phase = InputActionPhase.Canceled;
-                canceled?.Invoke(new CallbackContext(this, control, InputActionPhase.Canceled));
-                phase = InputActionPhase.Waiting;
-            }
-        }
-
-        bool Binds(InputControl control)
-        {
-            foreach (InputBinding binding in bindingList)
-            {
-                if (binding.isComposite) continue;
-                InputControl bound = InputControlPath.Resolve(binding.effectivePath);
-                if (bound == control || (bound is Vector2Control v && (v.x == control || v.y == control))) return true;
-            }
-            return false;
-        }
-
-        /// <summary>Called by controls when the host changes them.</summary>
-        internal static void ControlChanged(InputControl control, bool pressed, bool released)
-        {
-            foreach (InputAction action in enabledActions.ToArray())
-            {
-                if (!action.enabled || action.overrideValue != null || !action.Binds(control)) continue;
-                if (pressed) action.Fire(control, true, action.type != InputActionType.PassThrough);
-                else if (released) { if (!action.IsPressed()) action.Fire(control, false, false); }
-                else if (action.type != InputActionType.Button) action.Fire(control, true, false);
-            }
-        }
-
-        public override string ToString() => (actionMap != null ? actionMap.name + "/" : "") + name;
-
-        public struct BindingSyntax
-        {
-            readonly InputAction action;
-            readonly int index;
-            internal BindingSyntax(InputAction action, int index) { this.action = action; this.index = index; }
-            public BindingSyntax WithName(string name) { var b = action.bindingList[index]; b.name = name; action.bindingList[index] = b; return this; }
-            public BindingSyntax WithGroup(string group) { var b = action.bindingList[index]; b.groups = group; action.bindingList[index] = b; return this; }
-        }
-
-        public struct CompositeSyntax
-        {
-            readonly InputAction action;
-            internal CompositeSyntax(InputAction action, int index) { this.action = action; }
-            /// <summary>Adds a part such as With("Up", "&lt;Keyboard&gt;/w").</summary>
-            public CompositeSyntax With(string name, string binding, string groups = null, string processors = null)
-            {
-                action.bindingList.Add(new InputBinding(binding, action.name, groups, processors, null, name) { isPartOfComposite = true });
-                return this;
-            }
-        }
+        public override string ToString() => name;
 
         /// <summary>What a callback receives.</summary>
         public struct CallbackContext
         {
-            readonly InputAction source;
-            readonly InputControl sourceControl;
-            readonly InputActionPhase sourcePhase;
-
-            public CallbackContext(InputAction action, InputControl control, InputActionPhase phase)
-            { source = action; sourceControl = control; sourcePhase = phase; }
-
-            public InputAction action => source;
-            public InputControl control => sourceControl;
-            public InputActionPhase phase => sourcePhase;
-            public bool started => sourcePhase == InputActionPhase.Started;
-            public bool performed => sourcePhase == InputActionPhase.Performed;
-            public bool canceled => sourcePhase == InputActionPhase.Canceled;
-            public double time => Time.realtimeSinceStartupAsDouble;
-            public double startTime => time;
-            public TValue ReadValue<TValue>() where TValue : struct => source == null ? default : source.ReadValue<TValue>();
-            public object ReadValueAsObject() => source?.ReadValueAsObject();
-            public bool ReadValueAsButton() => source != null && source.GetControlMagnitude() > 0.5f;
-            public override string ToString() => $"{{ action={source} phase={sourcePhase} control={sourceControl} }}";
+            public InputControl control { get; }
         }
-    }
-
-    /// <summary>A named group of actions.</summary>
-    public sealed class InputActionMap
-    {
-        readonly List<InputAction> list = new List<InputAction>();
-        public string name { get; }
-        public InputActionAsset asset { get; internal set; }
-        public bool enabled => list.Count > 0 && list.All(a => a.enabled);
-        public ReadOnlyArray<InputAction> actions => list.ToArray();
-        public ReadOnlyArray<InputBinding> bindings => list.SelectMany(a => a.bindings).ToArray();
-        public InputActionMap(string name = null) { this.name = name; }
-
-        public InputAction AddAction(string name, InputActionType type = InputActionType.Value, string binding = null,
-            string interactions = null, string processors = null, string groups = null, string expectedControlLayout = null)
-        {
-            var action = new InputAction(name, type, binding, interactions, processors) { actionMap = this };
-            list.Add(action);
-            return action;
-        }
-
-        public InputAction FindAction(string nameOrId, bool throwIfNotFound = false) =>
-            list.FirstOrDefault(a => string.Equals(a.name, nameOrId, StringComparison.OrdinalIgnoreCase) || a.id.ToString() == nameOrId)
-            ?? (throwIfNotFound ? throw new ArgumentException("No action " + nameOrId + " in map " + name) : null);
-
-        public InputAction this[string actionNameOrId] => FindAction(actionNameOrId, true);
-        public void Enable() { foreach (InputAction action in list) action.Enable(); }
-        public void Disable() { foreach (InputAction action in list) action.Disable(); }
-    }
-
-    /// <summary>A set of action maps (a ScriptableObject in the real one; a plain class here).</summary>
-    public class InputActionAsset
-    {
-        readonly List<InputActionMap> maps = new List<InputActionMap>();
-        public ReadOnlyArray<InputActionMap> actionMaps => maps.ToArray();
-        public bool enabled => maps.Count > 0 && maps.All(m => m.enabled);
-        public InputActionMap AddActionMap(string name) { var map = new InputActionMap(name) { asset = this }; maps.Add(map); return map; }
-        public InputActionMap FindActionMap(string nameOrId, bool throwIfNotFound = false) =>
-            maps.FirstOrDefault(m => string.Equals(m.name, nameOrId, StringComparison.OrdinalIgnoreCase))
-            ?? (throwIfNotFound ? throw new ArgumentException("No action map " + nameOrId) : null);
-
-        /// <summary>"Map/Action" or just an action name (first match in any map).</summary>
-        public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
-        {
-            int slash = actionNameOrId.IndexOf('/');
-            InputAction found = slash > 0
-                ? FindActionMap(actionNameOrId.Substring(0, slash))?.FindAction(actionNameOrId.Substring(slash + 1))
-                : maps.Select(m => m.FindAction(actionNameOrId)).FirstOrDefault(a => a != null);
-            return found ?? (throwIfNotFound ? throw new ArgumentException("No action " + actionNameOrId) : null);
-        }
-
-        public InputAction this[string actionNameOrId] => FindAction(actionNameOrId, true);
-        public void Enable() { foreach (InputActionMap map in maps) map.Enable(); }
-        public void Disable() { foreach (InputActionMap map in maps) map.Disable(); }
     }
 
     /// <summary>Base of every control: names plus a boxed value.</summary>
@@ -658,7 +400,6 @@ namespace UnityEngine.InputSystem
         public InputControl parent { get; }
         public string path => device == null || device == this ? "/" + name : "/" + device.name + "/" + (parent != null && parent != device ? parent.name + "/" : "") + name;
         public string layout => GetType().Name.Replace("Control", "");
-        public bool noisy { get; set; }
 
         protected InputControl(string name, InputDevice device, InputControl parent = null)
         {
@@ -667,8 +408,6 @@ namespace UnityEngine.InputSystem
         }
 
         public abstract object ReadValueAsObject();
-        public float EvaluateMagnitude() => ReadValueAsObject() switch { float f => Math.Abs(f), Vector2 v => v.magnitude, _ => 0f };
-        public bool IsActuated(float threshold = 0) => EvaluateMagnitude() > threshold;
         public override string ToString() => layout + ":" + path;
     }
 
@@ -676,7 +415,6 @@ namespace UnityEngine.InputSystem
     {
         protected InputControl(string name, InputDevice device, InputControl parent = null) : base(name, device, parent) { }
         public abstract TValue ReadValue();
-        public TValue value => ReadValue();
         public override object ReadValueAsObject() => ReadValue();
     }
 }
@@ -695,14 +433,11 @@ namespace UnityEngine.InputSystem.Controls
     public class ButtonControl : AxisControl
     {
         bool down;
-        int pressFrame = -1, releaseFrame = -1;
+        int pressFrame = -1;
 
-        public float pressPoint { get; set; } = 0.5f;
         public bool isPressed => down;
         /// <summary>Pressed during the current Time.frameCount.</summary>
         public bool wasPressedThisFrame => pressFrame == Time.frameCount;
-        /// <summary>Released during the current Time.frameCount.</summary>
-        public bool wasReleasedThisFrame => releaseFrame == Time.frameCount;
 
         public ButtonControl(InputDevice device, string name, string displayName = null, string shortDisplayName = null) : base(name, device)
         {
@@ -725,19 +460,16 @@ namespace UnityEngine.InputSystem.Controls
         public void Release()
         {
             if (!down) return;
-            down = false; releaseFrame = Time.frameCount;
+            down = false;
             OnChanged(false);
         }
 
-        public void SetPressed(bool pressed) { if (pressed) Press(); else Release(); }
-
-        internal virtual void OnChanged(bool pressed) => InputAction.ControlChanged(this, pressed, !pressed);
+        internal virtual void OnChanged(bool pressed) { }
     }
 
     public class KeyControl : ButtonControl
     {
         public Key keyCode { get; }
-        public int scanCode => (int)keyCode;
 
         public KeyControl(Keyboard keyboard, Key key) : base(keyboard, ControlName(key), DisplayName(key))
         {
@@ -748,7 +480,6 @@ namespace UnityEngine.InputSystem.Controls
 
         internal override void OnChanged(bool pressed)
         {
-            base.OnChanged(pressed);
             if (device is Keyboard keyboard) keyboard.anyKey.Refresh();
         }
 
@@ -813,7 +544,6 @@ namespace UnityEngine.InputSystem.Controls
         public void Set(Vector2 value)
         {
             current = value; frame = Time.frameCount;
-            InputAction.ControlChanged(this, false, false);
         }
 
         /// <summary>Host: adds to the value (a perFrame control starts from zero in a new frame).</summary>

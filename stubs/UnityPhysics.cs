@@ -13,10 +13,8 @@ namespace UnityEngine
     public struct LayerMask
     {
         public int value;
-        public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
         public static int NameToLayer(string layerName) => Array.IndexOf(s_names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_names[layer] ?? "" : "";
         public static int GetMask(params string[] layerNames)
         {
             int m = 0;
@@ -32,7 +30,6 @@ namespace UnityEngine
     {
         public Vector3 origin, direction;
         public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
-        public Vector3 GetPoint(float distance) => origin + direction * distance;
     }
 
     public struct Bounds
@@ -44,7 +41,6 @@ namespace UnityEngine
         public Vector3 max { get => center + extents; set => SetMinMax(min, value); }
         public void SetMinMax(Vector3 mn, Vector3 mx) { extents = (mx - mn) * 0.5f; center = mn + extents; }
         public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
-        public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
         public void Expand(float amount) => extents += Vector3.one * (amount * 0.5f);
         public bool Contains(Vector3 p)
         {
@@ -58,8 +54,6 @@ namespace UnityEngine
         }
         public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
         public float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
-        public bool IntersectRay(Ray ray) => Physics.Slab(this, ray.origin, ray.direction, float.PositiveInfinity, out _, out _);
-        public bool IntersectRay(Ray ray, out float distance) => Physics.Slab(this, ray.origin, ray.direction, float.PositiveInfinity, out distance, out _);
         public override string ToString() => "Center: " + center + ", Extents: " + extents;
     }
 
@@ -70,20 +64,12 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider => m_collider;
-        public Transform transform => m_collider != null ? m_collider.transform : null;
-        public Rigidbody rigidbody => m_collider != null ? m_collider.attachedRigidbody : null;
     }
 
     public class Rigidbody : Component
     {
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public Vector3 velocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void MovePosition(Vector3 p) => position = p;
-        public void MoveRotation(Quaternion r) => rotation = r;
     }
 
     public class Collider : Component
@@ -108,7 +94,6 @@ namespace UnityEngine
         }
         internal virtual Bounds WorldBounds() => new Bounds(transform.position, Vector3.zero);
         public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) =>
             Physics.Cast(this, ray.origin, ray.direction.normalized, 0f, maxDistance, out hitInfo);
     }
@@ -143,7 +128,6 @@ namespace UnityEngine
 
     public class MeshCollider : Collider
     {
-        public bool convex { get; set; }
         // Host side: the local box the mesh fills.
         public Bounds m_localBounds = new Bounds(Vector3.zero, Vector3.one);
         internal override Bounds WorldBounds() => Box(m_localBounds.center, m_localBounds.size);
@@ -155,8 +139,6 @@ namespace UnityEngine
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
         public float slopeLimit { get; set; } = 45f;
-        public float stepOffset { get; set; } = 0.3f;
-        public float skinWidth { get; set; } = 0.08f;
         public bool detectCollisions { get; set; } = true;
         public bool isGrounded { get; set; }
         public Vector3 velocity { get; set; }
@@ -180,8 +162,6 @@ namespace UnityEngine
     public static class Physics
     {
         public const int AllLayers = -1;
-        public const int DefaultRaycastLayers = -5;
-        public const int IgnoreRaycastLayer = 4;
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
         static readonly HashSet<(Collider, Collider)> s_ignored = new HashSet<(Collider, Collider)>();

@@ -70,15 +70,12 @@ namespace UnityEngine
         public bool HasProperty(int nameID) => values.ContainsKey(nameID);
         T Get<T>(int nameID) => values.TryGetValue(nameID, out object value) && value is T typed ? typed : default;
         public Color GetColor(int nameID) => Get<Color>(nameID);
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public void SetColor(int nameID, Color value) => values[nameID] = value;
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public float GetFloat(int nameID) => Get<float>(nameID);
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public void SetFloat(int nameID, float value) => values[nameID] = value;
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetInt(string name, int value) => SetFloat(name, value);
-        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
         public Texture GetTexture(int nameID) => Get<Texture>(nameID);
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public void SetTexture(int nameID, Texture value) => values[nameID] = value;
@@ -92,7 +89,6 @@ namespace UnityEngine
         public void SetTextureScale(int nameID, Vector2 value) => values[Shader.PropertyToID("scale:" + nameID)] = value;
         public void SetTextureScale(string name, Vector2 value) => SetTextureScale(Shader.PropertyToID(name), value);
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
         public void SetOverrideTag(string tag, string value) => tags[tag] = value;
     }
     public class Shader : Object
@@ -145,7 +141,6 @@ namespace UnityEngine
         public bool GetBool(int id) => parameters.TryGetValue(id, out object value) && value is bool on && on;
         public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
         public void SetBool(int id, bool value) => parameters[id] = value;
-        public float GetFloat(string name) => parameters.TryGetValue(StringToHash(name), out object value) && value is float f ? f : 0f;
         public void SetFloat(string name, float value) => parameters[StringToHash(name)] = value;
         public void SetInteger(int id, int value) => parameters[id] = value;
         public void SetTrigger(string name) => parameters[StringToHash(name)] = true;

@@ -51,27 +51,16 @@ namespace UnityEngine
         public static float unscaledTime { get; internal set; }
         public static double unscaledTimeAsDouble => unscaledTime;
         public static float unscaledDeltaTime { get; internal set; } = 0.02f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static float realtimeSinceStartup => (float)realtimeSinceStartupAsDouble;
         public static double realtimeSinceStartupAsDouble { get; internal set; }
     }
-
-    public enum LogType { Error, Assert, Warning, Log, Exception }
 
     public static class Debug
     {
         public static void Log(object message) => Write("", message);
-        public static void Log(object message, Object context) => Write("", message);
         public static void LogWarning(object message) => Write("Warning: ", message);
-        public static void LogWarning(object message, Object context) => Write("Warning: ", message);
         public static void LogError(object message) => Write("Error: ", message);
-        public static void LogError(object message, Object context) => Write("Error: ", message);
-        public static void LogException(Exception exception) => Write("Exception: ", exception);
         public static void LogException(Exception exception, Object context) => Write("Exception: ", exception);
-        public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color) { }
         static void Write(string prefix, object message) => Console.WriteLine("[Unity] " + prefix + message);
     }
 
@@ -83,12 +72,9 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { m_seconds = seconds; }
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour m_owner;
-        internal readonly IEnumerator m_root;
         readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
         internal bool m_done;
         float m_wakeAt;
@@ -97,7 +83,6 @@ namespace UnityEngine
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             m_owner = owner;
-            m_root = routine;
             m_stack.Push(routine);
         }
 
@@ -128,14 +113,9 @@ namespace UnityEngine
 
     public static class Application
     {
-        public static bool isPlaying => true;
-        public static bool isBatchMode => true;
         public static bool isFocused { get; set; } = true;
         public static string unityVersion => "stand-in";
-        public static string productName => "Host";
         public static string version => "1.0";
-        public static string persistentDataPath => Environment.CurrentDirectory;
-        public static int targetFrameRate { get; set; } = 60;
     }
 }
 
@@ -147,9 +127,7 @@ namespace UnityEngine.SceneManagement
     {
         internal string m_name;
         internal bool m_loaded;
-        public string name => m_name;
         public bool isLoaded => m_loaded;
-        public bool IsValid() => m_name != null;
     }
 
     public static class SceneManager

@@ -41,7 +41,6 @@ namespace UnityEngine.Events
         public Object GetPersistentTarget(int index) => persistent[index].Key;
         public string GetPersistentMethodName(int index) => persistent[index].Value;
     }
-    public class UnityEvent : UnityEventBase { }
     public class UnityEvent<T0> : UnityEventBase { }
 }
 
