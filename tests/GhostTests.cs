@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -66,6 +67,24 @@ namespace ZendeRen.Tests
             Assert.Null(enemy.CheckLineOfSightForPlayer(180f));
             enemy.SetMovingTowardsTargetPlayer(level.Teammate);
             Assert.Null(enemy.targetPlayer);
+        }
+
+        [Fact]
+        public void TrapsSkipTheGhostButCatchTheLivingAndCorpses()
+        {
+            using Level level = NewLevel();
+            level.DieAndHaunt();
+            float speed = level.Player.movementSpeed;
+            SandSpiderWebTrap web = new GameObject("Web").AddComponent<SandSpiderWebTrap>();
+            var stay = AccessTools.Method(typeof(SandSpiderWebTrap), "OnTriggerStay");
+            stay.Invoke(web, new object[] { level.Player.thisController });
+            Assert.Equal(speed, level.Player.movementSpeed);
+            stay.Invoke(web, new object[] { level.Teammate.thisController });
+            Assert.Equal(1f, level.Teammate.movementSpeed);
+            GameObject body = new GameObject("Body", typeof(DeadBodyInfo), typeof(BoxCollider));
+            body.transform.SetParent(level.Player.transform, false);
+            stay.Invoke(web, new object[] { body.GetComponent<BoxCollider>() });
+            Assert.Equal(1f, level.Player.movementSpeed);
         }
 
         [Theory]
