@@ -67,12 +67,12 @@ public static class Abilities
         return bulb;
     }
 
-    // The ghost presses the wall key (T), types the text and Enter; returns the lettering drawn.
-    public static TMPro.TextMeshPro Write(Level level, string text)
+    // The ghost presses the wall key (T), types the text and Enter (or Escape); returns the lettering drawn.
+    public static TMPro.TextMeshPro Write(Level level, string text, Key end = Key.Enter)
     {
         level.Tap(Key.T);
         Keyboard.current.Type(text);
-        level.Tap(Key.Enter);
+        level.Tap(end);
         level.Frames(3);
         return GameObject.Find("DeadButEmployed wall message")?.GetComponent<TMPro.TextMeshPro>();
     }
@@ -207,8 +207,10 @@ public static class Abilities
         RoundManager.Instance.allPoweredLightsAnimators.Clear();
         Drop(bulb);
 
-        Console.WriteLine("== Wall: the ghost faces a wall 2 m ahead, presses T, types a message and Enter");
+        Console.WriteLine("== Wall: the ghost faces a wall 2 m ahead, presses T, types and Escape, then T, a message and Enter");
         GameObject wall = Place(level, "Wall", 2f, new Vector3(6f, 6f, 0.3f));
+        bool drawn = Write(level, "boo", Key.Escape);
+        Console.WriteLine($"after Escape: wall editor open {(bool)GameObject.Find("DeadButEmployed wall editor")}, wall message drawn {drawn}, game menu open {level.Player.quickMenuManager.isMenuOpen}");
         TMPro.TextMeshPro lettering = Write(level, "get out");
         Console.WriteLine(lettering ? $"wall message \"{lettering.text}\" at {lettering.transform.position} in font {lettering.font?.name}, outline {lettering.outlineWidth}, {lettering.transform.childCount} drips" : "no wall message");
         Drop(wall.transform);

@@ -86,6 +86,7 @@ public sealed class Level : IDisposable
         player.gameObject.AddComponent<NetworkObject>().Spawn();
         player.isPlayerControlled = true;
         player.thisController = player.gameObject.AddComponent<CharacterController>();
+        player.quickMenuManager = player.gameObject.AddComponent<QuickMenuManager>();
         player.gameplayCamera = new GameObject(name + " camera").AddComponent<Camera>();
         player.gameplayCamera.transform.SetParent(player.transform, false);
         player.gameplayCamera.transform.localPosition = new Vector3(0f, 1.6f, 0f);
@@ -100,10 +101,15 @@ public sealed class Level : IDisposable
         for (int i = 0; i < count; i++) EngineLoop.Frame(0.02f);
     }
 
-    // Presses and releases a key within one frame.
+    // Presses and releases a key within one frame. Escape is also the game's menu press, which the
+    // input system hands to the local player before anything else of that frame sees the key.
     public void Tap(Key key)
     {
-        Frames(1, () => Keyboard.current.Press(key));
+        Frames(1, () =>
+        {
+            Keyboard.current.Press(key);
+            if (key == Key.Escape) Player.OpenMenu_performed(new InputAction.CallbackContext(Keyboard.current.escapeKey));
+        });
         Keyboard.current.Release(key);
     }
 

@@ -384,6 +384,7 @@ namespace UnityEngine.InputSystem
         /// <summary>What a callback receives.</summary>
         public struct CallbackContext
         {
+            public CallbackContext(InputControl control) { this.control = control; }
             public InputControl control { get; }
         }
     }

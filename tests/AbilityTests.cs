@@ -48,6 +48,20 @@ namespace ZendeRen.Tests
         }
 
         [Fact]
+        public void EscapeCancelsTheWallEditorAndOnlyALivingPlayerOpensTheGameMenu()
+        {
+            using Level level = GhostTests.NewLevel();
+            level.Tap(UnityEngine.InputSystem.Key.Escape);
+            Assert.True(level.Player.quickMenuManager.isMenuOpen);
+            level.Player.quickMenuManager.isMenuOpen = false;
+            level.DieAndHaunt();
+            Abilities.Place(level, "Wall", 2f, new Vector3(6f, 6f, 0.3f));
+            Assert.Null(Abilities.Write(level, "boo", UnityEngine.InputSystem.Key.Escape));
+            Assert.Null(GameObject.Find("DeadButEmployed wall editor"));
+            Assert.False(level.Player.quickMenuManager.isMenuOpen);
+        }
+
+        [Fact]
         public void ValveOpensThenCloses()
         {
             using Level level = Haunted();
