@@ -1488,6 +1488,9 @@ namespace ZendeRen
             bool passage = false;
             if (failure == Failure.None)
                 failure = Execute(sender, state, message, now, out passage);
+            // Only successful actions that are not passages spend energy and start a cooldown.
+            if (failure == Failure.None && !passage)
+                state.Energy.Commit(ability, now);
 
             // Successful entrances, elevator rides and carry use, throw or drop send no result;
             // every other outcome reports its failure and either the remaining cooldown or the
@@ -1523,8 +1526,9 @@ namespace ZendeRen
 
             Ability ability = message.Ability;
             AbilityRule rule = rules[ability];
-            if (!rule.Enabled)
-                return Failure.Unavailable;
+            Failure ready = state.Energy.Check(ability, now);
+            if (ready != Failure.None)
+                return ready;
 
             direction.Normalize();
             // Door order: entrance pass, elevator button, locked-door refusal, then ship controls,
