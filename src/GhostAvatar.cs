@@ -518,9 +518,10 @@ internal sealed class GhostAvatar : System.IDisposable
             copy = new GameObject(source.name).transform;
             copy.gameObject.SetActive(source.gameObject.activeSelf);
             copies.Add(source, copy);
-            // Transforms under the player keep their local pose and recreate their parent chain
-            // first, so the hierarchy and animation paths match.
-            if (source.IsChildOf(original) && source.parent != null)
+            // Transforms under the player, and those whose parent is already copied, keep their
+            // local pose and recreate their parent chain first, so the hierarchy and animation
+            // paths match.
+            if (source.parent != null && (source.IsChildOf(original) || copies.ContainsKey(source.parent)))
             {
                 copy.SetParent(Copy(source.parent), false);
                 copy.SetLocalPositionAndRotation(source.localPosition, source.localRotation);
@@ -528,8 +529,8 @@ internal sealed class GhostAvatar : System.IDisposable
             }
             else
             {
-                // Transforms outside the player, such as a replacement model, hang directly under
-                // root. Their world pose is expressed in the player's space and their scale
+                // Tops of trees outside the player, such as a replacement model, hang directly
+                // under root. Their world pose is expressed in the player's space and their scale
                 // divided by the player's, so world scale 2 under a player of scale 2 becomes
                 // local scale 1, and root's scale restores it.
                 copy.SetParent(root, false);
