@@ -169,14 +169,15 @@ internal sealed class GhostCarry
 
     /// <summary>
     /// An item name is returned only for an accepted reservation. A reservation is refused when
-    /// expired, unavailable, already held by this holder, or in flight.
+    /// expired, unavailable or not grabbable (another holder's reservation clears the flag),
+    /// already held by this holder, or in flight.
     /// </summary>
     public string Apply(Packet effect, double now)
     {
         var item = GhostWorld.Resolve<GrabbableObject>(effect.Target);
         if (effect.Preset == Reserve)
         {
-            if (effect.Until <= now || !Available(item) || held.ContainsKey(effect.Actor) || flying.ContainsKey(effect.Target))
+            if (effect.Until <= now || !Available(item) || !item.grabbable || held.ContainsKey(effect.Actor) || flying.ContainsKey(effect.Target))
                 return null;
             var slot = new Reservation(effect, item);
             held.Add(effect.Actor, slot);
