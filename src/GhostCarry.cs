@@ -407,9 +407,9 @@ internal sealed class GhostCarry {
 	/// the first valid landing.
 	/// </summary>
 	static Vector3 FindMineLanding(Reservation slot, StartOfRound round, GhostWorld world, bool keepInside, Vector3 from, Vector3 origin) {
-		for (float radius = 0.6f; radius <= 1.8f; radius += .6f)
+		for (int ring = 1; ring <= 3; ring++)
 			for (int spoke = 0; spoke < 8; spoke++) {
-				var candidate = origin + Quaternion.Euler(0, spoke * 45, 0) * Vector3.forward * radius;
+				var candidate = origin + Quaternion.Euler(0, spoke * 45, 0) * Vector3.forward * (ring * .6f);
 				if (TryDropFloor(slot, round, candidate, world, keepInside, out var landing) && !GhostDoorway.BlocksItem(round, from, landing, slot.ThrowRadius)) return landing;
 			}
 		return origin; // there is no lawful mine landing here; stale-slot denial, never overlap.
