@@ -145,10 +145,15 @@ internal sealed class GhostCarry
             && drop.normal.y >= .55f && IsAboard(round, origin) == IsAboard(round, drop.point))
             result = drop.point + Vector3.up * item.itemProperties.verticalOffset;
         // A throw becomes a plain drop when no landing spot was found, when it would move less
-        // than about .39 (squared .15), or when its straight path is blocked.
-        if (directional && (result == origin || (result - motionStart).sqrMagnitude < .15f
-            || Physics.Linecast(motionStart, result + Vector3.up * .12f, mask, QueryTriggerInteraction.Ignore)))
+        // than about .39 (squared .15), or when its straight path is blocked; a blocked throw
+        // returns the item to where it was taken instead of past the obstacle.
+        if (directional && (result == origin || (result - motionStart).sqrMagnitude < .15f))
             directional = false;
+        else if (directional && Physics.Linecast(motionStart, result + Vector3.up * .12f, mask, QueryTriggerInteraction.Ignore))
+        {
+            directional = false;
+            result = origin;
+        }
         var method = directional ? Toss : Drop;
         if (directional && IsEgg(item))
         {
