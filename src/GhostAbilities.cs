@@ -414,19 +414,19 @@ namespace ZendeRen
             // pressed this frame is sent.
             if (carry.CanUseItem(network.LocalId) && BindingPressed(config.ActivateCarriedItem.Value))
             {
-                SendAction(player, Ability.Carry, string.Empty, 2);
+                SendAction(player, Ability.Carry, string.Empty, GhostCarry.UseRequest);
                 return;
             }
 
             if (carry.CanThrowItem(network.LocalId) && BindingPressed(config.ThrowCarriedItem.Value))
             {
-                SendAction(player, Ability.Carry, string.Empty, 1);
+                SendAction(player, Ability.Carry, string.Empty, GhostCarry.ThrowRequest);
                 return;
             }
 
             if (carry.HasItem(network.LocalId) && BindingPressed(config.DropCarriedItem.Value))
             {
-                SendAction(player, Ability.Carry, string.Empty, 3);
+                SendAction(player, Ability.Carry, string.Empty, GhostCarry.DropRequest);
                 return;
             }
 
@@ -1566,7 +1566,7 @@ namespace ZendeRen
             if (ability == Ability.Carry && message.Preset != 0 && carry.HasItem(sender))
             {
                 passage = true;
-                if (message.Preset == 2)
+                if (message.Preset == GhostCarry.UseRequest)
                 {
                     Packet used = carry.Use(sender, state.Player, round, eye, direction, network.ServerTime);
                     if (used == null)
@@ -1575,8 +1575,8 @@ namespace ZendeRen
                     return Failure.None;
                 }
 
-                bool throwing = message.Preset == 1 && carry.CanThrowItem(sender);
-                if (message.Preset != 3 && !throwing)
+                bool throwing = message.Preset == GhostCarry.ThrowRequest && carry.CanThrowItem(sender);
+                if (message.Preset != GhostCarry.DropRequest && !throwing)
                     return Failure.Target;
 
                 if (!ReleaseItem(sender, throwing ? eye : body + Vector3.up * 0.65f, throwing ? direction : Vector3.zero, false, false))
