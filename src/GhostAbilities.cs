@@ -1351,7 +1351,7 @@ namespace ZendeRen
             if (now >= state.NextReveal)
             {
                 state.NextReveal = NextRevealTime(now);
-                state.RevealUntil = now + 15d;
+                state.RevealUntil = now + GhostTiming.RevealSeconds;
                 PublishPresence(subject, state, false);
                 return;
             }
