@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using System.Reflection;
-using BepInEx.Bootstrap;
-using Dissonance;
 using GameNetcodeStuff;
 using HarmonyLib;
 using UnityEngine;
