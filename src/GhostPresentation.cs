@@ -112,9 +112,8 @@ namespace ZendeRen
             }
             if (!voiceCue)
             {
-                int samples = VoiceCueSamples;
-                float[] buffer = new float[samples];
-                for (int i = 0; i < samples; i++)
+                float[] buffer = new float[VoiceCueSamples];
+                for (int i = 0; i < VoiceCueSamples; i++)
                 {
                     float t = (float)i / VoiceCueRate;
                     // A linear attack reaches 1 after 1.25 ms, then exp(-90t) decays to about
@@ -125,7 +124,7 @@ namespace ZendeRen
                         (Mathf.Sin(t * 2f * Mathf.PI * 920f) + 0.28f * Mathf.Sin(t * 2f * Mathf.PI * 1460f));
                 }
                 // A mono, non-streamed clip at 24000 Hz.
-                voiceCue = AudioClip.Create("Ghost voice opened", samples, 1, VoiceCueRate, false);
+                voiceCue = AudioClip.Create("Ghost voice opened", VoiceCueSamples, 1, VoiceCueRate, false);
                 voiceCue.SetData(buffer, 0);
             }
             voiceCueSource.PlayOneShot(voiceCue);
