@@ -128,12 +128,12 @@ namespace ZendeRen
             }
             // Never reuse a figure across different players: after a reconnect the target id may belong to
             // a different player object.
-            if (figures.TryGetValue(update.Target, out var reused) && reused.Player != player)
+            if (figures.TryGetValue(update.Target, out var figure) && figure.Player != player)
             {
                 Remove(update.Target);
-                reused = null;
+                figure = null;
             }
-            if (reused == null)
+            if (figure == null)
             {
                 // Capture refuses dead players, so a player with no cached appearance is captured
                 // directly here as a fallback. That path does not record an appearance key.
@@ -148,13 +148,13 @@ namespace ZendeRen
                     }
                     appearances[player] = look;
                 }
-                reused = new Figure(look, player);
-                figures.Add(update.Target, reused);
+                figure = new Figure(look, player);
+                figures.Add(update.Target, figure);
             }
 
             // Tick reads this stored packet every frame. LastSeen feeds the Timeout check.
-            reused.Update = update;
-            reused.LastSeen = Time.unscaledTimeAsDouble;
+            figure.Update = update;
+            figure.LastSeen = Time.unscaledTimeAsDouble;
         }
 
         public void Tick(double serverTime)
