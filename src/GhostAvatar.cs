@@ -387,10 +387,10 @@ internal sealed class GhostAvatar : System.IDisposable
         material.name = original.name + " (Ghost)";
         // Tint properties are picked separately because the shader may change: the colour is read
         // from the original and written to the clone's tint.
-        int property = Tint(original);
-        int targetProperty = Tint(material);
-        var color = original.HasProperty(property) ? original.GetColor(property) : Color.white;
-        if (material.HasProperty(targetProperty)) material.SetColor(targetProperty, Fade(color, UsesAlpha(original)));
+        int sourceTint = Tint(original);
+        int targetTint = Tint(material);
+        var color = original.HasProperty(sourceTint) ? original.GetColor(sourceTint) : Color.white;
+        if (material.HasProperty(targetTint)) material.SetColor(targetTint, Fade(color, UsesAlpha(original)));
         if (material.HasProperty(AlphaCutoffEnable) && material.GetFloat(AlphaCutoffEnable) > 0f && material.HasProperty(AlphaCutoff))
             material.SetFloat(AlphaCutoff, material.GetFloat(AlphaCutoff) * Opacity);
         if (material.HasProperty("_EnableBlendModePreserveSpecularLighting"))
@@ -534,9 +534,9 @@ internal sealed class GhostAvatar : System.IDisposable
                 copy.SetParent(root, false);
                 copy.SetLocalPositionAndRotation(original.InverseTransformPoint(source.position),
                     Quaternion.Inverse(original.rotation) * source.rotation);
-                var parent = original.lossyScale;
+                var playerScale = original.lossyScale;
                 var scale = source.lossyScale;
-                copy.localScale = new Vector3(scale.x / parent.x, scale.y / parent.y, scale.z / parent.z);
+                copy.localScale = new Vector3(scale.x / playerScale.x, scale.y / playerScale.y, scale.z / playerScale.z);
             }
             return copy;
         }
