@@ -129,9 +129,9 @@ namespace ZendeRen
             // seconds of unscaled time: if the first goes out at t=10.0, the next can go at 12.0.
             if (!Online || Server || compatibleHost || Time.unscaledTimeAsDouble < nextHello) return;
             nextHello = Time.unscaledTimeAsDouble + 2d;
-            // 0ul is the server's client id in Netcode. The text must equal the host's literal
-            // exactly, or the host ignores the hello without replying.
-            Send(0ul, new Packet { Type = Message.Handshake, Text = "1.7.3" }, false);
+            // ServerClientId is the server's client id in Netcode. The text must equal the host's
+            // literal exactly, or the host ignores the hello without replying.
+            Send(NetworkManager.ServerClientId, new Packet { Type = Message.Handshake, Text = "1.7.3" }, false);
         }
 
         /// <summary>
@@ -142,7 +142,7 @@ namespace ZendeRen
         public void RefreshWorld()
         {
             if (!Server && Online && compatibleHost)
-                Send(0ul, new Packet { Type = Message.Handshake, Text = "1.7.3" }, false);
+                Send(NetworkManager.ServerClientId, new Packet { Type = Message.Handshake, Text = "1.7.3" }, false);
         }
 
         /// <summary>
@@ -177,7 +177,7 @@ namespace ZendeRen
         {
             if (!Online) return;
             if (Server) { if (Allow(LocalId, packet.Type)) owner.ReceiveFromClient(LocalId, packet); }
-            else if (compatibleHost) Send(0ul, packet, sequenced);
+            else if (compatibleHost) Send(NetworkManager.ServerClientId, packet, sequenced);
         }
 
         /// <summary>
@@ -217,7 +217,7 @@ namespace ZendeRen
             // The host accepts only ids currently in ConnectedClients; a client accepts only
             // frames from server id 0.
             if (Server) { if (!manager.ConnectedClients.ContainsKey(sender)) return; }
-            else if (sender != 0ul) return;
+            else if (sender != NetworkManager.ServerClientId) return;
 
             byte[] bytes = new byte[count];
             reader.ReadBytesSafe(ref bytes, count, 0);
@@ -852,8 +852,8 @@ namespace ZendeRen
             if (manager.IsServer)
                 messaging.SendNamedMessage(channel, clients, writer, delivery);
             else if (clients != null && clients.Count == 1 &&
-                clients[0] == 0ul)
-                messaging.SendNamedMessage(channel, 0ul, writer, delivery);
+                clients[0] == NetworkManager.ServerClientId)
+                messaging.SendNamedMessage(channel, NetworkManager.ServerClientId, writer, delivery);
         }
     }
 }
