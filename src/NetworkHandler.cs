@@ -130,8 +130,8 @@ namespace ZendeRen
             if (!Online || Server || compatibleHost || Time.unscaledTimeAsDouble < nextHello) return;
             nextHello = Time.unscaledTimeAsDouble + 2d;
             // ServerClientId is the server's client id in Netcode. The text must equal the host's
-            // literal exactly, or the host ignores the hello without replying.
-            Send(NetworkManager.ServerClientId, new Packet { Type = Message.Handshake, Text = "1.7.3" }, false);
+            // Plugin.Version exactly, or the host ignores the hello without replying.
+            Send(NetworkManager.ServerClientId, new Packet { Type = Message.Handshake, Text = Plugin.Version }, false);
         }
 
         /// <summary>
@@ -142,7 +142,7 @@ namespace ZendeRen
         public void RefreshWorld()
         {
             if (!Server && Online && compatibleHost)
-                Send(NetworkManager.ServerClientId, new Packet { Type = Message.Handshake, Text = "1.7.3" }, false);
+                Send(NetworkManager.ServerClientId, new Packet { Type = Message.Handshake, Text = Plugin.Version }, false);
         }
 
         /// <summary>
@@ -235,11 +235,11 @@ namespace ZendeRen
                 if (!Allow(sender, packet.Type)) return;
                 if (packet.Type == Message.Handshake)
                 {
-                    if (packet.Text != "1.7.3") return;
+                    if (packet.Text != Plugin.Version) return;
                     // HashSet.Add returns false for a repeat, so the reply and SyncPeer run on
                     // every handshake while the log line appears once per id.
                     bool first = peers.Add(sender);
-                    Send(sender, new Packet { Type = Message.HandshakeResponse, Text = "1.7.3" }, false);
+                    Send(sender, new Packet { Type = Message.HandshakeResponse, Text = Plugin.Version }, false);
                     owner.SyncPeer(sender);
                     if (first) owner.Info("Compatible peer " + sender);
                 }
@@ -249,7 +249,7 @@ namespace ZendeRen
             {
                 // Only a reply with the exact text marks the host compatible; before that, every
                 // other host packet is discarded.
-                if (packet.Type == Message.HandshakeResponse && packet.Text == "1.7.3")
+                if (packet.Type == Message.HandshakeResponse && packet.Text == Plugin.Version)
                 {
                     if (!compatibleHost) owner.Info("Compatible host");
                     compatibleHost = true;
