@@ -116,8 +116,7 @@ namespace ZendeRen
                 {
                     manager = next;
                     messaging = manager.CustomMessagingManager;
-                    messaging.RegisterNamedMessageHandler(
-                        Channel, new CustomMessagingManager.HandleNamedMessageDelegate(Receive));
+                    messaging.RegisterNamedMessageHandler(Channel, Receive);
                     // Paired with the removal in Dispose; without it, the peers and budgets of
                     // departed clients would stay behind.
                     manager.OnClientDisconnectCallback += Disconnected;
