@@ -776,7 +776,7 @@ namespace ZendeRen
         private static readonly System.Reflection.MethodInfo Multiple =
             typeof(CustomMessagingManager).GetMethod(
                 "SendNamedMessage", new Type[] {
-                    typeof(string), typeof(System.Collections.Generic.IReadOnlyList<ulong>),
+                    typeof(string), typeof(IReadOnlyList<ulong>),
                     typeof(FastBufferWriter), typeof(NetworkDelivery) });
 
         public static void Register(HarmonyLib.Harmony harmony, BepInEx.Logging.ManualLogSource log)
@@ -807,10 +807,10 @@ namespace ZendeRen
         /// instance that was the call's receiver becomes SendVoiceClip's first argument, followed
         /// by the original four.
         /// </summary>
-        private static System.Collections.Generic.IEnumerable<HarmonyLib.CodeInstruction>
-            Transpiler(System.Collections.Generic.IEnumerable<HarmonyLib.CodeInstruction> instructions)
+        private static IEnumerable<HarmonyLib.CodeInstruction>
+            Transpiler(IEnumerable<HarmonyLib.CodeInstruction> instructions)
         {
-            var result = new System.Collections.Generic.List<HarmonyLib.CodeInstruction>(instructions);
+            var result = new List<HarmonyLib.CodeInstruction>(instructions);
             int replaced = 0;
             foreach (var instruction in result)
             {
@@ -843,7 +843,7 @@ namespace ZendeRen
         /// </summary>
         private static void SendVoiceClip(
             CustomMessagingManager messaging, string channel,
-            System.Collections.Generic.IReadOnlyList<ulong> clients,
+            IReadOnlyList<ulong> clients,
             FastBufferWriter writer, NetworkDelivery delivery)
         {
             NetworkManager manager = NetworkManager.Singleton;
