@@ -10,6 +10,7 @@
  * crosshair.
  */
 using System;
+using System.Collections.Generic;
 using GameNetcodeStuff;
 using HarmonyLib;
 using Unity.Netcode;
@@ -56,20 +57,20 @@ internal sealed class GhostCarry {
 	/// held is keyed by holder id and flying by target NetworkObjectId; a target still in flying
 	/// cannot be reserved again.
 	/// </summary>
-	readonly System.Collections.Generic.Dictionary<ulong, Reservation> held = new(), flying = new();
+	readonly Dictionary<ulong, Reservation> held = new(), flying = new();
 	/// <summary>
 	/// Holds finished flight keys so Tick can remove them after it has enumerated flying.
 	/// </summary>
-	readonly System.Collections.Generic.List<ulong> arrived = [];
+	readonly List<ulong> arrived = [];
 	/// <summary>
 	/// Targets that cannot be taken again until Clear: released objects, items reported Unavailable
 	/// and placed mines.
 	/// </summary>
-	readonly System.Collections.Generic.HashSet<NetworkBehaviour> dropped = [];
+	readonly HashSet<NetworkBehaviour> dropped = [];
 	/// <summary>
 	/// Last placement packet per mine, replayed by ActiveEffects.
 	/// </summary>
-	readonly System.Collections.Generic.Dictionary<Landmine, Packet> placedMines = [];
+	readonly Dictionary<Landmine, Packet> placedMines = [];
 	readonly System.Random holdRandom = new();
 	/// <summary>
 	/// Reservation number; every later packet for a hold must carry the same Number to match it.
@@ -95,7 +96,7 @@ internal sealed class GhostCarry {
 		public readonly Bounds MeshBounds;
 		public readonly Vector3 Scale;
 		readonly bool grabbable, enemyGrabbable;
-		readonly System.Collections.Generic.List<Collider> colliders = [];
+		readonly List<Collider> colliders = [];
 		public Reservation(Packet effect, GrabbableObject item, Landmine mine) {
 			Effect = effect;
 			// Ready is set by Take from whether the holder was in the facility, so containment
@@ -319,12 +320,12 @@ internal sealed class GhostCarry {
 	/// Emits unavailable markers, then placements, then each reservation followed by its pose,
 	/// which Move accepts only after the reservation exists.
 	/// </summary>
-	public System.Collections.Generic.IEnumerable<Packet> ActiveEffects(uint round) {
+	public IEnumerable<Packet> ActiveEffects(uint round) {
 		foreach (var target in dropped) if (target is GrabbableObject item && item && target.IsSpawned) yield return new Packet { Type = Message.WorldEffect, Ability = Ability.Carry, Round = round, Preset = Unavailable, Target = target.NetworkObjectId }; // protect the footprint, never the inventory state.
 		foreach (var placed in placedMines) if (GhostMine.Available(placed.Key)) yield return placed.Value; // preserve late placement independently of the reserve/flight packets.
 		foreach (var slot in held.Values) { yield return slot.Effect; if (slot.Pose != null) yield return slot.Pose; }
 	}
-	public void Tick(double now, ulong localPlayer, GameNetcodeStuff.PlayerControllerB player, GhostGrip grip, StartOfRound round, GhostWorld world) {
+	public void Tick(double now, ulong localPlayer, PlayerControllerB player, GhostGrip grip, StartOfRound round, GhostWorld world) {
 		// Frame-rate independent smoothing: at 60 fps, 1 − e^(−19/60) ≈ .27 of the remaining gap
 		// per frame.
 		float follow = 1 - Mathf.Exp(-19f * Time.unscaledDeltaTime);
