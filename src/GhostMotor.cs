@@ -35,8 +35,8 @@ namespace ZendeRen
         /// <summary>
         /// Reads the player's private positionOfDeath field through a Harmony field reference.
         /// </summary>
-        private static readonly HarmonyLib.AccessTools.FieldRef<PlayerControllerB, Vector3>
-            PositionOfDeath = HarmonyLib.AccessTools.FieldRefAccess<PlayerControllerB, Vector3>("positionOfDeath");
+        private static readonly AccessTools.FieldRef<PlayerControllerB, Vector3>
+            PositionOfDeath = AccessTools.FieldRefAccess<PlayerControllerB, Vector3>("positionOfDeath");
         /// <summary>
         /// Three rings of eight directions give 24 candidate points, tried innermost first.
         /// </summary>
