@@ -170,8 +170,7 @@ internal sealed class GhostCarry {
 		var item = FindTarget(target);
 		if (!item || held.ContainsKey(holder)) return null;
 		// Until is now plus 10 to 15 seconds: a random draw of .4 gives now + 12.
-		var effect = new Packet { Type = Message.WorldEffect, Ability = Ability.Carry, Preset = Reserve, Actor = holder, Target = item.NetworkObjectId, Round = round, Number = ++nextReservation, Until = now + MinHoldSeconds + (holdRandom.NextDouble() * (MaxHoldSeconds - MinHoldSeconds)), Ready = inFacility, Position = GhostWorld.PointOf(item is Landmine mine ? mine.NetworkObject.transform.position : item.transform.position) };
-		return effect;
+		return new Packet { Type = Message.WorldEffect, Ability = Ability.Carry, Preset = Reserve, Actor = holder, Target = item.NetworkObjectId, Round = round, Number = ++nextReservation, Until = now + MinHoldSeconds + (holdRandom.NextDouble() * (MaxHoldSeconds - MinHoldSeconds)), Ready = inFacility, Position = GhostWorld.PointOf(item is Landmine mine ? mine.NetworkObject.transform.position : item.transform.position) };
 	}
 	/// <summary>
 	/// True only once a pose exists and a door lies between the eye and the last pose, with .06
