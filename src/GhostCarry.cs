@@ -219,7 +219,7 @@ internal sealed class GhostCarry {
 		if (!held.TryGetValue(holder, out var slot) || !Available(slot) || now < slot.NextUse) return null;
 		var packet = new Packet { Type = Message.WorldEffect, Ability = Ability.Carry, Preset = Activate, Round = slot.Effect.Round, Number = slot.Effect.Number, Actor = holder, Target = slot.Effect.Target, Position = GhostWorld.PointOf(LastPosition(slot)), Until = slot.Effect.Until };
 		if (!GhostItemUse.TryUse(slot.Item, player, round, eye, direction, packet)) return null;
-		slot.NextUse = now + .9f;
+		slot.NextUse = now + GhostItemUse.Interval;
 		return packet;
 	}
 	/// <summary>
