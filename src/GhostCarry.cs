@@ -126,7 +126,7 @@ internal sealed class GhostCarry {
 					if (!collider.isTrigger) { var extent = collider.bounds.extents; radius = Mathf.Max(radius, Mathf.Min(extent.x, extent.z)); }
 					colliders.Add(collider); collider.enabled = false;
 				}
-			ThrowRadius = Mathf.Min(radius, FlightSeconds);
+			ThrowRadius = Mathf.Min(radius, .42f);
 		}
 		public void SetPosition(Vector3 point, bool sync = true) {
 			// Items move through AbilityWorld; mines move their transform, and SyncTransforms lets
