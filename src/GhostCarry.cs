@@ -201,7 +201,7 @@ internal sealed class GhostCarry {
 		position = eye + delta;
 		// A sphere cast of ThrowRadius from the eye stops the object 4 cm short of the first solid
 		// surface.
-		if (delta.sqrMagnitude > .0001f && Physics.SphereCast(eye, slot.ThrowRadius, delta, out var shield, delta.magnitude, GhostMotor.CollisionMask(round), QueryTriggerInteraction.Ignore)) position = eye + delta.normalized * Mathf.Max(0, shield.distance - .04f);
+		if (delta.sqrMagnitude > .0001f && Physics.SphereCast(eye, slot.ThrowRadius, delta, out var hit, delta.magnitude, GhostMotor.CollisionMask(round), QueryTriggerInteraction.Ignore)) position = eye + delta.normalized * Mathf.Max(0, hit.distance - .04f);
 		var start = LastPosition(slot);
 		if (GhostDoorway.BlocksItem(round, start, position, slot.ThrowRadius) || slot.StaysInside && !StaysInside(world, PickupPosition(slot), start, position)) position = start; // body door owns the item too.
 	}
