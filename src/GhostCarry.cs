@@ -435,10 +435,10 @@ internal sealed class GhostCarry {
 // Hold geometry must be existing gameplay state, not predicted motion: map either full orthogonal x/y/z mesh extent to screen.
 internal static class GhostCarryClearance {
 	/// <summary>
-	/// Radius is the crosshair clearance, Track the minimum forward distance of the near face, and
-	/// BottomOnly the largest downward shift.
+	/// Radius is the crosshair clearance, NearFaceDistance the minimum forward distance of the near
+	/// face, and MaxDrop the largest downward shift.
 	/// </summary>
-	const float Radius = .075f, Track = .23f, BottomOnly = .6f;
+	const float Radius = .075f, NearFaceDistance = .23f, MaxDrop = .6f;
 	/// <summary>
 	/// Returns the item-space box around the eight corners of each enabled mesh or skinned
 	/// renderer; with no such renderer it is a zero-size box at the origin.
@@ -468,11 +468,11 @@ internal static class GhostCarryClearance {
 		var point = cameraBasis * delta + gripBasis * Vector3.Scale(mesh.center, scale);
 		var reach = Abs(gripBasis * (Vector3.right * size.x * .5f)) + Abs(gripBasis * (Vector3.up * size.y * .5f)) + Abs(gripBasis * (Vector3.forward * size.z * .5f));
 		// Pushes the item forward until its near face is .23 ahead of the camera, by 0 to .5 m.
-		float distance = Mathf.Clamp(Track - point.z + reach.z, 0, 0.5f);
+		float distance = Mathf.Clamp(NearFaceDistance - point.z + reach.z, 0, 0.5f);
 		float drop = 0;
 		// An item centred at y −.1 with reach .2 covering the crosshair drops by −.1 + .2 + .075 =
 		// .175, leaving its top .075 below the centre.
-		if (Mathf.Abs(point.x) - reach.x < Radius && point.y - reach.y < Radius) drop = Mathf.Clamp(point.y + reach.y + Radius, 0, BottomOnly);
+		if (Mathf.Abs(point.x) - reach.x < Radius && point.y - reach.y < Radius) drop = Mathf.Clamp(point.y + reach.y + Radius, 0, MaxDrop);
 		return delta + view * new Vector3(0, -drop, distance);
 	}
 	static Vector3 Abs(Vector3 v) { return new(Mathf.Abs(v.x), Mathf.Abs(v.y), Mathf.Abs(v.z)); }
