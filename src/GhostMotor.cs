@@ -216,12 +216,12 @@ namespace ZendeRen
         public static bool TrySpawnPosition(PlayerControllerB player, StartOfRound round, Vector3 death, out Vector3 standing)
         {
             standing = default;
-            CharacterController t = player.thisController;
+            CharacterController controller = player.thisController;
             int mask = CollisionMask(round);
-            if (!t || !t.gameObject.activeInHierarchy || mask == 0) return false;
+            if (!controller || !controller.gameObject.activeInHierarchy || mask == 0) return false;
             // The ray starts 0.32 above the point and is 4.32 long, so ground up to 4 units below
             // the death point qualifies.
-            if (TryStandingPosition(t, death, mask, out standing, 0.32f, 4.32f))
+            if (TryStandingPosition(controller, death, mask, out standing, 0.32f, 4.32f))
                 return true;
             // Line of sight is tested 0.85 above ground level, so a candidate behind a wall is
             // skipped even when it has floor.
@@ -234,7 +234,7 @@ namespace ZendeRen
                     Vector3 target = death + Quaternion.Euler(0f, side * 45f, 0f) * Vector3.forward * radius;
                     if (!Physics.Linecast(death + rayOrigin, target + rayOrigin, mask,
                             QueryTriggerInteraction.Ignore) &&
-                        TryStandingPosition(t, target, mask, out standing, 0.32f, 4.32f))
+                        TryStandingPosition(controller, target, mask, out standing, 0.32f, 4.32f))
                         return true;
                 }
             }
