@@ -225,14 +225,14 @@ namespace ZendeRen
                 return true;
             // Line of sight is tested 0.85 above ground level, so a candidate behind a wall is
             // skipped even when it has floor.
-            Vector3 rayOrigin = Vector3.up * 0.85f;
+            Vector3 sightOffset = Vector3.up * 0.85f;
             foreach (float radius in DeathSearchRadii)
             {
                 for (int side = 0; side < 8; side++)
                 {
                     // Example: side 2 yaws forward by 90°, giving death + (radius, 0, 0).
                     Vector3 target = death + Quaternion.Euler(0f, side * 45f, 0f) * Vector3.forward * radius;
-                    if (!Physics.Linecast(death + rayOrigin, target + rayOrigin, mask,
+                    if (!Physics.Linecast(death + sightOffset, target + sightOffset, mask,
                             QueryTriggerInteraction.Ignore) &&
                         TryStandingPosition(controller, target, mask, out standing, 0.32f, 4.32f))
                         return true;
