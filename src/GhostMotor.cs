@@ -554,14 +554,14 @@ namespace ZendeRen
             float halfHeight = Mathf.Max(radius, controller.height * Mathf.Abs(scale.y) * 0.5f);
             // Example: radius 0.4, height 2.5 and unit scale give a half height of 1.25 and a span
             // of 0.85, with the capsule centre 1.33 above the ground point.
-            Vector3 footPosition = ground.point + Vector3.up * (halfHeight + 0.08f);
+            Vector3 capsuleCenter = ground.point + Vector3.up * (halfHeight + 0.08f);
             Vector3 halfSpan = Vector3.up * (halfHeight - radius);
-            if (Physics.CheckCapsule(footPosition - halfSpan, footPosition + halfSpan, radius,
+            if (Physics.CheckCapsule(capsuleCenter - halfSpan, capsuleCenter + halfSpan, radius,
                     geometry, QueryTriggerInteraction.Ignore)) return false;
 
             // Subtracting the world-space centre offset places the transform so that the capsule
-            // centre lands on footPosition.
-            standing = footPosition - worldCenter;
+            // centre lands on capsuleCenter.
+            standing = capsuleCenter - worldCenter;
             return true;
         }
     }
