@@ -482,11 +482,11 @@ namespace ZendeRen
                 // The radius is shrunk by 0.025 so walls that already touch the capsule do not
                 // count as blocking.
                 float radius = controller.radius * Mathf.Max(Mathf.Abs(scale.x), Mathf.Abs(scale.z)) - 0.025f;
-                float toCenter = height * Mathf.Abs(scale.y) - radius;
-                float top = controller.height * Mathf.Abs(scale.y) - radius;
+                float standingTop = height * Mathf.Abs(scale.y) - radius;
+                float currentTop = controller.height * Mathf.Abs(scale.y) - radius;
                 // Only the band between the current top sphere and the standing top sphere is
                 // tested. If it is blocked, the ghost stays crouched.
-                if (Physics.CheckCapsule(bottom + Vector3.up * top, bottom + Vector3.up * toCenter,
+                if (Physics.CheckCapsule(bottom + Vector3.up * currentTop, bottom + Vector3.up * standingTop,
                         radius, geometry, QueryTriggerInteraction.Ignore)) return;
             }
             // The height and centre are changed between a doorway Reset and Prepare.
