@@ -109,7 +109,7 @@ namespace ZendeRen
     }
 
     [HarmonyPatch(typeof(PlayerControllerB), nameof(PlayerControllerB.KillPlayer),
-        new[] { typeof(UnityEngine.Vector3), typeof(bool), typeof(CauseOfDeath), typeof(int), typeof(UnityEngine.Vector3), typeof(bool) })]
+        new[] { typeof(Vector3), typeof(bool), typeof(CauseOfDeath), typeof(int), typeof(Vector3), typeof(bool) })]
     internal static class DeathPatch
     {
         // Captured before KillPlayer changes these fields, so the postfix can tell a fresh death
@@ -126,7 +126,7 @@ namespace ZendeRen
     }
 
     [HarmonyPatch(typeof(PlayerControllerB), nameof(PlayerControllerB.KillPlayerClientRpc),
-        new[] { typeof(int), typeof(bool), typeof(UnityEngine.Vector3), typeof(int), typeof(int), typeof(UnityEngine.Vector3), typeof(bool) })]
+        new[] { typeof(int), typeof(bool), typeof(Vector3), typeof(int), typeof(int), typeof(Vector3), typeof(bool) })]
     internal static class GhostRemoteAppearancePatch
     {
         private static void Prefix(int __0)
