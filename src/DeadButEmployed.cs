@@ -109,7 +109,7 @@ namespace ZendeRen {
             contracts = file.Bind("Contracts", "EnableContracts", true);
             cap = file.Bind("Economy", "MaxRewardPerRound", 100, new ConfigDescription("Team credits per round.", new AcceptableValueRange<int>(0, 10000))); deferred = file.Bind("Economy", "RewardAtRoundEnd", true);
             Toggle = KeyBind("Toggle", Key.G); NightVision = KeyBind("NightVision", Key.N); GhostVoiceKey = KeyBind("GhostVoice", Key.V);
-            this.GhostVoice = file.Bind("GhostVoice", "EnableRandomWindows", false, "Allow the living to hear you only while holding the ghost voice key during a window.");
+            GhostVoice = file.Bind("GhostVoice", "EnableRandomWindows", false, "Allow the living to hear you only while holding the ghost voice key during a window.");
             Forward = KeyBind("Forward", Key.W); Back = KeyBind("Backward", Key.S); Left = KeyBind("Left", Key.A); Right = KeyBind("Right", Key.D); Sprint = KeyBind("Sprint", Key.LeftShift); Preset = KeyBind("NextPreset", Key.Tab); Custom = KeyBind("ComposeModifier", Key.LeftAlt);
             Sensitivity = Number("Input", "MouseSensitivity", 0.13f, 0.01f, 1); HudScale = Number("HUD", "Scale", 1, 0.65f, 1.55f); HudOpacity = Number("HUD", "Opacity", 0.92f, 0.2f, 1); Effects = Number("HUD", "EffectIntensity", 1, 0, 1);
             Language = file.Bind("Localization", "Language", "en", new ConfigDescription("UI language.", new AcceptableValueList<string>("en", "ru")));
@@ -124,7 +124,7 @@ namespace ZendeRen {
             int i = (byte)ability;
             // Wall and Light cooldowns accept nothing below 60 seconds, and other abilities accept
             // 0. Carry stores its cooldown as PickupCooldown with no prefix.
-            abilities[i] = file.Bind<bool>(section, prefix + "Enabled", true); costs[i] = Number(section, prefix + "EnergyCost", cost, 0, 500); cooldowns[i] = Number(section, ability == Ability.Carry ? "PickupCooldown" : prefix + "Cooldown", cooldown, ability is Ability.Wall or Ability.Light ? 60 : 0, 180); ranges[i] = Number(section, prefix + "Range", range, 1, 25); if (ability != Ability.Door) Bindings[i] = file.Bind("Input", ability.ToString(), key, "Input System Key name, MouseLeft or MouseRight.");
+            abilities[i] = file.Bind(section, prefix + "Enabled", true); costs[i] = Number(section, prefix + "EnergyCost", cost, 0, 500); cooldowns[i] = Number(section, ability == Ability.Carry ? "PickupCooldown" : prefix + "Cooldown", cooldown, ability is Ability.Wall or Ability.Light ? 60 : 0, 180); ranges[i] = Number(section, prefix + "Range", range, 1, 25); if (ability != Ability.Door) Bindings[i] = file.Bind("Input", ability.ToString(), key, "Input System Key name, MouseLeft or MouseRight.");
         }
         public Balance Snapshot() {
             // Values are clamped again with their defaults, so NaN or out-of-range numbers from
