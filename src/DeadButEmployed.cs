@@ -240,7 +240,7 @@ namespace ZendeRen {
         public void Dispose() { StopGhost(); abilities.Dispose(); }
         public void UpdateGhost(PlayerControllerB player) {
             // Only the local player's controller drives the ghost.
-            var round = GameNetworkManager.Instance; if (!round || round.localPlayerController != player) return;
+            var manager = GameNetworkManager.Instance; if (!manager || manager.localPlayerController != player) return;
             // Movement runs before abilities so they act on this frame's position. Any exception
             // stops ghost mode instead of repeating every frame.
             try { ghost.Tick(player, !abilities.WallUiOpen, abilities.LocalConfirmed); abilities.UpdateLocal(player); }
@@ -252,7 +252,7 @@ namespace ZendeRen {
         /// Death is recorded only on the local player's change from alive to dead, so repeated
         /// calls for a dead player record nothing.
         /// </summary>
-        public void PlayerDied(PlayerControllerB player, bool wasDead, CauseOfDeath cause, bool insideFactory) { var round = GameNetworkManager.Instance; if (round && round.localPlayerController == player && !wasDead && player.isPlayerDead) { ghost.RecordDeath(cause, insideFactory); log.LogInfo("Local player died."); } }
+        public void PlayerDied(PlayerControllerB player, bool wasDead, CauseOfDeath cause, bool insideFactory) { var manager = GameNetworkManager.Instance; if (manager && manager.localPlayerController == player && !wasDead && player.isPlayerDead) { ghost.RecordDeath(cause, insideFactory); log.LogInfo("Local player died."); } }
         public void PlayerRevived(PlayerControllerB player, bool wasDead) { if (wasDead && player && !player.isPlayerDead) log.LogInfo("Local player returned to life."); }
     }
 }
