@@ -232,11 +232,11 @@ namespace ZendeRen
             {
                 SendAction(player, Ability.Carry, string.Empty, 1);
             }
-            else if (BindingPressed(config.Bindings[6].Value))
+            else if (BindingPressed(config.Bindings[(byte)Ability.Carry].Value))
             {
                 SendAction(player, Ability.Carry, string.Empty);
             }
-            else if (Binding(config.Bindings[3].Value) is ButtonControl wallBinding
+            else if (Binding(config.Bindings[(byte)Ability.Wall].Value) is ButtonControl wallBinding
                 && wallBinding.wasPressedThisFrame)
             {
                 OpenWallUi(wallBinding);
@@ -249,7 +249,7 @@ namespace ZendeRen
             {
                 SendAction(player, Ability.Door, string.Empty);
             }
-            else if (BindingPressed(config.Bindings[2].Value))
+            else if (BindingPressed(config.Bindings[(byte)Ability.Light].Value))
             {
                 SendAction(player, Ability.Light, string.Empty);
             }
