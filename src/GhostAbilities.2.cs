@@ -484,7 +484,7 @@ namespace ZendeRen
                     {
                         // After a rejection the next registration attempt waits 1.5 s instead of
                         // the usual 0.9 s.
-                        nextRegistration = Time.unscaledTimeAsDouble + RevealLength;
+                        nextRegistration = Time.unscaledTimeAsDouble + 1.5;
                         Feedback(config.Language.Value == "ru"
                             ? "Хост не нашёл безопасное место появления"
                             : "Host could not find a safe spawn");
