@@ -374,7 +374,7 @@ namespace ZendeRen
         }
 
         private void SendAction(PlayerControllerB player, Ability ability, string text,
-            byte doorMode = 0)
+            byte requestMode = 0)
         {
             // A fresh pose goes out first, and its sequence travels in Target so the host can
             // order the action against it.
@@ -386,7 +386,7 @@ namespace ZendeRen
                 Motion = ++actionSequence, Ability = ability, Target = poseSequence,
                 Position = GhostWorld.PointOf(camera.position),
                 Direction = GhostWorld.PointOf(camera.forward),
-                Preset = ability == Ability.Wall ? preset : doorMode, Text = text
+                Preset = ability == Ability.Wall ? preset : requestMode, Text = text
             });
         }
 
