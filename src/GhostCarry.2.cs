@@ -116,7 +116,7 @@ internal sealed class GhostCarry
             Until = slot.Effect.Until,
         };
         if (!GhostItemUse.TryUse(slot.Item, player, round, eye, direction, effect)) return null;
-        slot.NextUse = now + .9f;
+        slot.NextUse = now + GhostItemUse.Interval;
         return effect;
     }
 
