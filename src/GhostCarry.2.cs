@@ -330,7 +330,7 @@ internal sealed class GhostCarry
                 colliders.Add(collider);
                 collider.enabled = false;
             }
-            ThrowRadius = Mathf.Min(radius, FlightSeconds);
+            ThrowRadius = Mathf.Min(radius, .42f);
         }
 
         public void Restore()
