@@ -136,10 +136,10 @@ internal sealed class GhostController
     private void Enter(PlayerControllerB local, StartOfRound currentRound)
     {
         Camera gameplay = local.gameplayCamera;
-        Camera diedCamera = currentRound.spectateCamera;
+        Camera observer = currentRound.spectateCamera;
         // If any camera is missing or the gameplay camera is inactive, this returns without
         // changing any state.
-        if (gameplay == null || !gameplay.gameObject.activeInHierarchy || diedCamera == null || currentRound.activeCamera == null)
+        if (gameplay == null || !gameplay.gameObject.activeInHierarchy || observer == null || currentRound.activeCamera == null)
             return;
         GhostMotor nextMotor = GhostMotor.Create(local, currentRound, deathCause, diedInside);
         if (nextMotor == null)
@@ -176,7 +176,7 @@ internal sealed class GhostController
         nightVision = null;
         // This is captured before player is nulled, and tells both restores whether the player is
         // still dead.
-        bool diedPlayer = player && player.isPlayerDead;
+        bool restoreCorpse = player && player.isPlayerDead;
         motor = null;
         view = null;
         player = null;
@@ -184,20 +184,20 @@ internal sealed class GhostController
         try
         {
             activeNightVision?.Dispose();
-            activeMotor.Restore(diedPlayer);
+            activeMotor.Restore(restoreCorpse);
         }
         finally
         {
-            activeView.Restore(diedPlayer);
+            activeView.Restore(restoreCorpse);
         }
         log.LogInfo("Exited Ghost Mode.");
     }
 
     private static void StopEnemiesFollowing(PlayerControllerB local)
     {
-        RoundManager rounds = RoundManager.Instance;
-        if (rounds == null || rounds.SpawnedEnemies == null) return;
-        foreach (EnemyAI enemy in rounds.SpawnedEnemies)
+        RoundManager manager = RoundManager.Instance;
+        if (manager == null || manager.SpawnedEnemies == null) return;
+        foreach (EnemyAI enemy in manager.SpawnedEnemies)
             if (enemy && enemy.targetPlayer == local)
             {
                 enemy.targetPlayer = null;
@@ -215,6 +215,6 @@ internal sealed class GhostController
         IsTypingUi(EventSystem.current ? EventSystem.current.currentSelectedGameObject : null);
 
     private static bool IsTypingUi(GameObject selected) =>
-        selected != null && ((selected.TryGetComponent<TMP_InputField>(out TMP_InputField label) && label.isFocused) ||
+        selected != null && ((selected.TryGetComponent<TMP_InputField>(out TMP_InputField input) && input.isFocused) ||
                              (selected.TryGetComponent<InputField>(out InputField legacy) && legacy.isFocused));
 }

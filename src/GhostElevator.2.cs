@@ -14,8 +14,8 @@ internal static class GhostElevator
     {
         get
         {
-            RoundManager rounds = RoundManager.Instance;
-            MineshaftElevatorController elevator = rounds ? rounds.currentMineshaftElevator : null;
+            RoundManager manager = RoundManager.Instance;
+            MineshaftElevatorController elevator = manager ? manager.currentMineshaftElevator : null;
             // This returns null unless the lift is spawned and enabled and has both an inside
             // point and bounds, so callers can use those without checking again.
             return elevator != null && elevator.isActiveAndEnabled && elevator.IsSpawned &&
