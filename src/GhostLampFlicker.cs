@@ -48,10 +48,10 @@ internal sealed class GhostLampFlicker {
             }
             // Example: Until 105 and now 101.3 give 1.3 s elapsed, so the 1.11 step applies
             // (0.035).
-            double effectStarted = now - (Packet.Until - Duration);
+            double age = now - (Packet.Until - Duration);
             float multiplier = 1f;
             foreach (var (offset, light) in Pulses) {
-                if (offset > effectStarted) break;
+                if (offset > age) break;
                 multiplier = light;
             }
             foreach (LampOutput lamp in lamps) lamp.Apply(multiplier);
@@ -166,9 +166,9 @@ internal sealed class GhostLampFlicker {
     private static bool TryAim(Ray ray, float range, int geometry, Transform fixture,
         out float score) {
         Vector3 center = fixture.position;
-        Vector3 origin = center - ray.origin;
-        float distance = Vector3.Dot(ray.direction, origin);
-        float lateral = (origin - ray.direction * distance).sqrMagnitude;
+        Vector3 offset = center - ray.origin;
+        float distance = Vector3.Dot(ray.direction, offset);
+        float lateral = (offset - ray.direction * distance).sqrMagnitude;
         // The score is squared miss distance plus a small distance term. A direct collider hit
         // scores -1 plus that term, so it beats near misses within about 66 units.
         score = lateral + distance * 0.015f;
@@ -176,7 +176,7 @@ internal sealed class GhostLampFlicker {
         if (fixture.TryGetComponent(out Collider collider) && collider.Raycast(ray, out RaycastHit visual, range)) {
             center = visual.point;
             score = -1f + visual.distance * 0.015f;
-        } else if (distance <= 0f || origin.sqrMagnitude > range * range || lateral > 0.49f) {
+        } else if (distance <= 0f || offset.sqrMagnitude > range * range || lateral > 0.49f) {
             return false;
         }
         // Counts as blocked only when the first geometry hit is not part of the fixture and is
