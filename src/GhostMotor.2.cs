@@ -161,11 +161,11 @@ namespace ZendeRen
             {
                 // Only a killing gravity trigger counts. A justDamage trigger hurts without
                 // killing, so it is not a pit.
-                KillLocalPlayer teleporter =
+                KillLocalPlayer trigger =
                     target.GetComponentInParent<KillLocalPlayer>();
-                if (teleporter != null &&
-                    teleporter.causeOfDeath == CauseOfDeath.Gravity &&
-                    !teleporter.justDamage)
+                if (trigger != null &&
+                    trigger.causeOfDeath == CauseOfDeath.Gravity &&
+                    !trigger.justDamage)
                     return true;
             }
             return false;
