@@ -6,7 +6,6 @@
  * through the private animation ClientRpc, which is reached by reflection. AimWall picks
  * near-vertical surfaces, and SetItemPosition moves an item and marks it landed.
  */
-using GameNetcodeStuff;
 using HarmonyLib;
 using UnityEngine;
 

@@ -6,10 +6,7 @@
  * the cabin from a hall button. CabinAnchor records whether a position started inside the cabin
  * and how far the cabin has moved since then.
  */
-using GameNetcodeStuff;
-using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.Events;
 
 namespace ZendeRen;
 

@@ -8,7 +8,6 @@
  */
 using System.Collections;
 using GameNetcodeStuff;
-using Unity.Netcode;
 using UnityEngine;
 
 namespace ZendeRen;

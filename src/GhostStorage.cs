@@ -4,9 +4,7 @@
  * AnimatedObjectTrigger is a bool "Open" animation inside such a cabinet and is wired as the
  * trigger's own TriggerAnimation listener. TryUse fires that control.
  */
-using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.Events;
 
 namespace ZendeRen
 {

@@ -8,7 +8,6 @@
  */
 using System.Collections.Generic;
 using HarmonyLib;
-using Unity.Netcode;
 using UnityEngine;
 
 namespace ZendeRen
