@@ -120,9 +120,9 @@ namespace ZendeRen
         {
             if (callbacks is { })
             {
-                for (var item = 0; item < callbacks.GetPersistentEventCount(); item++)
+                for (var i = 0; i < callbacks.GetPersistentEventCount(); i++)
                 {
-                    if (callbacks.GetPersistentMethodName(item) == method && callbacks.GetPersistentTarget(item) is T match)
+                    if (callbacks.GetPersistentMethodName(i) == method && callbacks.GetPersistentTarget(i) is T match)
                     {
                         return match;
                     }

@@ -15,11 +15,11 @@ namespace ZendeRen
         {
             // The search starts at the collider's own transform. A null collider starts at null,
             // so the result is null.
-            for (var item = collider ? collider.transform : null; item; item = item.parent)
+            for (var transform = collider ? collider.transform : null; transform; transform = transform.parent)
             {
-                if (item.name == "StorageCloset" || item.name is "StorageShelfContainer" or "StorageShelfContainer(Clone)")
+                if (transform.name == "StorageCloset" || transform.name is "StorageShelfContainer" or "StorageShelfContainer(Clone)")
                 {
-                    return item;
+                    return transform;
                 }
             }
             return null;
@@ -41,12 +41,12 @@ namespace ZendeRen
             var callbacks = trigger.onInteract;
             if (callbacks is { })
             {
-                for (var item = 0; item < callbacks.GetPersistentEventCount(); item++)
+                for (var i = 0; i < callbacks.GetPersistentEventCount(); i++)
                 {
                     // The control must be the one the trigger itself calls through a persistent
                     // TriggerAnimation listener. A matching component that is not wired that way
                     // is rejected.
-                    if (callbacks.GetPersistentTarget(item) == control && callbacks.GetPersistentMethodName(item) == "TriggerAnimation")
+                    if (callbacks.GetPersistentTarget(i) == control && callbacks.GetPersistentMethodName(i) == "TriggerAnimation")
                     {
                         return control;
                     }
