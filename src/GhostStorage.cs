@@ -17,7 +17,7 @@ namespace ZendeRen
             // so the result is null.
             for (var transform = collider ? collider.transform : null; transform; transform = transform.parent)
             {
-                if (transform.name == "StorageCloset" || transform.name is "StorageShelfContainer" or "StorageShelfContainer(Clone)")
+                if (transform.name is "StorageCloset" or "StorageShelfContainer" or "StorageShelfContainer(Clone)")
                 {
                     return transform;
                 }
