@@ -107,7 +107,7 @@ internal sealed class GhostDoorway
         Transform parent = collider.transform.parent;
         if (!parent) return false;
         if ((collider.name == "BigDoorLeft" || collider.name == "BigDoorRight")
-            && parent.TryGetComponent<TerminalAccessibleObject>(out TerminalAccessibleObject dungeonDoor) && dungeonDoor.isBigDoor)
+            && parent.TryGetComponent(out TerminalAccessibleObject dungeonDoor) && dungeonDoor.isBigDoor)
             return true;
         Transform ship = round && round.shipDoorsAnimator ? round.shipDoorsAnimator.transform : null;
         return parent == ship && (collider.name == "HangarDoorLeft (1)"
