@@ -31,16 +31,16 @@ internal static class BloodLettering
         text.OnPreRenderText += info => TiltLetters(info, seed);
         text.ForceMeshUpdate();
 
-        bool startedWord = false;
+        bool firstDripAdded = false;
         for (int i = 0; i < text.textInfo.characterCount; i++)
         {
             TMP_CharacterInfo letter = text.textInfo.characterInfo[i];
             if (!letter.isVisible) continue;
             // The first visible letter always carries a drip; after it, only
             // the letters picked by the seed do.
-            if (startedWord && (i + seed) % 4 != 0) continue;
+            if (firstDripAdded && (i + seed) % 4 != 0) continue;
             AddDrip(text, letter, i, seed);
-            startedWord = true;
+            firstDripAdded = true;
         }
     }
 
@@ -53,7 +53,7 @@ internal static class BloodLettering
             if (!letter.isVisible) continue;
             Vector3[] vertices = info.meshInfo[letter.materialReferenceIndex].vertices;
             int v = letter.vertexIndex;      // bottom-left, +2 = top-right
-            Vector3 axis = (vertices[v] + vertices[v + 2]) * .5f;
+            Vector3 centre = (vertices[v] + vertices[v + 2]) * .5f;
             // Lean spans -3 to 3 steps of 1.55 degrees, rise spans ±0.012, and stretch runs from
             // 0.94 to 1.06. For i 0 and seed 5 this gives lean 3.1, rise -0.012 and stretch 1.04.
             float lean = ((i + seed) % 7 - 3) * 1.55f;
@@ -64,9 +64,9 @@ internal static class BloodLettering
             {
                 // Each corner is stretched horizontally about the letter centre, rotated, then
                 // raised, so the whole quad turns about its own centre.
-                Vector3 d = vertices[v + corner] - axis;
+                Vector3 d = vertices[v + corner] - centre;
                 d.x *= stretch;
-                vertices[v + corner] = axis + turn * d + Vector3.up * rise;
+                vertices[v + corner] = centre + turn * d + Vector3.up * rise;
             }
         }
     }
