@@ -156,8 +156,8 @@ namespace ZendeRen
         public ModConfig(ConfigFile file)
         {
             this.file = file;
-            enabled = file.Bind("General", "EnableGhostMode", true, (ConfigDescription)null);
-            requireAll = file.Bind("Compatibility", "RequireAllClients", true, (ConfigDescription)null);
+            enabled = file.Bind("General", "EnableGhostMode", true);
+            requireAll = file.Bind("Compatibility", "RequireAllClients", true);
             speed = Number("GhostMovement", "Speed", 7, 1, 22); boost = Number("GhostMovement", "BoostMultiplier", 1.8f, 1, 3);
             energy = Number("GhostEnergy", "MaximumAndStartingEnergy", 100, 1, 500); regen = Number("GhostEnergy", "RegenerationPerSecond", 2, 0, 30); recovery = Number("GhostEnergy", "RecoveryDelay", 3, 0, 60);
             // Each Rule call fills one index; Knock passes an empty prefix, the same as the
@@ -183,15 +183,15 @@ namespace ZendeRen
             DropCarriedItem = file.Bind("Input", "DropCarriedItem", "G", "Put down the held item.");
             ThrowCarriedItem = file.Bind("Input", "UseCarriedItem", "MouseRight", "Throw the item in the ghost inventory.");
             ActivateCarriedItem = file.Bind("Input", "ActivateCarriedItem", "MouseLeft", "Use the held tool or noisemaker.");
-            noise = file.Bind("DoorKnocking", "EnableEnemyNoiseReaction", true, (ConfigDescription)null);
+            noise = file.Bind("DoorKnocking", "EnableEnemyNoiseReaction", true);
             // The acceptable-value list allows only 5, and Snapshot copies this value without
             // clamping it.
             lightSeconds = file.Bind("Lights", "Duration", 5f, new ConfigDescription("Flicker duration in seconds.", new AcceptableValueList<float>(5f)));
             NightVision = file.Bind("GhostView", "NightVision", true, "Enable night vision in Ghost Mode.");
-            customTerminal = file.Bind("Terminal", "AllowCustomTerminalMessages", false, (ConfigDescription)null);
-            contracts = file.Bind("Contracts", "EnableContracts", true, (ConfigDescription)null);
+            customTerminal = file.Bind("Terminal", "AllowCustomTerminalMessages", false);
+            contracts = file.Bind("Contracts", "EnableContracts", true);
             cap = file.Bind("Economy", "MaxRewardPerRound", 100, new ConfigDescription("Team credits per round.", new AcceptableValueRange<int>(0, 10000)));
-            deferred = file.Bind("Economy", "RewardAtRoundEnd", true, (ConfigDescription)null);
+            deferred = file.Bind("Economy", "RewardAtRoundEnd", true);
             Toggle = KeyBind("Toggle", Key.H);
             // The toggle must not share the key that drops carried items.
             if (Toggle.Value == Key.G && string.Equals(DropCarriedItem.Value, "G", StringComparison.OrdinalIgnoreCase))
@@ -205,10 +205,10 @@ namespace ZendeRen
             Language = file.Bind("Localization", "Language", "en", new ConfigDescription("UI language.", new AcceptableValueList<string>("en", "ru")));
             // Limits outbound movement samples to between 5 and 10 per second.
             PositionRate = file.Bind("Networking", "LocalPositionRate", 10, new ConfigDescription("Maximum outbound movement samples per second.", new AcceptableValueRange<int>(5, 10)));
-            Debug = file.Bind("Debug", "EnableDebugLogging", false, (ConfigDescription)null);
+            Debug = file.Bind("Debug", "EnableDebugLogging", false);
         }
 
-        private ConfigEntry<Key> KeyBind(string name, Key key) { return file.Bind("Input", name, key, (ConfigDescription)null); }
+        private ConfigEntry<Key> KeyBind(string name, Key key) { return file.Bind("Input", name, key); }
         /// <summary>
         /// Binds a float with the key name as its description and a range rule of min to max.
         /// </summary>
@@ -222,7 +222,7 @@ namespace ZendeRen
         private void Rule(Ability ability, string section, float cost, float cooldown, float range, string prefix = "")
         {
             int index = (byte)ability;
-            abilities[index] = file.Bind(section, prefix + "Enabled", true, (ConfigDescription)null);
+            abilities[index] = file.Bind(section, prefix + "Enabled", true);
             if (ability != Ability.Door && ability != Ability.Wall && ability != Ability.Carry &&
                 ability != Ability.Light && ability != Ability.Valve && ability != Ability.Turret)
             {
