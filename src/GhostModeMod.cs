@@ -61,7 +61,7 @@ namespace ZendeRen
                 // null and nothing has to be undone.
                 if (!current.Enabled)
                 {
-                    Logger.LogInfo("DeadButEmployed 1.7.3 is disabled in the configuration.");
+                    Logger.LogInfo($"{Name} {Version} is disabled in the configuration.");
                     return;
                 }
 
