@@ -26,9 +26,9 @@ namespace ZendeRen
     /// Soft dependencies let the plugin load when these mods are absent, and make it load after
     /// them when they are present.
     /// </summary>
-    [BepInDependency("rfgames.apollo11mod", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("ImmersiveVisor", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("com.github.zehsteam.ImmersiveEntrance", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(Apollo11Compatibility.PluginId, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(GhostCameraCompatibility.VisorPlugin, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(GhostCameraCompatibility.EntrancePlugin, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInPlugin(Id, Name, Version)]
     public sealed class Plugin : BaseUnityPlugin
     {
