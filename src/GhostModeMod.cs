@@ -56,10 +56,10 @@ namespace ZendeRen
         {
             try
             {
-                ModConfig current = new ModConfig(Config);
+                ModConfig settings = new ModConfig(Config);
                 // A disabled mod returns before any patching or subscription, so Runtime stays
                 // null and nothing has to be undone.
-                if (!current.Enabled)
+                if (!settings.Enabled)
                 {
                     Logger.LogInfo($"{Name} {Version} is disabled in the configuration.");
                     return;
@@ -76,7 +76,7 @@ namespace ZendeRen
                     gameObject.hideFlags |= bootstrapFlags;
                     SceneManager.sceneLoaded += OnFirstSceneLoaded;
                 }
-                Runtime = new RoundLifecycle(current, Logger);
+                Runtime = new RoundLifecycle(settings, Logger);
                 harmony = new Harmony(Id);
                 harmony.PatchAll(typeof(Plugin).Assembly);
                 GhostCameraCompatibility.Register(harmony, Logger);
