@@ -172,9 +172,9 @@ namespace ZendeRen
         /// </summary>
         static void Prefix(int __0)
         {
-            StartOfRound rounds = StartOfRound.Instance;
-            if (rounds && rounds.allPlayerScripts != null && __0 >= 0 && __0 < rounds.allPlayerScripts.Length)
-                Plugin.Runtime?.CaptureGhostAppearance(rounds.allPlayerScripts[__0]);
+            StartOfRound round = StartOfRound.Instance;
+            if (round && round.allPlayerScripts != null && __0 >= 0 && __0 < round.allPlayerScripts.Length)
+                Plugin.Runtime?.CaptureGhostAppearance(round.allPlayerScripts[__0]);
         }
     }
 
