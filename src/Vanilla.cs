@@ -551,7 +551,7 @@ namespace ZendeRen
         /// </summary>
         static bool Prefix(PlayerControllerB __instance, InputAction.CallbackContext __0)
         {
-            return !(__0.control is KeyControl control) ||
+            return __0.control is not KeyControl control ||
                 Plugin.Runtime?.UsesGhostMenuKey(__instance, control.keyCode) != true;
         }
     }
