@@ -190,7 +190,7 @@ namespace ZendeRen
 
     internal static class GhostItemUse
     {
-        public const float Interval = 9.0f / 10;
+        public const float Interval = 0.9f;
 
         /// <summary>
         /// Exactly five item types can be used by a ghost.
