@@ -296,10 +296,9 @@ namespace ZendeRen
                 bool solid = !collider.isTrigger && (body & (1 << collider.gameObject.layer)) != 0;
                 if (!detector && !player && !solid)
                     continue;
-                RaycastHit wall;
                 // Body geometry between the eye and the hit point counts as striking that wall
                 // instead, and no damage is dealt.
-                if (Physics.Linecast(eye, hit.point, out wall, body, QueryTriggerInteraction.Ignore) && wall.collider != collider)
+                if (Physics.Linecast(eye, hit.point, out RaycastHit wall, body, QueryTriggerInteraction.Ignore) && wall.collider != collider)
                     return true;
                 // Damage goes only to a spawned, living enemy, or else to a controlled, living
                 // player. Plain geometry still counts as a strike.
