@@ -535,9 +535,9 @@ namespace ZendeRen
                 // ahead, keeps the multiplier at 1.
                 double age = now - (Packet.Until - Duration);
                 float multiplier = 1;
-                foreach ((float start, float value) in Pulses) {
+                foreach ((float start, float brightness) in Pulses) {
                     if (start > age) break;
-                    multiplier = value;
+                    multiplier = brightness;
                 }
                 foreach (LampOutput lamp in lamps)
                     lamp.Apply(multiplier);
