@@ -8,26 +8,16 @@
  * called each frame. GhostHud and GhostMine work on their own and share no state with the other
  * types.
  */
-using BepInEx;
-using BepInEx.Bootstrap;
-using BepInEx.Configuration;
 using DunGen;
 using GameNetcodeStuff;
 using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Text.RegularExpressions;
 using UnityEngine.InputSystem;
-using UnityEngine.InputSystem.Utilities;
-using UnityEngine.SceneManagement;
 using Object = UnityEngine.Object;
-using System.Runtime.InteropServices;
 using TMPro;
-using System.Diagnostics.CodeAnalysis;
-using UnityEngine.UI;
 
 namespace ZendeRen
 {
