@@ -193,9 +193,9 @@ namespace ZendeRen
 
         /// <summary>
         /// Returns false only for unsupported items, or for a flashlight or boombox that is off and
-        /// has an empty battery. A shovel sets Preset to 7 on a strike or 5 on a miss, and a strike
-        /// also makes an audible noise at the eye. A flashlight or boombox that is off gets preset
-        /// 6. One that is already on leaves Preset as the caller set it. Noisemakers and whoopie
+        /// has an empty battery. A shovel sets Preset to ActivateHit (7) on a strike or Activate (5) on
+        /// a miss, and a strike also makes an audible noise at the eye. A flashlight or boombox that
+        /// is off gets ActivateOn (6). One that is already on leaves Preset as the caller set it. Noisemakers and whoopie
         /// cushions return true without touching it.
         /// </summary>
         public static bool TryUse(GrabbableObject item, PlayerControllerB actor, StartOfRound round,
@@ -205,7 +205,7 @@ namespace ZendeRen
                 return false;
             if (item is Shovel shovel) {
                 bool strike = Strike(shovel, actor, round, eye, direction);
-                effect.Preset = strike ? (byte) 7 : (byte) 5;
+                effect.Preset = strike ? GhostCarry.ActivateHit : GhostCarry.Activate;
                 if (strike && RoundManager.Instance)
                     RoundManager.Instance.PlayAudibleNoise(eye, 17f, .8f, 0);
             } else if (item is FlashlightItem or BoomboxItem) {
@@ -213,15 +213,15 @@ namespace ZendeRen
                     // A missing battery does not block use; only a present and empty one does.
                     if (item.insertedBattery != null && item.insertedBattery.empty)
                         return false;
-                    effect.Preset = 6;
+                    effect.Preset = GhostCarry.ActivateOn;
                 }
             }
             return true;
         }
 
         /// <summary>
-        /// Plays an effect locally from the action byte. For a flashlight or boombox, 6 switches it
-        /// on and any other value switches it off. For a shovel, 7 plays a hit clip chosen by
+        /// Plays an effect locally from the action byte. For a flashlight or boombox, ActivateOn (6)
+        /// switches it on and any other value switches it off. For a shovel, ActivateHit (7) plays a hit clip chosen by
         /// sequence, so sequence 5 with 3 clips gives index 2, and any other action plays the swing
         /// clip.
         /// </summary>
@@ -235,7 +235,7 @@ namespace ZendeRen
                 if (whoopie.whoopieCushionAudio && whoopie.fartAudios is { Length: > 0 }) whoopie.Fart();
                 break;
             case FlashlightItem flashlight:
-                flashlight.ItemActivate(action == 6, true);
+                flashlight.ItemActivate(action == GhostCarry.ActivateOn, true);
                 // The bulb and glow follow isBeingUsed after activation, so the visible light
                 // matches the item's new state.
                 if (flashlight.flashlightBulb)
@@ -244,11 +244,11 @@ namespace ZendeRen
                     flashlight.flashlightBulbGlow.enabled = flashlight.isBeingUsed;
                 break;
             case BoomboxItem boombox:
-                boombox.ItemActivate(action == 6, true);
+                boombox.ItemActivate(action == GhostCarry.ActivateOn, true);
                 break;
             case Shovel shovel:
                 if (shovel.shovelAudio) {
-                    AudioClip clip = action == 7 && shovel.hitSFX is { Length: > 0 }
+                    AudioClip clip = action == GhostCarry.ActivateHit && shovel.hitSFX is { Length: > 0 }
                         ? shovel.hitSFX[sequence % (uint)shovel.hitSFX.Length]
                         : shovel.swing;
                     if (clip) {
