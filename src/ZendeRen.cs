@@ -195,8 +195,8 @@ namespace ZendeRen
         /// Returns false only for unsupported items, or for a flashlight or boombox that is off and
         /// has an empty battery. A shovel sets Preset to ActivateHit (7) on a strike or Activate (5) on
         /// a miss, and a strike also makes an audible noise at the eye. A flashlight or boombox that
-        /// is off gets ActivateOn (6). One that is already on leaves Preset as the caller set it. Noisemakers and whoopie
-        /// cushions return true without touching it.
+        /// is off gets ActivateOn (6). One that is already on leaves Preset as the caller set it.
+        /// Noisemakers and whoopie cushions return true without touching it.
         /// </summary>
         public static bool TryUse(GrabbableObject item, PlayerControllerB actor, StartOfRound round,
             Vector3 eye, Vector3 direction, Packet effect)
